@@ -1,0 +1,8 @@
+using System;
+
+namespace Brarovo.MessageChannel.Client.EventArguments
+{
+    public class ServerDisconnectedEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brarovo.MessageChannel.Shared.Models
+{
+    public class TaskResult
+    {
+        public bool IsSuccess { get; set; }
+
+        public string ErrorMessage { get; set; }
+    }
+}

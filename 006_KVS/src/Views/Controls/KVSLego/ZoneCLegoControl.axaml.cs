@@ -1,0 +1,57 @@
+using System;
+using System.Reactive.Linq;
+using System.Reactive.Disposables;
+using Avalonia.ReactiveUI;
+using ReactiveUI;
+using Avalonia.Controls;
+using Avalonia.Input;
+using KVS.ViewModels.Interfaces.KvsLego;
+using Constants = Brarovo.Front.Api.Lightning.Domain.Constants;
+
+namespace KVS.Views.Controls.KVSLego;
+
+public partial class ZoneCLegoControl : ReactiveUserControl<IZoneCLegoViewModel>
+{
+  public ZoneCLegoControl()
+  {
+    this.InitializeComponent();
+    this.WhenActivated(disposable =>
+    {
+      // Статус пульта
+      this.WhenAnyValue(x => x.ViewModel!.RemoteControllerStatus)
+        .ObserveOn(RxApp.MainThreadScheduler)
+        .Subscribe(e =>
+        {
+          if (string.IsNullOrWhiteSpace(e))
+          {
+            if (lbRemoteControl.IsVisible)
+              lbRemoteControl.IsVisible = false;
+          }
+          else if (!lbRemoteControl.IsVisible)
+            lbRemoteControl.IsVisible = true;
+        }).DisposeWith(disposable);
+      // Средний чек за смену
+      this.WhenAnyValue(x => x.ViewModel!.CurrentAverage)
+        .ObserveOn(RxApp.MainThreadScheduler)
+        .Subscribe(e =>
+        {
+          if (string.IsNullOrWhiteSpace(e))
+          {
+            if (lbAverage.IsVisible)
+              lbAverage.IsVisible = false;
+          }
+          else if (!lbAverage.IsVisible)
+            lbAverage.IsVisible = true;
+        }).DisposeWith(disposable);
+    });
+  }
+
+  private void WorkStatusTapped(object? sender, TappedEventArgs e)
+  {
+    if (DataContext is IZoneCLegoViewModel vm)
+    {
+      var value = ((string)WorkStatusLabel.Content) != "ВКЛ";
+      vm.SendAction(Constants.IdOperations.LockOrUnlockFrontApp, value);
+    }
+  }
+}

@@ -1,0 +1,11 @@
+using Brarovo.Front.Api.Lightning.Domain.Constants;
+using Brarovo.Front.Api.Lightning.Domain.Inputs;
+
+namespace Brarovo.Front.Api.Lightning.KVS.Domain.Inputs
+{
+	public class KvsChangeLineStatus : Input
+	{
+		public IdOperations buttonId { get; set; }
+		public bool lineEnabled { get; set; }
+	}
+}
