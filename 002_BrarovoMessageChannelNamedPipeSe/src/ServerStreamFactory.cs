@@ -1,3 +1,4 @@
+using System;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -42,6 +43,13 @@ namespace Brarovo.MessageChannel.NamedPipeServerStreamFactory
                                                                   int inBufferSize,
                                                                   int outBufferSize)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // Off Windows a pipe is a Unix socket: it has no ACL and no message mode.
+                return new NamedPipeServerStream(pipeName, pipeDirection, maxNumberOrServerInstances,
+                    PipeTransmissionMode.Byte, pipeOptions, inBufferSize, outBufferSize);
+            }
+
             var pipeSecurity = new PipeSecurity();
             pipeSecurity.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
@@ -58,7 +66,7 @@ namespace Brarovo.MessageChannel.NamedPipeServerStreamFactory
                     AccessControlType.Allow));
             }
 
-            return new NamedPipeServerStream(
+            return NamedPipeServerStreamAcl.Create(
                 pipeName,
                 pipeDirection,
                 maxNumberOrServerInstances,

@@ -85,7 +85,6 @@ namespace Brarovo.MessageChannel.Client.Client
                     logger?.Info($"Trying to connect to server \\{serverName}\\{pipeName} with timeout value {tryConnectTimeout}.");
                     var connectTask = pipeClient.ConnectAsync(tryConnectTimeout, ct);
                     await connectTask.ConfigureAwait(false);
-                    pipeClient.ReadMode = PipeTransmissionMode.Message;
                     logger?.Info("PipeClient is connected to server \\" + serverName + "\\" + pipeName + ".");
                     OnConnected();
 
@@ -130,7 +129,7 @@ namespace Brarovo.MessageChannel.Client.Client
                 isStopping = true;
                 readCts?.Cancel();
 
-                if (pipeClient.IsConnected)
+                if (pipeClient.IsConnected && OperatingSystem.IsWindows())
                 {
                     pipeClient.WaitForPipeDrain(); // Waits for messager is read to end by client.
                 }
@@ -177,7 +176,7 @@ namespace Brarovo.MessageChannel.Client.Client
             
             if (pipeClient.IsConnected)
             {
-                var buffer = Encoding.UTF8.GetBytes(message);
+                var buffer = BufferWrapper.Frame(message);
                 await pipeClient.WriteAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false);
                 await pipeClient.FlushAsync(ct).ConfigureAwait(false);
                 
@@ -202,12 +201,12 @@ namespace Brarovo.MessageChannel.Client.Client
             {
                 while (!ct.IsCancellationRequested && pipeClient.IsConnected)
                 {
-                    var readBytes = await pipeClient.ReadAsync(info.Buffer, 0, BufferWrapper.BufferSize, ct).ConfigureAwait(false);
+                    var readBytes = await info.ReadAsync(pipeClient, ct).ConfigureAwait(false);
                     logger?.Trace($"{nameof(ReadLoopAsync)}: {nameof(readBytes)}={readBytes}");
                     
                     if (readBytes > 0)
                     {
-                        if (!pipeClient.IsMessageComplete)
+                        if (!info.IsMessageComplete)
                         {
                             info.MemoryStream.Write(info.Buffer, 0, readBytes);
                             info.TotalReadIntoStream += readBytes;

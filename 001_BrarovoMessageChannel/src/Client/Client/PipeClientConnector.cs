@@ -238,7 +238,7 @@ namespace Brarovo.MessageChannel.Client.Client
             pipeClient = new PipeClient(currentServerInfo.Name, pipeName, logger);
             RegisterInternalEvents(pipeClient);
             logger?.Info($"PipeClientConnector:ConnectToServer Starting pipeClient with timeout value {connectionTimeout}.");
-            return pipeClient.Start(connectionTimeout);
+            return pipeClient.Start(connectionTimeout * 1000);
         }
 
         private void SetNextServerInfo()

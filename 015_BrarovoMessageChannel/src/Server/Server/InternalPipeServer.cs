@@ -32,12 +32,12 @@ namespace Brarovo.MessageChannel.Server.Server {
 
             logger?.Trace($"InternalPipeServer.ctor: pipeName={pipeName}, maxNumberOfServerInstances={maxNumberOfServerInstances}");
 
-            // The factory, when given, replaces the default pipe; the default uses message mode,
-            // which the readers depend on for IsMessageComplete.
+            // The factory, when given, replaces the default pipe; the default uses byte mode, and
+            // messages are framed by BufferWrapper.
             pipeServer = namedPipeFabric != null
                 ? namedPipeFabric.Invoke(pipeName, maxNumberOfServerInstances)
                 : new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxNumberOfServerInstances,
-                    PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
             // PipeServer keys its dictionary by this value, and disconnect events carry it back to
             // remove this instance.
@@ -64,7 +64,7 @@ namespace Brarovo.MessageChannel.Server.Server {
 
             // A null message makes GetBytes throw before anything is written.
             if (pipeServer.IsConnected) {
-                var messageBytes = Encoding.UTF8.GetBytes(message);
+                var messageBytes = BufferWrapper.Frame(message);
                 await pipeServer.WriteAsync(messageBytes, 0, messageBytes.Length, ct).ConfigureAwait(false);
                 await pipeServer.FlushAsync(ct).ConfigureAwait(false);
 
@@ -282,12 +282,12 @@ namespace Brarovo.MessageChannel.Server.Server {
             var info = new BufferWrapper();
             try {
                 while (!ct.IsCancellationRequested && pipeServer.IsConnected) {
-                    var readBytes = await pipeServer.ReadAsync(info.Buffer, 0, BufferWrapper.BufferSize, ct).ConfigureAwait(false);
+                    var readBytes = await info.ReadAsync(pipeServer, ct).ConfigureAwait(false);
                     logger?.Trace($"InternalPipeServer.ReadLoopAsync: readBytes={readBytes}");
 
                     if (readBytes > 0) {
-                        // If pipeServer.IsMessageComplete = false we're not done yet, write to memory stream and continue reading until done
-                        if (!pipeServer.IsMessageComplete) {
+                        // If info.IsMessageComplete = false we're not done yet, write to memory stream and continue reading until done
+                        if (!info.IsMessageComplete) {
                             info.MemoryStream.Write(info.Buffer, 0, readBytes);
                             info.TotalReadIntoStream += readBytes;
                             // The partial chunk is kept and the loop reads the rest of the same
