@@ -1,7 +1,5 @@
-namespace Brarovo.Front.Api.Lightning.Domain
+namespace Brarovo.Front.Api.Lightning.Domain.Constants
 {
-    public class Constants
-    {
         /// <summary>
         /// Members have no explicit values, so each one's number is its position; inserting or
         /// reordering members shifts the values of every later one.
@@ -38,13 +36,112 @@ namespace Brarovo.Front.Api.Lightning.Domain
             TerminalLoadingStatus,
             Empty,
             HideOldOrdersError,
-            ServeAll
+            ServeAll,
+            // Appended for the screens and the plug-in; values are positional and cross the pipe.
+            ActivateLine,
+            AddOrder,
+            BecomeActive,
+            Bump,
+            BumpCurrent,
+            ButtonClose,
+            ChangeLineStatus,
+            ChangeStatus,
+            ChangeTerminalStatus,
+            ChangeWaiter,
+            ChangeZoom,
+            CloseErrorTimeout,
+            CloseOldOrdersDialog,
+            Cmd_MoneyTran,
+            Cmd_Tran,
+            Com0,
+            Com1,
+            Com2,
+            Com3,
+            Com4,
+            Com5,
+            Com6,
+            Com7,
+            Deactivate,
+            DeactivateLine,
+            DisableTouchScreen,
+            EnableTouchScreen,
+            GetHistory,
+            GetHistoryCount,
+            GetHistoryOrders,
+            GetLastOrderFromHistory,
+            GetOldOrders,
+            GetOrderForSkipingInfos,
+            GetParkingOrders,
+            GetTerminalLoadingStatus,
+            HideOrders,
+            HistoryPageDown,
+            HistoryPageUp,
+            KMBump,
+            KMLoadingStatus,
+            KMShift_Down,
+            KMShift_Up,
+            LEFT,
+            LastFromHistory,
+            LoadingStatus,
+            LockOrUnlockFrontApp,
+            MiniOrbCloseOldOrdersError,
+            MiniOrbEmpty,
+            MiniOrbPosition,
+            MiniOrbScreenLeftClick,
+            MiniOrbScreenRightClick,
+            MoveCellLeft,
+            MoveCellRight,
+            MoveOrders,
+            MoveToLeftCell,
+            MoveToRightCell,
+            Next,
+            NextHistoryOrders,
+            None,
+            OpenSettings,
+            OrderBump,
+            Park,
+            ParkOrderBump,
+            Previous,
+            PreviousHistoryOrders,
+            REPEAT,
+            RIGHT,
+            Recall,
+            RequestTerminalStatus,
+            ScrollFirstCell,
+            ScrollParked,
+            ScrollToAdvanceOrders,
+            ScrollToDown,
+            ScrollToUp,
+            SendParkStateEvent,
+            ServeCell,
+            ServeCellN,
+            ServeCurrentCell,
+            ServeParked,
+            ShowOrders,
+            ShowingKVSByNumberFromCom,
+            SkipForwardOrders,
+            Space,
+            UnParkOrder,
+            UserActionArrangementBack,
+            UserActionArrangementFront,
+            UserActionBump,
+            UserActionBumpParking,
+            UserActionDeleteKey,
+            UserActionParkingBumpDrawer,
+            UserActionScrollBack,
+            UserActionScrollFront,
+            ViewCurrentDTOrder,
+            ViewDTHeldOrders,
+            ZOOM,
+            ZoomScreen
         }
 
         public enum ActionStatuses
         {
             Start,
-            End
+            End,
+            Begin,
+            Success
         }
 
         /// <summary>
@@ -288,5 +385,4 @@ namespace Brarovo.Front.Api.Lightning.Domain
         {
             public const string Application = "Application";
         }
-    }
 }

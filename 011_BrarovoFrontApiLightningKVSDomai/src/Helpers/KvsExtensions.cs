@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrderData;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;

@@ -1,7 +1,6 @@
 using Brarovo.Front.Api.Lightning.Domain.Entities;
 using System;
 using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrderData;
-using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrder;
 
 namespace Brarovo.Front.Api.Lightning.KVS.Domain.Helpers
 {

@@ -61,7 +61,7 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Window
         public List<Entities.Order> Orders = new List<Entities.Order>();
         public List<Entities.Order> HistoryOrders = new List<Entities.Order>();
 
-        public PluginStatus PluginStatus = PluginStatus.Initialization;
+        public PluginStatus PluginStatus;
 
         public bool TouchScreenEnabled = false;
 
