@@ -12,5 +12,20 @@ public enum InputType
     ApplicationClosed = 19,
     KvsChangeLineStatus = 20,
     ParkOrder = 22,
-    Empty = 23
+    Empty = 23,
+
+    // The names the agent model maps, and the names the view models send for them: each name is
+    // the value the agent model handles.
+    None = Empty,
+    KvsButton = KVSInput,
+    KvsGraphicClosing = ApplicationClosed,
+    KvsPark = ParkOrder,
+    Bump = KvsBump,
+    ClickQuickBump = KvsBump,
+    Button = KvsButton,
+    HeldScrollKey = KvsButton,
+    OperationClick = KvsButton,
+    Zone = KvsChangeLineStatus,
+    ClickDelete = KvsPark,
+    Close = KvsGraphicClosing
 }

@@ -10,7 +10,16 @@ namespace FrontLightning.CommonMiniOrb.Enums
         ApplicationClosed = 19,
         MiniOrbBump = 21,
         Empty = 22,
-        MiniOrbInput = 22
-		
+        MiniOrbInput = 22,
+
+        // The names the view models send and the agent model maps: each name is the value the
+        // agent model handles.
+        None = 23,
+        Button = 24,
+        Bump = MiniOrbBump,
+        Close = ApplicationClosed,
+        ClickPosition = MiniOrbInput,
+        ButtonPress = ClickPosition,
+        StorageAreaExited = Close
     }
 }

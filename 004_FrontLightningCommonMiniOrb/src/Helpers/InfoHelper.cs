@@ -11,7 +11,7 @@ public static class InfoHelper
     /// Keeps only the last countFromSettings characters, e.g. "100234" with 4 gives "0234"; a null
     /// order gives an empty string.
     /// </summary>
-    public static string GetOrderExternalNumberBySettings(MiniOrbOrderDto? order, int countFromSettings)
+    public static string GetOrderExternalNumberBySettings(this MiniOrbOrderDto? order, int countFromSettings)
     {
         if (order == null) return string.Empty;
         return order.ExternalNumber.Length <= countFromSettings 

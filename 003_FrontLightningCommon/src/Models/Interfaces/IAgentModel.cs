@@ -1,4 +1,3 @@
-using FrontLightning.Common.KVS.Models.Interfaces;
 
 namespace FrontLightning.Common.Models.Interfaces;
 

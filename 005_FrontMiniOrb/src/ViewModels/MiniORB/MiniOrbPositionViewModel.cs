@@ -71,7 +71,7 @@ namespace FrontMiniOrb.ViewModels.MiniORB
         /// <summary>
         /// Not reset by Clear or copied by Update, so it keeps its value across refreshes.
         /// </summary>
-        public InputType ActionType { get; set; } = InputType.None;
+        public InputType ActionType { get; set; } = InputType.Bump;
 
         private DateTime? firstBumpTimeFromUi;
         public DateTime? FirstBumpTimeFromUi

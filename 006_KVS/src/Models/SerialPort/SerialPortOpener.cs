@@ -10,7 +10,23 @@ namespace KVS.Models.SerialPort
         public SerialPortOpener()
         {
             serialPort = new System.IO.Ports.SerialPort();
+            serialPort.DataReceived += (sender, e) =>
+            {
+                while (serialPort.IsOpen && serialPort.BytesToRead > 0)
+                {
+                    CommandReceived?.Invoke(serialPort.ReadLine().Trim());
+                }
+            };
         }
+
+        /// <summary>
+        /// Each line the bump bar sends, e.g. "Com3".
+        /// </summary>
+        public event Action<string> CommandReceived;
+
+        public bool IsOpen => serialPort.IsOpen;
+
+        public void Close() => serialPort.Close();
 
         /// <summary>
         /// Closes any port already open on this instance before opening the new one, so only one

@@ -2,7 +2,6 @@ namespace FrontMiniOrb.Models.BussinesLogic.Logics
 {
     using FrontLightning.CommonMiniOrb.Helpers;
     using Constants = Brarovo.Front.Api.Lightning.Domain.Constants;
-    using FrontMiniOrb.Orders.Window;
     using System.Collections.Generic;
     using Brarovo.Front.Api.Lightning.MiniOrb.Domain.Dto.KitchenOrder;
     using FrontLightning.CommonMiniOrb.Communication.Interfaces;
@@ -16,10 +15,10 @@ namespace FrontMiniOrb.Models.BussinesLogic.Logics
     using System;
     using Brarovo.Front.Api.Lightning.Domain.Dto;
     using Brarovo.Front.Api.Lightning.Domain.Helpers;
-    using LoadingStatus.Checker;
+    using global::LoadingStatus.Checker;
     using Brarovo.LoadingStatus.Common.Interfaces;
-    using LoadingStatus.Helpers;
-    using LoadingStatus.Helpers.Enums;
+    using global::LoadingStatus.Helpers;
+    using global::LoadingStatus.Helpers.Enums;
     using Brarovo.LoadingStatus.Common.Helpers;
 
     public class MiniOrbView

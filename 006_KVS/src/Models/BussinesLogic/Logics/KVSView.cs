@@ -1932,7 +1932,7 @@ namespace KVS.Models.BussinesLogic.Logics
                 // the next screen shows the rest of it.
                 if (ret.HasValue && kvsData.TerminalSettings.IsKitchen)
                 {
-                    if (window is KVSParts window)
+                    if (this.window is KVSParts window)
                     {
                         var lastPartForCurrentOrder = window.Orders.Where(o => o.Id == ret.Value).LastOrDefault();
                         if (lastPartForCurrentOrder != null)

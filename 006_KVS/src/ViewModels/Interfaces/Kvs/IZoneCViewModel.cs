@@ -1,6 +1,5 @@
-using KVS.Models.BussinesLogic.OrdersRelated.OrdersCollection;
-using KVS.ViewModels.Implementations;
-using KVS.ViewModels.Interfaces.Kvs.ZoneDTable;
+using FrontLightning.Common.Models.Interfaces;
+using Brarovo.Front.Api.Lightning.Domain.Constants;
 using ReactiveUI;
 
 namespace KVS.ViewModels.Interfaces.Kvs
@@ -45,5 +44,11 @@ namespace KVS.ViewModels.Interfaces.Kvs
 
         bool IsVisibleOrderWaiting { get; set; }
         string OrderWaiting { get; set; }
+
+        bool TouchScreenEnabled { get; set; }
+
+        void ManualUpdate(IWindowInfoBase window);
+
+        void SendAction(IdOperations action, bool status);
     }
 }

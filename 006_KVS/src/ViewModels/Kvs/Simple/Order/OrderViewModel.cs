@@ -3,7 +3,6 @@ using Avalonia.Controls.Shapes;
 using FrontLightning.Common.Enums;
 using FrontLightning.Common.Models.Interfaces;
 using FrontLightning.Common.Services.Interfaces;
-using KVS.Enums;
 using KVS.Models;
 using KVS.Models.Interfaces;
 using KVS.Models.Interfaces.Base;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Input;
 using FrontLightning.Common.Enums;
-using FrontLightning.Common.Interfaces;
 using FrontLightning.Common.Models.Interfaces;
 using FrontLightning.Common.Services.Interfaces;
 using FrontLightning.Common.ViewModels.Interfaces;

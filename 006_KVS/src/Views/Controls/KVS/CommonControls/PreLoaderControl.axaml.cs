@@ -12,13 +12,12 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace KVS.Views.Controls.KVS.CommonControls
 {
-    public class PreLoaderControl : UserControl
+    public partial class PreLoaderControl : UserControl
     {
         /// <summary>
         /// Must match the Viewbox.Loader selector in the markup.
         /// </summary>
         private const string loaderName = "Loader";
-        internal Viewbox vbLoader;
         public PreLoaderControl()
         {
             this.InitializeComponent();
@@ -45,16 +44,6 @@ namespace KVS.Views.Controls.KVS.CommonControls
                 }
             }
         }
-        
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-            var nameScope = this.FindNameScope();
-            vbLoader = nameScope != null ? nameScope.Find<Viewbox>("vbLoader") : null;
-        }
+
     }
 }

@@ -28,7 +28,6 @@ using Avalonia.Threading;
 using FrontLightning.Common.Cache;
 using FrontLightning.Common.Helpers;
 using FrontLightning.Common.ViewModels.Interfaces;
-using KVS.Views.Controls.KVS.Simple.Configuring;
 using KVS.ViewModels.Interfaces.Kvs;
 using KVS.ViewModels.Interfaces.Kvs.Simple;
 using KVS.ViewModels.Interfaces.Kvs.Simple.Order;
