@@ -196,6 +196,25 @@ namespace KVS.Models.BussinesLogic.Logics
         /// </summary>
         private string ProcessKvsInputs(IdOperations input, string status = "", Guid? orderIdAction = null)
         {
+            // The screen's keys and buttons are named after the control that sends them; these
+            // are the operations they stand for.
+            input = input switch
+            {
+                IdOperations.UserActionBump => IdOperations.Bump,
+                IdOperations.UserActionBumpParking => IdOperations.ParkOrder,
+                IdOperations.UserActionScrollFront or IdOperations.LEFT => IdOperations.ScrollToUp,
+                IdOperations.UserActionScrollBack or IdOperations.RIGHT => IdOperations.ScrollToAdvanceOrders,
+                IdOperations.UserActionParkingBumpDrawer => IdOperations.ScrollToDown,
+                IdOperations.UserActionDeleteKey => IdOperations.SendParkStateEvent,
+                IdOperations.UserActionArrangementFront => IdOperations.GetOrderForSkipingInfos,
+                IdOperations.UserActionArrangementBack => IdOperations.ScrollFirstCell,
+                IdOperations.REPEAT => IdOperations.GetHistory,
+                IdOperations.ZOOM => IdOperations.ChangeZoom,
+                IdOperations.CloseOldOrdersDialog => IdOperations.GetOldOrders,
+                IdOperations.LockOrUnlockFrontApp => IdOperations.ChangeLineStatus,
+                _ => input
+            };
+
             // Every input is dropped while history is loading.
             if (view.LoadingHistory)
             {
@@ -241,7 +260,7 @@ namespace KVS.Models.BussinesLogic.Logics
 
                 if (orderId != null)
                 {
-                    resultAction = $"{input} {orderId}";
+                    resultAction = $"{IdOperations.ServeCurrent} {orderId}";
                 }
             }
 
@@ -256,7 +275,7 @@ namespace KVS.Models.BussinesLogic.Logics
                     { OrderIds = orders };
 
                     resultAction =
-                        $"{input} " +
+                        $"{IdOperations.SkipForwardOrders} " +
                         $"{SerializeHelper.Serialize(orderForSkipingInfo)}";
                     log?.StructureLoggingInfo("Send {Action} for order {OrderId} for terminal {Terminal}", Convert.ToString(input), string.Join(",", orders.Select(o => Convert.ToString(o)).ToArray()), kvsName);
                 }
@@ -264,7 +283,7 @@ namespace KVS.Models.BussinesLogic.Logics
 
             if (input == IdOperations.ChangeLineStatus)
             {
-                resultAction = $"{input} {status}";
+                resultAction = $"{IdOperations.ChangeStatus} {status}";
             }
 
             // RunningRenderByArrow is given a direction, 1 forward and -1 back. The operation is
@@ -274,18 +293,18 @@ namespace KVS.Models.BussinesLogic.Logics
                 if (input == IdOperations.ScrollToAdvanceOrders)
                 {
                     if (!view.RunningRenderByArrow(1))
-                        resultAction = $"{IdOperations.ScrollToAdvanceOrders}";
+                        resultAction = $"{IdOperations.NextHistoryOrders}";
                 }
                 else if (input == IdOperations.ScrollToUp)
                 {
                     if (!view.RunningRenderByArrow(-1))
-                        resultAction = $"{IdOperations.ScrollToUp}";
+                        resultAction = $"{IdOperations.PreviousHistoryOrders}";
                 }
             }
 
 
-            // Both operations reply with the view's parking infos in the same format, prefixed by
-            // whichever operation was asked for. An empty list sends nothing.
+            // Both operations send the view's parking infos in the same format: parking asks the
+            // plug-in to park them, the other to toggle them. An empty list sends nothing.
             if (input == IdOperations.SendParkStateEvent || input == IdOperations.GetParkingOrders)
             {
                 var orders = view.GetOrderParkingInfos();
@@ -296,7 +315,7 @@ namespace KVS.Models.BussinesLogic.Logics
                     { OrderParkingInfo = orders };
 
                     resultAction =
-                        $"{input} " +
+                        $"{(input == IdOperations.SendParkStateEvent ? IdOperations.ParkOrder : IdOperations.UnParkOrder)} " +
                         $"{SerializeHelper.Serialize(orderForParkingInfo)}";
                     log?.StructureLoggingInfo("Send {Action} for order {OrderId} for terminal {Terminal}", Convert.ToString(input), string.Join(",", orders.Select(o => Convert.ToString(o.Id)).ToArray()), kvsName);
                 }
@@ -315,7 +334,7 @@ namespace KVS.Models.BussinesLogic.Logics
                 if (!view.LoadingHistory)
                 {
                     view.LoadingForHistory();
-                    resultAction = $"{IdOperations.GetHistory}";
+                    resultAction = $"{IdOperations.GetHistoryOrders}";
                 }
             }
 
@@ -332,7 +351,7 @@ namespace KVS.Models.BussinesLogic.Logics
 
                 if (orderParkId != null)
                 {
-                    resultAction = $"{input} {orderParkId}";
+                    resultAction = $"{IdOperations.ServeHeld} {orderParkId}";
                 }
             }
 
@@ -343,15 +362,21 @@ namespace KVS.Models.BussinesLogic.Logics
                 view.ChangeActiveTouchScreen(input == IdOperations.EnableTouchScreen);
             }
 
+            if (input == IdOperations.ChangeZoom)
+            {
+                resultAction = $"{input}";
+            }
+
             if (input == IdOperations.ScrollFirstCell)
             {
                 view.ReturnFirstCell();
             }
 
-            // Replies with the view's terminal status serialized as JSON after the operation name.
+            // Replies with the view's terminal status serialized as JSON, under the name of the
+            // plug-in's loading-status request.
             if (input == IdOperations.RequestTerminalStatus)
             {
-                resultAction = $"{IdOperations.RequestTerminalStatus} {SerializeHelper.Serialize(view.GetTerminalStatus())}";
+                resultAction = $"{IdOperations.LoadingStatus} {SerializeHelper.Serialize(view.GetTerminalStatus())}";
             }
 
             return resultAction;
@@ -446,6 +471,7 @@ namespace KVS.Models.BussinesLogic.Logics
                 case IdOperations.GetHistoryCount:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.GetHistoryCount };
                     break;
+                case IdOperations.LoadingStatus:
                 case IdOperations.RequestTerminalStatus:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.RequestTerminalStatus };
                     break;

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Brarovo.Front.Api.Lightning.Domain;
+using Brarovo.Front.Api.Lightning.Domain.Dto;
+using Brarovo.Front.Api.Lightning.Domain.Interfaces;
+using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
+using Brarovo.Front.Api.Lightning.KVS.Domain.Window;
+using Brarovo.LoadingStatus.Common.Enums;
+using Brarovo.LoadingStatus.Common.Interfaces;
+using FrontLightning.Common.Configs;
+using KVS.Models.LoadingStatus;
+using KVS.ViewModels.Interfaces.Kvs;
+using LightningFront.KVS;
+using LoadingStatus.Checker;
+using LoadingStatus.Helpers.Enums;
+using Splat;
+using Xunit;
+
+namespace Lightning.Tests
+{
+    public class KitchenScreenTests
+    {
+        private static readonly Guid OrderId = Guid.NewGuid();
+
+        /// <summary>
+        /// Starts KVS111 as App does, against the test's end of the pipe, and gives it one order.
+        /// </summary>
+        private static IKvsViewModel StartWithOneOrder(PluginPipe plugin)
+        {
+            Bootstrapper.Register(Locator.CurrentMutable, Locator.Current);
+            BootstrapperKVS.Register(Locator.CurrentMutable, Locator.Current);
+            var settings = Locator.Current.GetService<IFrontLightnSettings>();
+            settings.ChangeDirectoryForSettings("KVS111");
+            Locator.Current.GetService<IErrorParser>().ChangeExceptionSettings(settings.ExceptionSettings);
+            Locator.Current.GetService<IComponentChecker<IComponentDefinitionState>>()
+                .KVSBuildDefinitions("KVS111", settings, Locator.Current.GetService<ILog>().CurrentLogger);
+            var viewModel = Locator.Current.GetService<IKvsViewModel>();
+            viewModel.LetsGo("KVS111");
+
+            Assert.StartsWith("KVS111 {", plugin.Next(m => true));
+            var pluginStatus = new PluginStatusDto
+            {
+                ComponentStatuses = new[] { new ComponentStatusDto { Id = ComponentDefinitionStateId.Settings, Status = Status.Success } }
+            };
+            plugin.Send("PluginStatus " + SerializeHelper.Serialize(pluginStatus));
+            var data = new KvsDataDto
+            {
+                Id = "KVS111",
+                Name = "KVS111",
+                IsActive = true,
+                OrdersCount = 1,
+                Zoom = new Zoom(),
+                TerminalSettings = new TerminalSettings { Code = "KVS111" },
+                OrderList = new List<KvsOrderDto>
+                {
+                    new KvsOrderDto
+                    {
+                        Id = OrderId,
+                        OrderNumber = "1234",
+                        CreateDate = DateTime.Now,
+                        DateShown = DateTime.Now,
+                        Items = new List<KitchenItemProductDto>
+                        {
+                            new KitchenItemProductDto { Id = Guid.NewGuid(), Amount = 1, Product = new ProductDto { Name = "Бургер" } }
+                        }
+                    }
+                }
+            };
+            plugin.Send("KitchenOrderChanged " + SerializeHelper.Serialize(data));
+            PluginPipe.WaitFor(() => viewModel.ZoneOrders.Orders?.Any(o => o.Id == OrderId) == true);
+            return viewModel;
+        }
+
+        [AvaloniaFact]
+        public void KitchenOrderChangedReachesTheOrdersOfTheScreen()
+        {
+            using var plugin = new PluginPipe();
+            var viewModel = StartWithOneOrder(plugin);
+
+            var order = viewModel.ZoneOrders.Orders.First(o => o.Id == OrderId);
+            Assert.Equal("1234", order.Number);
+            Assert.Contains(order.Modifiers, m => m.Title == "Бургер");
+            viewModel.OnClosed();
+        }
+
+        [AvaloniaFact]
+        public void EnterAndTouchBumpTheOrderAsTheCommandThePluginServes()
+        {
+            using var plugin = new PluginPipe();
+            var viewModel = StartWithOneOrder(plugin);
+
+            viewModel.SendKeyAction(new KeyEventArgs { Key = Key.Enter });
+            Assert.Equal($"ServeCurrent {OrderId}", plugin.Next(m => m.StartsWith("ServeCurrent")));
+
+            viewModel.ZoneOrders.Orders.First(o => o.Id == OrderId).Action();
+            Assert.Equal($"ServeCurrent {OrderId}", plugin.Next(m => m.StartsWith("ServeCurrent")));
+            viewModel.OnClosed();
+        }
+    }
+}
