@@ -8,7 +8,7 @@ namespace Brarovo.Front.Api.Lightning.Domain
         /// <summary>
         /// Returns null when the JSON text is "null".
         /// </summary>
-        public static T Deserialize<T>(string json) where T : class
+        public static T Deserialize<T>(this string json) where T : class
         {
             return JsonConvert.DeserializeObject<T>(json);
         }
@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.Lightning.Domain
         /// Null members and members equal to their type default (0, false) are left out of the
         /// output, so a reader must treat a missing field as its default.
         /// </summary>
-        public static string Serialize<T>(T toJsonConvert) where T : class
+        public static string Serialize<T>(this T toJsonConvert) where T : class
         {
             var settings = new JsonSerializerSettings()
             {

@@ -39,7 +39,11 @@ namespace Brarovo.Front.Api.LightningKVS
                 var currentFolderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 LogManager.Configuration = new XmlLoggingConfiguration(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? throw new InvalidOperationException(), "NLog.config"));
-                NativeSqliteLoader.LoadNativeLibrary(currentFolderPath);
+                if (OperatingSystem.IsWindows())
+                {
+                    // Elsewhere the SQLite package loads its native library by itself.
+                    NativeSqliteLoader.LoadNativeLibrary(currentFolderPath);
+                }
 
                 var logger = new Log("LightningKvsPlugin", "UserInputsKVS");
                 if (settingsPlugin.EventLogging != null)

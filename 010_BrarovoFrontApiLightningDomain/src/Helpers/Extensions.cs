@@ -40,6 +40,16 @@ namespace Brarovo.Front.Api.Lightning.Domain.Helpers
             _ => null
         };
 
+        /// <summary>
+        /// The same keys with the same values.
+        /// </summary>
+        public static bool Compare(this Dictionary<string, string> one, Dictionary<string, string> two)
+        {
+            if (one == null || two == null)
+                return one == two;
+            return one.Count == two.Count && one.All(pair => two.TryGetValue(pair.Key, out var value) && value == pair.Value);
+        }
+
         public static bool EqualsDateTimeWithoutMilliseconds(this DateTime one, DateTime two)
         {
             return one.Date == two.Date && one.Hour == two.Hour && one.Minute == two.Minute && one.Second == two.Second;

@@ -12,7 +12,9 @@ namespace Brarovo.Front.Api.Lightning.Domain.Interfaces
         ILogger CurrentStructureLogger { get; }
         bool IsTraceEnabled { get; }
         void Info(string message);
+        void Info(string message, params object[] args);
         void Trace(string message);
+        void Trace(string message, params object[] args);
         void Warn(string message);
         void Error(string message);
         void Error(Exception exception);

@@ -54,6 +54,13 @@ namespace Brarovo.Front.Api.Lightning.Domain.Logging
 
         public bool IsTraceEnabled => CurrentLogger.IsTraceEnabled;
 
+        /// <summary>
+        /// Formatted messages ({0}, {1}, ...) go to the logger without the owner class name.
+        /// </summary>
+        public void Info(string message, params object[] args) => CurrentLogger.Info(message, args);
+
+        public void Trace(string message, params object[] args) => CurrentLogger.Trace(message, args);
+
 		public void Warn(string message)
 		{
 			var ownerClassName = GetOwnerClassName();

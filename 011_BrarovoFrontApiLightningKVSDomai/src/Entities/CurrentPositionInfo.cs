@@ -54,6 +54,27 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Entities
 
         public IList<ModifierInfo> ModifierInfos { get; set; } = new List<ModifierInfo>();
 
+        /// <summary>
+        /// A position passed over when positions are matched by number.
+        /// </summary>
+        public bool IsSkipPositionInfo { get; set; }
+
+        /// <summary>
+        /// A position already matched to an item, so later items look elsewhere.
+        /// </summary>
+        public bool IsFinalized { get; set; }
+
+        /// <summary>
+        /// The same dish: product number, combo tag (ignoring case) and, when the item has a size,
+        /// its menu index.
+        /// </summary>
+        public bool IsEqualByNumberAndSizeAndTags(KitchenItemProductDto item)
+        {
+            return item != null && Number == item.Product?.Number
+                   && string.Equals(ComboTag, item.ComboTag, StringComparison.CurrentCultureIgnoreCase)
+                   && (item.Size == null || MenuIndex == item.Size.MenuIndex);
+        }
+
         #endregion
 
         #region Methods

@@ -35,7 +35,7 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
             // assigned.
             var errorMessages = new string[]{};
             var errorEventLog = new string[] {};
-            Waiting(cd);
+            cd.Waiting();
             try
             {
                 var validSettings = SettingsServices.Check();
@@ -49,15 +49,15 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
                 {
                     if (validSettings.IsWarning)
                     {
-                        Warning(cd, validSettings.WarningMessages.ToArray());
+                        cd.Warning(validSettings.WarningMessages.ToArray());
                         return;
                     }
 
-                    Success(cd);
+                    cd.Success();
                     return;
                 }
 
-                Error(cd, errorMessages);
+                cd.Error(errorMessages);
 
 
             }
@@ -65,7 +65,7 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
             {
                 logger?.Error(ex.ToString());
                 eventViewerHelper?.WriteError(ex.Message);
-                Error(cd, errorMessages);
+                cd.Error(errorMessages);
             }
             finally
             {
@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
             var startPeriod = DateTime.Now;
             var timeOut = settings?.MainTerminalSettings?.CheckTime ?? 60;
             var maxPeriod = timeOut * 1000;
-            Waiting(cd);
+            cd.Waiting();
             var isLogError = false;
             var isEventError = false;
             var totalTime = 0;
@@ -110,7 +110,7 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
                    
                     if (mainTerminal.SetTerminal())
                     {
-                        Success(cd);
+                        cd.Success();
                         break;
                     }
 
@@ -125,18 +125,18 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
                         }
 
                         logger?.Error("Главная касса недоступна.");
-                        Error(cd, "Главная касса недоступна.");
+                        cd.Error("Главная касса недоступна.");
                     }
                     else
                     {
-                        Waiting(cd);
+                        cd.Waiting();
                     }
 
                 }
                 catch (Exception e)
                 {
                     logger?.Error(e.ToString());
-                    Error(cd, e.ToString());
+                    cd.Error(e.ToString());
                     if (!isLogError)
                     {
                         isLogError = true;

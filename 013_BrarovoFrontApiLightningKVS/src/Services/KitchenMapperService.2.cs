@@ -13,7 +13,6 @@ using Brarovo.Front.Api.Lightning.KVS.Domain.Config.Interfaces;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;
 using Brarovo.Front.Api.LightningKVS.Services.Interfaces;
-using Brarovo.Front.Api.Lightning.Domain.Extensions;
 using Brarovo.Front.Api.Lightning.Domain.Interfaces;
 using KitchenOrderStates = Brarovo.Front.Api.Lightning.Domain.Entities.KitchenOrderStates;
 using KitchenOrderStatus = Brarovo.Front.Api.Lightning.Domain.Entities.KitchenOrderStatus;

@@ -6,7 +6,6 @@ using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Data.Organization.Sections;
-using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Lightning.Domain.Config.Interfaces;
 using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrderData;
 using Brarovo.Front.Api.Lightning.Domain.Interfaces;
@@ -14,8 +13,6 @@ using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.LightningKVS;
 using Brarovo.Front.Api.LightningKVS.Services;
 using Brarovo.Front.Api.Lightning.Domain.Config;
-using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.Commands.ArticleCountEventArgs;
-using Brarovo.Front.Api.LightningKVS.Services.DataBase.Dto;
 using Brarovo.Front.Api.LightningKVS.Services.DataBase.Interfaces;
 using Brarovo.Front.Api.LightningKVS.Services.Interfaces;
 

@@ -8,7 +8,6 @@ using Brarovo.Front.Api.Lightning.Domain.Helpers;
 using Brarovo.Front.Api.Lightning.Domain.Interfaces;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;
-using Brarovo.Front.Api.Data.Catalog;
 
 namespace Brarovo.Front.Api.LightningKVS.Services
 {

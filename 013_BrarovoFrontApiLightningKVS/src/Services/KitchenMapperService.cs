@@ -16,7 +16,6 @@ using Brarovo.Front.Api.Lightning.Domain.Entities;
 using Brarovo.Front.Api.Lightning.Domain.Enums.Kitchen;
 using Brarovo.Front.Api.Lightning.Domain.Helpers;
 using Brarovo.Front.Api.Lightning.Domain.Interfaces;
-using Brarovo.Front.Api.Lightning.Domain.Interfaces.Kitchen;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Config.Interfaces;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;
@@ -24,7 +23,6 @@ using Brarovo.Front.Api.LightningKVS.Models;
 using Brarovo.Front.Api.LightningKVS.Services.Interfaces;
 using Enum = System.Enum;
 using KitchenOrderItemData = Brarovo.Front.Api.Lightning.Domain.Entities.KitchenOrderItemData;
-using Brarovo.Front.Api.Lightning.KVS.Domain.Enums.Kitchen;
 using Brarovo.Front.Api.LightningKVS.Services.DataBase.Interfaces;
 
 namespace Brarovo.Front.Api.LightningKVS.Services

@@ -21,6 +21,17 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder
         public string FastCode { get; set; }
         public bool IsRight { get; set; }
 
+        /// <summary>
+        /// The modifier's number, and the number of the dish it belongs to when it is shown apart.
+        /// </summary>
+        public string Number { get; set; }
+        public string ParentModifierNumber { get; set; }
+
+        /// <summary>
+        /// Set on a packing-type modifier; such a modifier is not shown as a row.
+        /// </summary>
+        public string PackageTypeGroupPresentation { get; set; }
+
         public int CompareTo(object obj)
         {
             if (obj == null)

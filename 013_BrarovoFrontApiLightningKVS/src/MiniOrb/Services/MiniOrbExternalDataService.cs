@@ -181,8 +181,8 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
                 // Routing data already held on the order is preferred. Stored balancer data is
                 // read only when the order holds none. A clear flag from either source removes the
                 // order at once, without regard to the bump time.
-                var balancerData = oldOrderDto.RoutingData ?? GetKitchenOrderDataSerialized<KitchenOrderData>(oldOrderDto.Id, oldOrderDto.AllExternalData, "Brarovo.Front.Api.KDSBalancePlugin.Data");
-                if (balancerData?.clear == true)
+                var isCleared = oldOrderDto.RoutingData?.clear ?? GetKitchenOrderDataSerialized<KitchenOrderData>(oldOrderDto.Id, oldOrderDto.AllExternalData, "Brarovo.Front.Api.KDSBalancePlugin.Data")?.clear;
+                if (isCleared == true)
                 {
                     logger.Info($"[ExternalDataHelper.NeedDeleteOrder] order \"{order.Id}\" is cleared by routing.");
                     return true;

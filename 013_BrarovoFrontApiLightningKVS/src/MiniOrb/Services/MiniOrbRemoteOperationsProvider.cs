@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.Lightning.Domain.Config.Interfaces;
+using Brarovo.Front.Api.Lightning.Domain.Interfaces;
 using Brarovo.Front.Api.RemoteControl.Common;
 using Brarovo.Front.Api.RemoteControl.Contracts;
 using Brarovo.Front.Api.RemoteControl.Models;

@@ -73,17 +73,17 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline.Helpers
                     }
                 }
             }
-            // Skipped cars lose any colour and are stored with the sauce mask and
-            // updateBeforeSend; other orders are stored as they are. A null storage service skips
+            // Skipped cars lose any colour and are stored with it cleared; other orders are stored
+            // as they are. A null storage service skips
             // the write.
             if (!o.IsSkipCar)
             {
-                storageService?.UpdateOrderInfo(o);
+                storageService?.UpdateOrderInfo(o, sauceMask);
             }
             else
             {
                 o.OrderBackgroundColor = string.Empty;
-                storageService?.UpdateOrderInfo(o, sauceMask, updateBeforeSend: true);
+                storageService?.UpdateOrderInfo(o, sauceMask, null, isClearBackgroundColor: true);
             }
 
             return isPaidOrder;

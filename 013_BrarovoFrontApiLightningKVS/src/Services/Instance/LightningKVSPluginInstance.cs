@@ -10,8 +10,6 @@
 using Newtonsoft.Json;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Data.Kitchen;
-using Brarovo.Front.Api.Data.Orders;
-using Brarovo.Front.Api.Data.View;
 using Brarovo.Front.Api.Lightning.Domain;
 using Brarovo.Front.Api.Lightning.Domain.Config;
 using Brarovo.Front.Api.Lightning.Domain.Config.Interfaces;
@@ -49,6 +47,7 @@ using LoadingStatus.Checker;
 using LoadingStatus.Helpers.Enums;
 using LoadingStatus.Helpers.Enums.Attributes;
 using Timer = System.Timers.Timer;
+using CommandFromComputerToKvs = Brarovo.Front.Api.Lightning.Domain.Constants.MessageTypes;
 
 namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 {
@@ -260,7 +259,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
             {
                 Task.Factory.StartNew(() =>
                 {
-                    var cancelToken = cancellationSource.Token.Register(Thread.CurrentThread.Abort);
+                    // Thread.Abort is gone from .NET: cancelling interrupts the command's waits.
+                    var cancelToken = cancellationSource.Token.Register(Thread.CurrentThread.Interrupt);
                     try
                     {
                         var command = message;

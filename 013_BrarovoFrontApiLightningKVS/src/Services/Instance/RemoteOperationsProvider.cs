@@ -1,11 +1,12 @@
 using Brarovo.Front.Api.Lightning.Domain.Config.Interfaces;
 using Brarovo.Front.Api.Lightning.Domain.Constants;
 using Brarovo.Front.Api.Lightning.Domain.Entities;
+using Brarovo.Front.Api.Lightning.Domain.Interfaces;
 using Brarovo.Front.Api.RemoteControl.Contracts;
 using System;
 using System.Threading.Tasks;
 using Common = Brarovo.Front.Api.RemoteControl.Common;
-using Models = Brarovo.Front.Api.RemoteControl.Models;
+using RemoteModels = Brarovo.Front.Api.RemoteControl.Models;
 
 namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 {
@@ -58,7 +59,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         /// </summary>
         public event EventHandler<RemoteOperationEventArgs> RemoteOperationEvent;
 
-        public Models.PartialPluginInfo GetTerminalInfo()
+        public RemoteModels.PartialPluginInfo GetTerminalInfo()
         {
             logger.Info($"[{nameof(RemoteOperationsProvider)}.{nameof(GetTerminalInfo)}] Getting terminal info.");
             // The host terminal's Name and Id are both dereferenced below, so a null host terminal
@@ -66,14 +67,14 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
             var terminal = operationService.GetHostTerminal();
             // TerminalName drops the routing name when it is blank. For example, "Grill" with host
             // "Front1" gives "Grill on Front1", and an empty or whitespace name gives "on Front1".
-            return new Models.PartialPluginInfo
+            return new RemoteModels.PartialPluginInfo
             {
                 IsActive = settingsPlugin.PluginSettings.PluginEnabled,
                 ModuleId = moduleId,
                 TerminalCode = terminalCode,
                 TerminalMode = "KVS",
                 TerminalName = string.IsNullOrWhiteSpace(terminalNameFromRouting) ? $"on {terminal.Name}" : $"{terminalNameFromRouting} on {terminal.Name}",
-                RegisteredExternalOperation = Common.Utils.GetUniqueOperationNameWithTerminalCode(terminal.Id, Models.PluginType.KVS, terminalCode)
+                RegisteredExternalOperation = Common.Utils.GetUniqueOperationNameWithTerminalCode(terminal.Id, RemoteModels.PluginType.KVS, terminalCode)
             };
         }
 

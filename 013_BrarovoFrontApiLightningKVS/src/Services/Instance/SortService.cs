@@ -8,7 +8,6 @@ using Brarovo.Front.Api.Lightning.Domain.Interfaces;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Config.Interfaces;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;
-using Brarovo.Front.Api.Lightning.KVS.Domain.Enums;
 using Brarovo.Front.Api.LightningKVS.Services.Interfaces;
 
 namespace Brarovo.Front.Api.LightningKVS.Services.Instance

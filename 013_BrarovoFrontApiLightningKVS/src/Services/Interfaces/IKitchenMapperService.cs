@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Interfaces
         /// </summary>
         KvsOrderDto UpdateOrderDtoWithoutSeparationItems(IKitchenOrder order, KvsOrderDto orderDto, TerminalSettings terminalSettings, ISettingsFrontKvs settingsKvs, OrderInfoCashed infoCashed);
         string GetMappedWriteOffDataToDto(string writeOffName);
-        void SetOriginName(IKitchenOrder order, KvsOrderDto orderDto, TerminalSettings terminalSettings, ISettingsFrontKvs settingsFrontKvs);
+        void SetOriginName(IKitchenOrder order, KvsOrderDto orderDto, TerminalSettings terminalSettings, ISettingsFrontKvs settingsFrontKvs = null);
         /// <summary>
         /// Rebuilds the modifiers of a product using its amount and deleted flag.
         /// </summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Lightning.Domain.Constants;
 using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrderData;
+using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrderData.Enums;
 using Brarovo.Front.Api.Lightning.Domain.Entities;
 using Brarovo.Front.Api.Lightning.Domain.Interfaces;
 using Brarovo.Front.Api.Lightning.Domain;
@@ -69,7 +70,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.KDSBalancerPluginServices
 			// order must stay in step.
 			logger.StructureLoggingInfo(
 				"Action status {ActionStatus} {Action} for order {OrderId} for terminal {Terminal}. SalesСhannel:{SalesСhannel}, BalanserStatus:{BalanserStatus}.",
-				Constants.ActionStatuses.Start.ToString(), IdOperations.Bump.ToString(), order.Id.ToString(), terminalCode, Convert.ToString(order?.OriginName),
+				ActionStatuses.Start.ToString(), IdOperations.Bump.ToString(), order.Id.ToString(), terminalCode, Convert.ToString(order?.OriginName),
 				Convert.ToString(data?.Status));
 
 			logger.Info($"data is null? \"{data == null}\"");

@@ -125,7 +125,7 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services.Intrfaces
         /// <summary>
         /// With isHideOperation set, the order is being hidden rather than deleted outright.
         /// </summary>
-        void DeleteIfNeedOrder(IKitchenOrder order, KitchenOrderDataDto routingDataDto, bool isHideOperation = false);
+        void DeleteIfNeedOrder(IKitchenOrder order, KitchenOrderDataDto routingDataDto = null, bool isHideOperation = false);
 
         void SendPluginStatus(PluginStatusDto status);
 
