@@ -47,6 +47,8 @@ namespace Brarovo.Front.Api.Hosting
         {
             order.Revision++;
             orders[order.Id] = order;
+            // The host stamps each order with the time it was created.
+            Data(order).TryAdd("CreateTime", DateTime.Now.ToString("O"));
             kitchenOrderChanged.OnNext(new EntityChangedEventArgs<IKitchenOrder>(order, EntityEventType.Updated));
         }
 

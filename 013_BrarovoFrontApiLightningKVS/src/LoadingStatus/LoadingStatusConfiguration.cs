@@ -74,7 +74,8 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
 
             var action = new InstanceComponentDefinitionActions(kvsName, fiscalStateService,
                 settingsIn, logger, eventViewerHelper);
-            // This definition has no action of its own.
+            // This definition has no action of its own: the instance's routing check (GetRoutingInfo)
+            // drives it.
             definition = new ComponentDefinition<IComponentDefinitionState>(
                 new ComponentDefinitionState { Id = ComponentDefinitionStateId.WaitingToConnect });
 
@@ -86,9 +87,10 @@ namespace Brarovo.Front.Api.LightningKVS.LoadingStatus
 
             checker.AddComponentDefinition(definition);
 
-            // Created already in Success status and with no action, so this step never waits.
+            // Created waiting and with no action: the instance service reports here when it has
+            // loaded the terminal's orders.
             definition = new ComponentDefinition<IComponentDefinitionState>(
-                new ComponentDefinitionState { Id = ComponentDefinitionStateId.Connecting, Status = Status.Success });
+                new ComponentDefinitionState { Id = ComponentDefinitionStateId.Connecting, Status = Status.Waiting });
 
             checker.AddComponentDefinition(definition);
         }

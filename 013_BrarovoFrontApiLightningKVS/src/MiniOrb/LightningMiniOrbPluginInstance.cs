@@ -210,9 +210,9 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
         {
             if (!firstOrdersSended)
             {
-                // The services-connect component must succeed before the instance checker starts
+                // The settings component must succeed before the instance checker starts
                 // its own checks; the flag keeps StartProcessing to one call per checker.
-                var stateServiceKmFindOrderServices = CheckerHelper.GetComponentDefinitionById(this.globalChecker, ComponentDefinitionStateId.ServicesConnect)?.State;
+                var stateServiceKmFindOrderServices = CheckerHelper.GetComponentDefinitionById(this.globalChecker, ComponentDefinitionStateId.Settings)?.State;
                 if (stateServiceKmFindOrderServices != null && stateServiceKmFindOrderServices.Status == Status.Success &&
                     !this.isKvsCheckerStarted)
                 {
@@ -230,10 +230,10 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
                 // Waiting so it is checked again instead of staying skipped.
                 if (isNeedSendRoutingRestarting && !this.isErrorRouting)
                 {
-                    var routingState = CheckerHelper.GetComponentDefinitionById(this.kvsChecker, ComponentDefinitionStateId.ServicesRouting);
+                    var routingState = CheckerHelper.GetComponentDefinitionById(this.kvsChecker, ComponentDefinitionStateId.Connecting);
                     if (routingState?.State?.Status == Status.Skipped)
                     {
-                        var routingStateCheckerDefinition = CheckerHelper.GetComponentDefinitionById(this.kvsChecker, ComponentDefinitionStateId.ServicesRouting);
+                        var routingStateCheckerDefinition = CheckerHelper.GetComponentDefinitionById(this.kvsChecker, ComponentDefinitionStateId.Connecting);
                         routingStateCheckerDefinition?.Waiting();
                     }
                 }
@@ -669,7 +669,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
 
         // The routing component is left out of this check, so activation below can proceed while
         // routing is still pending.
-        var isAllSkippedAndSuccess = states.Where(s => s.Id != ComponentDefinitionStateId.ServicesRouting).All(s => s.Status == Status.Skipped || s.Status == Status.Success);
+        var isAllSkippedAndSuccess = states.Where(s => s.Id != ComponentDefinitionStateId.Connecting).All(s => s.Status == Status.Skipped || s.Status == Status.Success);
         var isNotAllError = states
             .All(s => s.Status == Status.Skipped
             || s.Status == Status.Success);
@@ -681,7 +681,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
             return;
         }
 
-        var serviceRouting = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.ServicesTerminalStatus);
+        var serviceRouting = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.WaitingToConnect);
 
         // The routing check starts only when routing is not in error, no terminal status is known
         // yet and the terminal-status component is still Default; the check runs in the background

@@ -159,11 +159,11 @@ namespace Brarovo.Front.Api.LightningKVS.Pipeline
         private void SendMessageErrorHandler(object sender, string clienId, Exception e)
         {
             logger?.Error(e.Message);
-            // A failed send drops the instance's services but keeps the instance registered for a
-            // later reconnect.
-            if (instances.ContainsKey((clienId)))
+            // A failed send drops the services of the client's instance (instances are keyed by
+            // name) but keeps the instance registered for a later reconnect.
+            foreach (var instance in instances.Values.Where(i => i.GetClientId() == clienId))
             {
-                instances[clienId].ClearInstanceService();
+                instance.ClearInstanceService();
             }
 
         }

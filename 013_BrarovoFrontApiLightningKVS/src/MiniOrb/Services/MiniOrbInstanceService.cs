@@ -140,7 +140,7 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
             {
                 // When there are no kitchen orders, the load check is still reported as
                 // successful.
-                var componentDefinitionById = kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.KDSBalanceAutomationAddOrders);
+                var componentDefinitionById = kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting);
                 componentDefinitionById?.Success();
                 return;
             }
@@ -432,7 +432,7 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
             if (!isError)
             {
                 var checkerById = kvsChecker?.GetComponentDefinitionById(
-                    ComponentDefinitionStateId.KDSBalanceAutomationAddOrders);
+                    ComponentDefinitionStateId.Connecting);
                 checkerById?.Success();
             }
             // The normal data is sent first. On error, a second send carries HasOldOrdersError,
@@ -447,10 +447,10 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
             eventViewerHelper.WriteError(errorMessage);
             SendOrders(true);
             // The error text is applied only when the checker is already in the Warning state.
-            if (kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.KDSBalanceAutomationAddOrders).State?.Status ==
+            if (kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting).State?.Status ==
                 Status.Warning)
             {
-                var definitionById = kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.KDSBalanceAutomationAddOrders);
+                var definitionById = kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting);
                 definitionById?.Warning(errorMessage);
             }
         }

@@ -212,7 +212,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 				// started.
 				if (orders == null || !orders.Any())
 				{
-					kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.FirstLoadingKvs)
+					kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting)
 						?.Success();
 					return;
 				}
@@ -366,7 +366,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 			logger.Info($"[{nameof(AddOrders)}] Add to send orders {index} where braratro returns {orders.Count()} for terminal {kvsName}");
 			// First loading is reported as successful only when no order failed.
 			if (!isManyErrors)
-				kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.FirstLoadingKvs)
+				kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting)
 					?.Success();
 			if (isNeedSendLayout)
 				if (sender?.Send() != true)
@@ -380,9 +380,9 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 			sender?.SendWithOldOrdersError();
 			// The warning is raised only when the state is still Ok, so an earlier Error or
 			// Warning is not downgraded.
-			if (kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.FirstLoadingKvs)
+			if (kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting)
 					.State?.Status == Status.Ok)
-				kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.FirstLoadingKvs)
+				kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting)
 					?.Warning(parsedText);
 		}
 		

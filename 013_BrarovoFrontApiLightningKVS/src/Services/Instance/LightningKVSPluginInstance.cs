@@ -157,7 +157,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         private string errorMessageDtRunnerTerminalInfoGetted = string.Empty;
         /// <summary>
         /// Routing-error flag produced by IsHaveErrorCheckerStatesWithoutOrders; a true-to-false
-        /// transition moves a Warning RoutingOrderStatus back to Waiting, and while true Activated
+        /// transition moves a Warning Connecting back to Waiting, and while true Activated
         /// will not start routing polling.
         /// </summary>
         private bool isErrorRouting;
@@ -869,10 +869,9 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                     var states = new List<IComponentDefinitionState>();
                     states.AddRange(globalChecker.ComponentStates);
 
-                    // The instance checker starts processing only after the global
-                    // route-connection component reaches Success or Warning, and only once per
-                    // checker.
-                    var gcd = CheckerHelper.GetComponentDefinitionById(globalChecker, ComponentDefinitionStateId.InitRouteConnection);
+                    // The instance checker starts processing only after the global settings
+                    // component reaches Success or Warning, and only once per checker.
+                    var gcd = CheckerHelper.GetComponentDefinitionById(globalChecker, ComponentDefinitionStateId.Settings);
                     var gcdState = gcd?.State;
                     if (gcdState?.Status == Status.Success || gcdState?.Status == Status.Warning)
                     {
@@ -888,14 +887,14 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                     // Also sets isErrorRouting; errorExists tells Activated to set up remote
                     // control only.
                     var errorExists = ComponentDefinitionStateHelper.IsHaveErrorCheckerStatesWithoutOrders(kvsChecker, gcdState, out isErrorRouting);
-                    // When a routing error has just cleared, a RoutingOrderStatus still showing
+                    // When a routing error has just cleared, a Connecting still showing
                     // Warning is moved back to Waiting so it can be evaluated again.
                     if (oldErrorRouting && isErrorRouting == false)
                     {
-                        var routingOrderStatus = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.RoutingOrderStatus);
+                        var routingOrderStatus = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.Connecting);
                         if (routingOrderStatus?.State?.Status == Status.Warning)
                         {
-                            var routingOrderStatusCd = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.RoutingOrderStatus);
+                            var routingOrderStatusCd = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.Connecting);
                             if (routingOrderStatusCd != null)
                             {
                                 ComponentDefinitionHelper.Waiting(routingOrderStatusCd);
@@ -1097,7 +1096,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         /// reported error only sets up remote control. When every state is Success or Warning,
         /// nothing more is done. A Waiting query status without terminal info starts routing
         /// polling. An inactive drive-thru terminal whose runner terminal is active only gets
-        /// remote control. Once every state except RoutingOrderStatus is Success or Warning, remote
+        /// remote control. Once every state except Connecting is Success or Warning, remote
         /// control, the runner service and the instance service are activated.
         /// </summary>
         private void Activated(List<IComponentDefinitionState> states, bool errorExists)
@@ -1119,13 +1118,13 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                 return;
             }
 
-            var queryStatus = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.InitQueryStatus);
+            var queryStatus = CheckerHelper.GetComponentDefinitionById(kvsChecker, ComponentDefinitionStateId.WaitingToConnect);
             // Polling starts only when no routing error is flagged and no terminal status has been
             // read yet; GetRoutingInfo itself also refuses to start twice.
             if (!isErrorRouting
                 && terminalStatus == null
                 && queryStatus != null
-                && queryStatus.State.Status == Status.Waiting)
+                && queryStatus.State.Status == Status.Default)
             {
                 GetRoutingInfo(queryStatus);
                 return;
@@ -1138,9 +1137,9 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                 return;
             }
 
-            // RoutingOrderStatus is ignored here, so activation can proceed while that state is
+            // Connecting is ignored here, so activation can proceed while that state is
             // still Waiting or Error.
-            if(!states.Where(s => s.Id != ComponentDefinitionStateId.RoutingOrderStatus).All(s => s.Status == Status.Success || s.Status == Status.Warning))
+            if(!states.Where(s => s.Id != ComponentDefinitionStateId.Connecting).All(s => s.Status == Status.Success || s.Status == Status.Warning))
             {
                 return;
             }
