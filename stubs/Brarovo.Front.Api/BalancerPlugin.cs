@@ -30,15 +30,15 @@ namespace Brarovo.Front.Api.Hosting
             this.host = host;
             host.Serve(ServiceName, "Bump", request => SerializeHelper.Serialize(Bump(SerializeHelper.Deserialize<Request>(request))));
             host.Serve(ServiceName, "GetTerminalStatus", request => SerializeHelper.Serialize(TerminalStatus(SerializeHelper.Deserialize<RequestForTerminal>(request).code)));
-            host.Serve(ServiceName, "ChangeTerminalStatus", request => SerializeHelper.Serialize(ChangeTerminalStatus(SerializeHelper.Deserialize<ResponseChangeStatus>(request))));
+            host.Serve(ServiceName, "ChangeTerminalStatus", request => SerializeHelper.Serialize(ChangeTerminalStatus(SerializeHelper.Deserialize<TerminalStatusRequest>(request))));
             host.Serve(ServiceName, "GetLastOrders", request => SerializeHelper.Serialize(LastOrders(SerializeHelper.Deserialize<LastOrdersRequest>(request))));
         }
 
         /// <summary>
-        /// Routes an order to the terminals with the code each bumps it to, and tells the
-        /// plug-ins.
+        /// Routes an order, paid or not, to the terminals with the code each bumps it to, and tells
+        /// the plug-ins.
         /// </summary>
-        public void Route(KitchenOrder order, IEnumerable<string> terminalCodes, KitchenOrderStatus bumpTo = KitchenOrderStatus.OrderIsReady)
+        public void Route(KitchenOrder order, IEnumerable<string> terminalCodes, bool paid, KitchenOrderStatus bumpTo = KitchenOrderStatus.OrderIsReady)
         {
             var actions = terminalCodes.Select(code => new KVSAction
             {
@@ -52,6 +52,7 @@ namespace Brarovo.Front.Api.Hosting
                 items = order.Items.Select(item => new KitchenOrderItemData { id = item.Id, actions = actions.ToList() }).ToList(),
                 queue = new KitchenOrderAdditionalData { group_code = "A", queue_code = order.Number },
                 state = (int)KitchenOrderStatus.New,
+                paid = paid,
                 revision = order.Revision
             };
             Publish(order, data);
@@ -101,10 +102,10 @@ namespace Brarovo.Front.Api.Hosting
             terminalMode = string.Empty
         };
 
-        private ResponseChangeStatus ChangeTerminalStatus(ResponseChangeStatus request)
+        private ResponseChangeStatus ChangeTerminalStatus(TerminalStatusRequest request)
         {
-            terminalsActive[request.name] = request.isActive;
-            return new ResponseChangeStatus { id = request.name, code = request.name, name = request.name, isActive = request.isActive };
+            terminalsActive[request.name] = request.active;
+            return new ResponseChangeStatus { id = request.name, code = request.name, name = request.name, isActive = request.active };
         }
 
         private ResponseResult LastOrders(LastOrdersRequest request)
@@ -124,6 +125,12 @@ namespace Brarovo.Front.Api.Hosting
             var json = SerializeHelper.Serialize(data);
             host.AddOrUpdateKitchenOrderExternalData(order, DataKey, new ExternalDataItem(json, true));
             host.Publish(DataKey, json);
+        }
+
+        private class TerminalStatusRequest
+        {
+            public string name { get; set; }
+            public bool active { get; set; }
         }
 
         private class LastOrdersRequest

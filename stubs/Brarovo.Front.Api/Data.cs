@@ -173,6 +173,28 @@ namespace Brarovo.Front.Api.Data.Assortment
         public string FastCode { get; set; }
     }
 
+    public class ProductGroup : IProductGroup
+    {
+        public Guid Id { get; set; } = Guid.NewGuid();
+        public string Name { get; set; }
+        public string Number { get; set; }
+        public string FastCode { get; set; }
+        public Color? BackgroundColor { get; set; }
+    }
+
+    public class ChildModifier : IChildModifier
+    {
+        public IProduct Product { get; set; }
+        public int DefaultAmount { get; set; }
+        public bool AmountIndependentOfParentAmount { get; set; }
+    }
+
+    public class GroupModifier : IGroupModifier
+    {
+        public IProductGroup ProductGroup { get; set; }
+        public IReadOnlyList<IChildModifier> Items { get; set; }
+    }
+
     public class ProductSize : IProductSize
     {
         public string Name { get; set; }

@@ -134,7 +134,27 @@ namespace Brarovo.Front.Api.Hosting
 
         public IProductGroup TryGetParentByProduct(IProduct product) => null;
 
-        public IReadOnlyList<IGroupModifier> GetGroupModifiers(IProduct product) => Array.Empty<IGroupModifier>();
+        /// <summary>
+        /// One modifier group per dish: the modifiers the host's orders give that dish.
+        /// </summary>
+        public IReadOnlyList<IGroupModifier> GetGroupModifiers(IProduct product)
+        {
+            var modifiers = orders.Values.SelectMany(order => order.Items).Where(item => item.Product?.Number == product?.Number)
+                .SelectMany(item => item.Modifiers).Select(modifier => modifier.Product)
+                .GroupBy(modifierProduct => (modifierProduct.Number, modifierProduct.Name)).Select(group => group.First()).ToList();
+            if (!modifiers.Any())
+            {
+                return Array.Empty<IGroupModifier>();
+            }
+            return new IGroupModifier[]
+            {
+                new GroupModifier
+                {
+                    ProductGroup = new ProductGroup { Name = product.Name, Number = product.Number },
+                    Items = modifiers.Select(modifier => new ChildModifier { Product = modifier }).ToList()
+                }
+            };
+        }
 
         public IObservable<EntityChangedEventArgs<IKitchenOrder>> KitchenOrderChanged => kitchenOrderChanged.ObserveOn(notificationThread);
 

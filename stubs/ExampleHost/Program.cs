@@ -80,7 +80,7 @@ namespace ExampleHost
                 }).ToList()
             };
             host.AddOrUpdateOrder(order);
-            balancer.Route(order, entry.Terminals);
+            balancer.Route(order, entry.Terminals, entry.Paid);
             return order;
         }
     }
@@ -88,6 +88,7 @@ namespace ExampleHost
     public class OrderEntry
     {
         public int Number { get; set; }
+        public bool Paid { get; set; }
         public List<ItemEntry> Items { get; set; } = new List<ItemEntry>();
         public List<string> Terminals { get; set; } = new List<string>();
     }
