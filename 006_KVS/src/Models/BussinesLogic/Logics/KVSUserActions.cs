@@ -434,12 +434,18 @@ namespace KVS.Models.BussinesLogic.Logics
                     break;
                 // A serial Bump carries no order id, so its orderId stays Guid.Empty and the view
                 // chooses the order.
+                // The plug-in forwards the remote control's operations under its own names.
+                case IdOperations.ServeCurrentCell:
                 case IdOperations.Bump:
                     inputFromCom = new ExternalBumpInput() { buttonId = IdOperations.Bump };
                     break;
+                case IdOperations.MoveCellLeft:
+                case IdOperations.PreviousHistoryOrders:
                 case IdOperations.ScrollToUp:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.ScrollToUp };
                     break;
+                case IdOperations.MoveCellRight:
+                case IdOperations.NextHistoryOrders:
                 case IdOperations.ScrollToAdvanceOrders:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.ScrollToAdvanceOrders };
                     break;
@@ -450,12 +456,15 @@ namespace KVS.Models.BussinesLogic.Logics
                     inputFromCom = new ExternalChangeLineStatusInput()
                     { buttonId = IdOperations.ChangeLineStatus, lineEnabled = actionId == IdOperations.ActivateLine };
                     break;
+                case IdOperations.LastFromHistory:
                 case IdOperations.GetHistory:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.GetHistory };
                     break;
+                case IdOperations.ScrollParked:
                 case IdOperations.ScrollToDown:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.ScrollToDown };
                     break;
+                case IdOperations.ServeParked:
                 case IdOperations.ParkOrder:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.ParkOrder };
                     break;
@@ -475,14 +484,20 @@ namespace KVS.Models.BussinesLogic.Logics
                 case IdOperations.RequestTerminalStatus:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.RequestTerminalStatus };
                     break;
+                case IdOperations.TouchscreenOn:
                 case IdOperations.EnableTouchScreen:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.EnableTouchScreen };
                     break;
+                case IdOperations.TouchscreenOff:
                 case IdOperations.DisableTouchScreen:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.DisableTouchScreen };
                     break;
+                case IdOperations.ReturnFirstCell:
                 case IdOperations.ScrollFirstCell:
                     inputFromCom = new ExternalInput() { buttonId = IdOperations.ScrollFirstCell };
+                    break;
+                case IdOperations.Zoom:
+                    inputFromCom = new ExternalInput() { buttonId = IdOperations.ChangeZoom };
                     break;
             }
 

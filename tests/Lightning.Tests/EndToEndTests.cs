@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using Brarovo.Front.Api.Data.Kitchen;
+using Brarovo.Front.Api.Hosting;
+using Brarovo.Front.Api.Lightning.Domain.Constants;
+using Brarovo.Front.Api.LightningKVS;
+using Brarovo.MessageChannel.Client.Client;
+using ExampleHost;
+using FrontLightning.Common.Configs;
+using FrontLightning.CommonMiniOrb.Configs;
+using Xunit;
+
+namespace Lightning.Tests
+{
+    /// <summary>
+    /// The plug-in, loaded as the example host loads it, with a terminal on the real pipe.
+    /// </summary>
+    public sealed class PluginFixture : IDisposable
+    {
+        public PluginFixture()
+        {
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            Host = Program.Start(out var balancer);
+            Balancer = balancer;
+            Plugin = new LightningKVSPlugin();
+        }
+
+        public InMemoryHost Host { get; }
+        public BalancerPlugin Balancer { get; }
+        public LightningKVSPlugin Plugin { get; }
+
+        public void Dispose() => Plugin.Dispose();
+    }
+
+    public class EndToEndTests : IClassFixture<PluginFixture>
+    {
+        private readonly PluginFixture plugin;
+
+        public EndToEndTests(PluginFixture plugin) => this.plugin = plugin;
+
+        private sealed class Terminal : IDisposable
+        {
+            private readonly PipeClient client = new PipeClient(PipeConnection.KvsNamedPipeServer);
+            private readonly BlockingCollection<string> received = new BlockingCollection<string>();
+
+            /// <summary>
+            /// Connects and introduces itself as the screens do: its name and its settings.
+            /// </summary>
+            public Terminal(string name, string settingsJson)
+            {
+                client.ServerMessageReceivedEvent += (s, e) => received.Add(e.Message);
+                Assert.True(client.Start(5000));
+                client.SendMessage(name + " " + settingsJson).Wait();
+                Assert.Equal("Init OK", Next(m => m.StartsWith("Init")));
+            }
+
+            public void Send(string message) => client.SendMessage(message).Wait();
+
+            public string Next(Func<string, bool> match)
+            {
+                var until = DateTime.Now.AddSeconds(20);
+                while (DateTime.Now < until)
+                {
+                    if (received.TryTake(out var message, 100) && match(message))
+                    {
+                        return message;
+                    }
+                }
+                throw new TimeoutException("no such message from the plug-in");
+            }
+
+            public void Dispose() => client.Stop();
+        }
+
+        private static string KitchenScreenSettings()
+        {
+            var settings = new FrontLightnSettings();
+            settings.ChangeDirectoryForSettings("KVS111");
+            return settings.GetJsonStringSettings();
+        }
+
+        private KitchenOrder Feed(int number, params string[] terminals) => Program.Feed(plugin.Host, plugin.Balancer,
+            new OrderEntry { Number = number, Paid = true, Items = { new ItemEntry { Name = "Бургер" } }, Terminals = terminals.ToList() });
+
+        private string RoutingOf(KitchenOrder order) => plugin.Host.TryGetKitchenOrderExternalDataByKey(order, BalancerPlugin.DataKey);
+
+        [Fact]
+        public void AnOrderRoutedToAScreenReachesItAndServeCurrentBumpsItThroughTheBalancer()
+        {
+            using var screen = new Terminal("KVS111", KitchenScreenSettings());
+            var order = Feed(701, "KVS111", "ORB1");
+            Assert.Contains("\"OrderNumber\":\"701\"", screen.Next(m => m.StartsWith("KitchenOrderChanged") && m.Contains("701")));
+
+            screen.Send($"ServeCurrent {order.Id}");
+            Assert.Equal("ServeCurrent OK", screen.Next(m => m.StartsWith("ServeCurrent")));
+            Assert.DoesNotContain("\"KVS111\"", RoutingOf(order));
+            Assert.Contains("\"ORB1\"", RoutingOf(order));
+            screen.Next(m => m.StartsWith("KitchenOrderChanged") && !m.Contains("701"));
+        }
+
+        [Fact]
+        public void ChangeStatusAnswersChangeTerminalStatus()
+        {
+            using var screen = new Terminal("KVS112", KitchenScreenSettings());
+            screen.Send("ChangeStatus False");
+            Assert.Equal("ChangeTerminalStatus False OK", screen.Next(m => m.StartsWith("ChangeTerminalStatus")));
+            screen.Send("ChangeStatus True");
+            Assert.Equal("ChangeTerminalStatus True OK", screen.Next(m => m.StartsWith("ChangeTerminalStatus")));
+        }
+
+        [Fact]
+        public void KMBumpFromTheBoardBumpsItsOrder()
+        {
+            var settings = new MiniOrbFrontLightnSettings();
+            settings.ChangeDirectoryForSettings("ORB1");
+            using var board = new Terminal("ORB1", settings.GetJsonStringSettings());
+            var order = Feed(702, "ORB1");
+            board.Next(m => m.StartsWith("KitchenOrderChanged") && m.Contains("702"));
+
+            board.Send($"KMBump {order.Id}");
+            var until = DateTime.Now.AddSeconds(20);
+            while (RoutingOf(order).Contains("\"ORB1\""))
+            {
+                Assert.True(DateTime.Now < until, "the board's bump did not reach the balancer");
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+    }
+}
