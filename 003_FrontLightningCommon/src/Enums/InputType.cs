@@ -27,5 +27,10 @@ public enum InputType
     OperationClick = KvsButton,
     Zone = KvsChangeLineStatus,
     ClickDelete = KvsPark,
-    Close = KvsGraphicClosing
+    Close = KvsGraphicClosing,
+    // The names the KvsLego view models send.
+    ToDebugScreen = KvsGraphicClosing,
+    SendIdOperation = KvsButton,
+    ActionWithId = KvsButton,
+    ActionStatusWithId = KvsChangeLineStatus
 }

@@ -161,6 +161,7 @@ namespace KVS.Models
         /// Таймер во что сообщения со слайдера скрывать с таймером
         /// </summary>
         public bool HidingErrorWithTimer { get; set; }
+        public bool IsMiniOrbScreenVisible { get; set; }
         /// <summary>
         /// These layout values are not set in the constructor. They start at 0 until the caller
         /// fills them.

@@ -141,7 +141,7 @@ namespace KVS.Views
             Logger?.Info($"Window: {Width}x{Height}");
             foreach (var screen in allScreens)
             {
-                var index = allScreens.IndexOf(screen);
+                var index = allScreens.ToList().IndexOf(screen);
                 Logger?.Info($"Sceen {index}: {screen.Bounds.Width}x{screen.Bounds.Height} {screen.Scaling} {screen.Bounds.X}x{screen.Bounds.Y}");
             }
         }

@@ -58,6 +58,7 @@ namespace KVS.Models.Interfaces
         bool ShowingHistoryIsEmpty { get; set; }
         int EmptyHistoryMessageTimeout { get; set; }
         bool HidingErrorWithTimer { get; set; }
+        bool IsMiniOrbScreenVisible { get; set; }
         int RowsCount { get; set; }
         double FontSizePosition { get; set; }
         double FontSizeFooter { get; set; }

@@ -8,7 +8,7 @@ using KVS.Models.Interfaces.Base;
 namespace KVS.ViewModels.Kvs.Simple.Order
 {
     /// <inheritdoc/>
-    public class ModificatorViewModel : ReactiveObject, IModificatorViewModel
+    public class ModificatorViewModel : ReactiveObject, IModificatorViewModel, Interfaces.KvsLego.Simple.Order.IModificatorViewModel
     {
         /// <summary>
         /// Amount

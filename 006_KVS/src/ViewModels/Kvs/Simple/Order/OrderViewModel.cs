@@ -13,7 +13,7 @@ using Brarovo.Front.Api.Lightning.Domain.Constants;
 
 namespace KVS.ViewModels.Kvs.Simple.Order
 {
-    public class OrderViewModel : ReactiveObject, IOrderViewModel
+    public class OrderViewModel : ReactiveObject, IOrderViewModel, Interfaces.KvsLego.Simple.Order.IOrderViewModel
     {
         /// <summary>
         /// Id заказа

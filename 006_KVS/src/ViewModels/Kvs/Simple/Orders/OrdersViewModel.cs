@@ -21,7 +21,7 @@ namespace KVS.ViewModels.Kvs.Simple.Orders;
 /// View model for the order grid; cell view models are created by the factory and reused across
 /// updates instead of being rebuilt.
 /// </summary>
-public class OrdersViewModel : ReactiveObject, IOrdersViewModel
+public class OrdersViewModel : ReactiveObject, IOrdersViewModel, Interfaces.KvsLego.Simple.Orders.IOrdersViewModel
 {
     public OrdersViewModel(
         IAgentModel agent,

@@ -10,7 +10,7 @@ using Avalonia.LogicalTree;
 using FrontLightning.Common.Configs;
 using KVS.ViewModels.Interfaces.KvsLego;
 using KVS.ViewModels.Interfaces.KvsLego.Simple.Order;
-using KVS.ViewModels.KvsLego.Simple.Order;
+using KVS.ViewModels.Kvs.Simple.Order.ForTests;
 using KVS.ViewModels.KvsLego.Zones.ForTests;
 using KVS.Views.Controls.KVSLego.Simple.Order;
 using KVS.Views.Controls.KVSLego.Simple.Orders;
@@ -184,7 +184,7 @@ public partial class DiagnosticControl : UserControl
                 }
                 if (orderControl is not null)
                 {
-                    SetAutoTestParams(iOrderViewModelAutoTests, orderControl);
+                    SetAutoTestParams((IOrderViewModelAutoTests)iOrderViewModelAutoTests, orderControl);
                     JsonSerializer.Serialize(writer, (TImplementation)iOrderViewModelAutoTests, options);
                 }
             }

@@ -9,7 +9,7 @@ namespace KVS.ViewModels.Kvs.Simple.Order.ForTests;
 /// Plain property holder for tests, holding a snapshot of an order view model. It has no change
 /// notification and no timer subscription.
 /// </summary>
-public class OrderViewModelAutoTests : IOrderViewModelAutoTests
+public class OrderViewModelAutoTests : IOrderViewModelAutoTests, Interfaces.KvsLego.Simple.Order.IOrderViewModelAutoTests
 {
     public bool IsVisible { get; set; }
     public Brarovo.Front.Api.Lightning.Domain.Constants.IdOperations Command { get; set; }

@@ -24,8 +24,8 @@ using Avalonia.Media;
 using System.Collections.Generic;
 using Brarovo.Front.Api.Lightning.Domain.Entities;
 using Brarovo.Front.Api.Lightning.Domain.Interfaces;
-using Brarovo.Front.Api.Lightning.KVS.Domain.ValueObjects;
 using Splat;
+using ModificatorControl = KVS.Views.Controls.KVS.Simple.Order.ModificatorControl;
 
 namespace KVS.Views.Controls.KVSLego.Simple.Order
 {
