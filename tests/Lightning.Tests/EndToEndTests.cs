@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Hosting;
+using Brarovo.Front.Api.Lightning.Domain;
 using Brarovo.Front.Api.Lightning.Domain.Constants;
+using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;
 using Brarovo.Front.Api.LightningKVS;
 using Brarovo.MessageChannel.Client.Client;
 using ExampleHost;
@@ -98,6 +100,22 @@ namespace Lightning.Tests
             Assert.DoesNotContain("\"KVS111\"", RoutingOf(order));
             Assert.Contains("\"ORB1\"", RoutingOf(order));
             screen.Next(m => m.StartsWith("KitchenOrderChanged") && !m.Contains("701"));
+        }
+
+        [Fact]
+        public void AParkedOrderIsServedAndComesBackInTheHistory()
+        {
+            using var screen = new Terminal("KVS113", KitchenScreenSettings());
+            var order = Feed(703, "KVS113");
+            screen.Next(m => m.StartsWith("KitchenOrderChanged") && m.Contains("703"));
+
+            var parking = new OrdersForParkingInfo { OrderParkingInfo = { new OrderParkingInfo { Id = order.Id } } };
+            screen.Send("ParkOrder " + SerializeHelper.Serialize(parking));
+            Assert.Equal("ParkOrder OK", screen.Next(m => m.StartsWith("ParkOrder")));
+            Assert.DoesNotContain("\"KVS113\"", RoutingOf(order));
+
+            screen.Send("GetHistoryOrders");
+            Assert.Contains("\"OrderNumber\":\"703\"", screen.Next(m => m.StartsWith("KitchenOrderChanged") && m.Contains("\"HistoryPackage\":true")));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Brarovo.Front.Api.Lightning.Domain;
 using Brarovo.Front.Api.Lightning.Domain.Dto;
+using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrderData;
 using Brarovo.Front.Api.Lightning.Domain.Interfaces;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Window;
@@ -62,6 +63,7 @@ namespace Lightning.Tests
                         OrderNumber = "1234",
                         CreateDate = DateTime.Now,
                         DateShown = DateTime.Now,
+                        RoutingData = new KitchenOrderDataDto { paid = true },
                         Items = new List<KitchenItemProductDto>
                         {
                             new KitchenItemProductDto { Id = Guid.NewGuid(), Amount = 1, Product = new ProductDto { Name = "Бургер" } }
@@ -97,6 +99,20 @@ namespace Lightning.Tests
 
             viewModel.ZoneOrders.Orders.First(o => o.Id == OrderId).Action();
             Assert.Equal($"ServeCurrent {OrderId}", plugin.Next(m => m.StartsWith("ServeCurrent")));
+            viewModel.OnClosed();
+        }
+
+        [AvaloniaFact]
+        public void BumpBarKeysSendSkipForwardAndParkWithTheSelectedOrder()
+        {
+            using var plugin = new PluginPipe();
+            var viewModel = StartWithOneOrder(plugin);
+
+            viewModel.SendKeyAction(new KeyEventArgs { Key = Key.F8 });
+            Assert.Contains(OrderId.ToString(), plugin.Next(m => m.StartsWith("SkipForwardOrders ")));
+
+            viewModel.SendKeyAction(new KeyEventArgs { Key = Key.F11 });
+            Assert.Contains(OrderId.ToString(), plugin.Next(m => m.StartsWith("ParkOrder ")));
             viewModel.OnClosed();
         }
     }
