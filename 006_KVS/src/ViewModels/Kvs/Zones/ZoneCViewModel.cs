@@ -11,7 +11,7 @@ namespace KVS.ViewModels.Kvs.Zones
     /// <summary>
     /// Модель представления списка заказов с информацией
     /// </summary>
-    public class ZoneCViewModel : ReactiveObject, IZoneCViewModel
+    public class ZoneCViewModel : ReactiveObject, IZoneCViewModel, Interfaces.KvsLego.IZoneCLegoViewModel
     {
         /// <inheritdoc/>
         public string Timer
