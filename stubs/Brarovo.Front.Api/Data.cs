@@ -281,9 +281,9 @@ namespace Brarovo.Front.Api.Data.Kitchen
     }
 
     /// <summary>
-    /// A dish line of an order, with its modifiers.
+    /// What dish lines and modifiers have in common.
     /// </summary>
-    public class KitchenOrderProductItem : IKitchenOrderProductItem
+    public abstract class KitchenOrderCookingItem : IKitchenOrderCookingItem
     {
         public Guid Id { get; set; } = Guid.NewGuid();
         public Guid BaseOrderItemId { get; set; } = Guid.NewGuid();
@@ -294,38 +294,32 @@ namespace Brarovo.Front.Api.Data.Kitchen
         public KitchenComment Comment { get; set; }
         public Product Product { get; set; }
         public decimal Amount { get; set; } = 1;
+
+        IProductSize IKitchenOrderCookingItem.Size => Size;
+        IKitchen IKitchenOrderCookingItem.Kitchen => Kitchen;
+        IKitchenComment IKitchenOrderCookingItem.Comment => Comment;
+        IProduct IKitchenOrderCookingItem.Product => Product;
+    }
+
+    /// <summary>
+    /// A dish line of an order, with its modifiers.
+    /// </summary>
+    public class KitchenOrderProductItem : KitchenOrderCookingItem, IKitchenOrderProductItem
+    {
         public List<KitchenOrderModifierItem> Modifiers { get; set; } = new List<KitchenOrderModifierItem>();
         public Guid EntryId { get; set; } = Guid.NewGuid();
         public Guid? ParentEntryId { get; set; }
         public bool IsSeparate { get; set; }
 
-        IProductSize IKitchenOrderCookingItem.Size => Size;
-        IKitchen IKitchenOrderCookingItem.Kitchen => Kitchen;
-        IKitchenComment IKitchenOrderCookingItem.Comment => Comment;
-        IProduct IKitchenOrderCookingItem.Product => Product;
         IReadOnlyList<IKitchenOrderModifierItem> IKitchenOrderProductItem.Modifiers => Modifiers.Cast<IKitchenOrderModifierItem>().ToList();
         IReadOnlyList<IKitchenOrderZeroAmountModifierData> IKitchenOrderProductItem.ZeroAmountModifiersData =>
             Array.Empty<IKitchenOrderZeroAmountModifierData>();
     }
 
-    public class KitchenOrderModifierItem : IKitchenOrderModifierItem
+    public class KitchenOrderModifierItem : KitchenOrderCookingItem, IKitchenOrderModifierItem
     {
-        public Guid Id { get; set; } = Guid.NewGuid();
-        public Guid BaseOrderItemId { get; set; } = Guid.NewGuid();
-        public bool Deleted { get; set; }
-        public ProductSize Size { get; set; }
-        public DateTime PrintTime { get; set; } = DateTime.Now;
-        public Kitchen Kitchen { get; set; }
-        public KitchenComment Comment { get; set; }
-        public Product Product { get; set; }
-        public decimal Amount { get; set; } = 1;
         public bool IsSeparate { get; set; }
         public string Number => Product?.Number;
-
-        IProductSize IKitchenOrderCookingItem.Size => Size;
-        IKitchen IKitchenOrderCookingItem.Kitchen => Kitchen;
-        IKitchenComment IKitchenOrderCookingItem.Comment => Comment;
-        IProduct IKitchenOrderCookingItem.Product => Product;
     }
 
     public class KitchenOrder : IKitchenOrder
