@@ -89,27 +89,43 @@ namespace Brarovo.Front.Api.Hosting
                 .Select(pair => new KeyValuePair<string, string>(pair.Key.Substring(prefix.Length), pair.Value)).ToList();
         }
 
-        public void AddOrUpdateKitchenOrderExternalData(IKitchenOrder order, string key, ExternalDataItem item) =>
-            Data(order)[key] = item.Value;
+        public void AddOrUpdateKitchenOrderExternalData(IKitchenOrder order, string key, ExternalDataItem item)
+        {
+            if (Set(Data(order), key, item.Value))
+            {
+                Changed(order);
+            }
+        }
 
         public void ComplexAddOrUpdateKitchenOrderAndItemsExternalData(IKitchenOrder order, IDictionary<string, ExternalDataItem> orderData,
             IDictionary<Guid, IDictionary<string, ExternalDataItem>> itemsData)
         {
             var data = Data(order);
+            var changed = false;
             foreach (var pair in orderData ?? new Dictionary<string, ExternalDataItem>())
             {
-                data[pair.Key] = pair.Value.Value;
+                changed |= Set(data, pair.Key, pair.Value.Value);
             }
             foreach (var item in itemsData ?? new Dictionary<Guid, IDictionary<string, ExternalDataItem>>())
             {
                 foreach (var pair in item.Value)
                 {
-                    data[item.Key + "/" + pair.Key] = pair.Value.Value;
+                    changed |= Set(data, item.Key + "/" + pair.Key, pair.Value.Value);
                 }
+            }
+            if (changed)
+            {
+                Changed(order);
             }
         }
 
-        public void DeleteKitchenOrderExternalData(IKitchenOrder order, string key) => Data(order).TryRemove(key, out _);
+        public void DeleteKitchenOrderExternalData(IKitchenOrder order, string key)
+        {
+            if (Data(order).TryRemove(key, out _))
+            {
+                Changed(order);
+            }
+        }
 
         public IObservable<string> GetExternalNotificationSubscription(string notificationName) =>
             Notification(notificationName).ObserveOn(notificationThread);
@@ -171,6 +187,30 @@ namespace Brarovo.Front.Api.Hosting
                 throw new EntityNotFoundException($"Kitchen order {order?.Id} not found");
             }
             return externalData.GetOrAdd(order.Id, id => new ConcurrentDictionary<string, string>());
+        }
+
+        /// <summary>
+        /// Stores the value; true when the key is new or held another value.
+        /// </summary>
+        private static bool Set(ConcurrentDictionary<string, string> data, string key, string value)
+        {
+            if (data.TryGetValue(key, out var held) && held == value)
+            {
+                return false;
+            }
+            data[key] = value;
+            return true;
+        }
+
+        /// <summary>
+        /// An order's external data is part of the order: a change to it is a change to the order.
+        /// </summary>
+        private void Changed(IKitchenOrder order)
+        {
+            if (orders.TryGetValue(order.Id, out var held))
+            {
+                kitchenOrderChanged.OnNext(new EntityChangedEventArgs<IKitchenOrder>(held, EntityEventType.Updated));
+            }
         }
 
         private Subject<string> Notification(string name) => externalNotifications.GetOrAdd(name, n => new Subject<string>());

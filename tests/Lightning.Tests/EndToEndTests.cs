@@ -7,6 +7,7 @@ using Brarovo.Front.Api.Hosting;
 using Brarovo.Front.Api.Lightning.Domain;
 using Brarovo.Front.Api.Lightning.Domain.Constants;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;
+using Brarovo.Front.Api.Lightning.MiniOrb.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.LightningKVS;
 using Brarovo.MessageChannel.Client.Client;
 using ExampleHost;
@@ -144,6 +145,26 @@ namespace Lightning.Tests
                 Assert.True(DateTime.Now < until, "the board's bump did not reach the balancer");
                 System.Threading.Thread.Sleep(100);
             }
+        }
+
+        [Fact]
+        public void ABoardBumpGivesTheBoardItsBumpTimeAndTheSecondBumpTakesTheOrderOff()
+        {
+            var settings = new MiniOrbFrontLightnSettings();
+            settings.ChangeDirectoryForSettings("ORB1");
+            // The board stays 1 second after its bump instead of 10.
+            var json = settings.GetJsonStringSettings().Replace("\"OrderDisplayDurationAfterResetInSeconds\":10", "\"OrderDisplayDurationAfterResetInSeconds\":1");
+            using var board = new Terminal("ORB2", json);
+            var order = Feed(704, "ORB2");
+            MiniOrbOrderDto OnBoard(string message) => SerializeHelper.Deserialize<MiniOrbDataDto>(message.Substring("KitchenOrderChanged ".Length))
+                .OrderList.FirstOrDefault(o => o.Id == order.Id);
+            board.Next(m => m.StartsWith("KitchenOrderChanged") && OnBoard(m) != null);
+
+            board.Send($"KMBump {order.Id}");
+            board.Next(m => m.StartsWith("KitchenOrderChanged") && OnBoard(m)?.MiniOrbBumpTime != null);
+            System.Threading.Thread.Sleep(1500);
+            board.Send($"KMBump {order.Id}");
+            board.Next(m => m.StartsWith("KitchenOrderChanged") && OnBoard(m) == null);
         }
     }
 }
