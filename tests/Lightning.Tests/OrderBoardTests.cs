@@ -21,10 +21,11 @@ namespace Lightning.Tests
 {
     public class OrderBoardTests
     {
-        [AvaloniaFact]
-        public void KitchenOrderChangedShowsTheNumberAndATapBumpsIt()
+        /// <summary>
+        /// The board as the program starts it for ORB1, connected and loaded.
+        /// </summary>
+        private static IMiniOrbViewModel StartBoard(PluginPipe plugin)
         {
-            using var plugin = new PluginPipe();
             Bootstrapper.Register(Locator.CurrentMutable, Locator.Current);
             BootstrapperMiniOrb.Register(Locator.CurrentMutable, Locator.Current);
             var settings = Locator.Current.GetService<IMiniOrbFrontLightnSettings>();
@@ -39,6 +40,41 @@ namespace Lightning.Tests
             {
                 ComponentStatuses = new[] { new ComponentStatusDto { Id = ComponentDefinitionStateId.ServicesConnect, Status = Status.Success } }
             }));
+            return viewModel;
+        }
+
+        private static string Orders(int ordersCount, int shown) => "KitchenOrderChanged " + SerializeHelper.Serialize(new MiniOrbDataDto
+        {
+            Id = "ORB1",
+            IsActive = true,
+            OrdersCount = ordersCount,
+            OrderList = Enumerable.Range(1, shown)
+                .Select(n => new MiniOrbOrderDto { Id = Guid.NewGuid(), OrderNumber = n.ToString(), CreateDate = DateTime.Now, MiniOrbDateShown = DateTime.Now }).ToList()
+        });
+
+        [AvaloniaFact]
+        public void MoreOrdersThanAPageShowThePageRowWhoseButtonsTurnThePage()
+        {
+            using var plugin = new PluginPipe();
+            var viewModel = StartBoard(plugin);
+
+            plugin.Send(Orders(12, 8));
+            PluginPipe.WaitFor(() => viewModel.MiniOrb.EnablePagination);
+            viewModel.MiniOrb.RightClick();
+            Assert.Equal("KMShift_Down", plugin.Next(m => m.StartsWith("KMShift")));
+            viewModel.MiniOrb.LeftClick();
+            Assert.Equal("KMShift_Up", plugin.Next(m => m.StartsWith("KMShift")));
+
+            plugin.Send(Orders(8, 8));
+            PluginPipe.WaitFor(() => !viewModel.MiniOrb.EnablePagination);
+            viewModel.OnClosed();
+        }
+
+        [AvaloniaFact]
+        public void KitchenOrderChangedShowsTheNumberAndATapBumpsIt()
+        {
+            using var plugin = new PluginPipe();
+            var viewModel = StartBoard(plugin);
             var orderId = Guid.NewGuid();
             plugin.Send("KitchenOrderChanged " + SerializeHelper.Serialize(new MiniOrbDataDto
             {
