@@ -1,6 +1,7 @@
 // Stand-in for the kitchen balancer plug-in (not available): routes each order to the terminals
-// it is given, and serves the balancer's external operations (Bump, GetTerminalStatus,
-// ChangeTerminalStatus, GetLastOrders) and its routing-data notification from that state.
+// it is given, keeps each terminal's mode, and serves the balancer's external operations (Bump,
+// GetTerminalStatus, ChangeTerminalStatus, GetLastOrders) and its routing-data and terminal-status
+// notifications from that state.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -8,6 +9,7 @@ using System.Linq;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Lightning.Domain;
+using Brarovo.Front.Api.Lightning.Domain.Constants;
 using Brarovo.Front.Api.Lightning.Domain.Dto.KitchenOrderData.Enums;
 using Brarovo.Front.Api.Lightning.Domain.Entities;
 using KitchenOrderItemData = Brarovo.Front.Api.Lightning.Domain.Entities.KitchenOrderItemData;
@@ -23,6 +25,7 @@ namespace Brarovo.Front.Api.Hosting
         private readonly InMemoryHost host;
         private readonly object locker = new object();
         private readonly ConcurrentDictionary<string, bool> terminalsActive = new ConcurrentDictionary<string, bool>();
+        private readonly ConcurrentDictionary<string, string> terminalModes = new ConcurrentDictionary<string, string>();
         private readonly List<(string Terminal, RoutingOrder Order)> bumped = new List<(string, RoutingOrder)>();
 
         public BalancerPlugin(InMemoryHost host)
@@ -33,6 +36,11 @@ namespace Brarovo.Front.Api.Hosting
             host.Serve(ServiceName, "ChangeTerminalStatus", request => SerializeHelper.Serialize(ChangeTerminalStatus(SerializeHelper.Deserialize<TerminalStatusRequest>(request))));
             host.Serve(ServiceName, "GetLastOrders", request => SerializeHelper.Serialize(LastOrders(SerializeHelper.Deserialize<LastOrdersRequest>(request))));
         }
+
+        /// <summary>
+        /// Gives a terminal its mode, such as DTEXPO, DTRUNNER or DTREXPO for drive-thru.
+        /// </summary>
+        public void SetMode(string terminalCode, string mode) => terminalModes[terminalCode] = mode;
 
         /// <summary>
         /// Routes an order, paid or not, to the terminals with the code each bumps it to, and tells
@@ -99,12 +107,17 @@ namespace Brarovo.Front.Api.Hosting
             code = code,
             name = code,
             isActive = terminalsActive.GetOrAdd(code, true),
-            terminalMode = string.Empty
+            terminalMode = terminalModes.TryGetValue(code, out var mode) ? mode : string.Empty
         };
 
         private ResponseChangeStatus ChangeTerminalStatus(TerminalStatusRequest request)
         {
             terminalsActive[request.name] = request.active;
+            host.Publish(ExternalNotificationNames.BatchTerminalStatusChangeNotification, SerializeHelper.Serialize(new
+            {
+                status = OperationsStatuses.Success,
+                terminalStatuses = new[] { new { code = request.name, isActive = request.active } }
+            }));
             return new ResponseChangeStatus { id = request.name, code = request.name, name = request.name, isActive = request.active };
         }
 

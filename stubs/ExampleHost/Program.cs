@@ -2,7 +2,11 @@
 // API stand-in with its balancer and fiscal plug-ins, loads LightningKVSPlugin, feeds it the
 // kitchen orders of a JSON file, and disposes the plug-in when it ends.
 //
-//   ExampleHost <orders.json> [seconds]     (without seconds it runs until Enter or Ctrl+C)
+//   ExampleHost <orders.json> [seconds]     (without seconds it runs until Enter or Ctrl+C, and a
+//                                            line "<terminal> off" or "<terminal> on" turns that
+//                                            terminal's line at the balancer)
+//
+// An order entry may give terminals their balancer mode: "TerminalModes": { "KVS121": "DTEXPO" }.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,7 +49,18 @@ namespace ExampleHost
                 {
                     var stop = new ManualResetEventSlim();
                     Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-                    new Thread(() => { Console.ReadLine(); stop.Set(); }) { IsBackground = true }.Start();
+                    new Thread(() =>
+                    {
+                        // "<terminal> off" or "<terminal> on" turns that terminal's line at the
+                        // balancer; an empty line ends.
+                        string line;
+                        while (!string.IsNullOrWhiteSpace(line = Console.ReadLine()))
+                        {
+                            var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                            TurnLine(host, parts[0], parts.Length > 1 && parts[1] == "on");
+                        }
+                        stop.Set();
+                    }) { IsBackground = true }.Start();
                     stop.Wait();
                 }
             }
@@ -65,10 +80,22 @@ namespace ExampleHost
         }
 
         /// <summary>
-        /// Gives the host the order and has the balancer route it to its terminals.
+        /// Turns a terminal's line on or off at the balancer, as the balancer's own terminal list does.
+        /// </summary>
+        public static void TurnLine(InMemoryHost host, string terminalCode, bool active) =>
+            host.CallExternalOperation<string, string>(0, BalancerPlugin.ServiceName, "ChangeTerminalStatus",
+                JsonConvert.SerializeObject(new { name = terminalCode, active }), null, null, null);
+
+        /// <summary>
+        /// Gives the balancer the entry's terminal modes, gives the host the order and has the
+        /// balancer route it to its terminals.
         /// </summary>
         public static KitchenOrder Feed(InMemoryHost host, BalancerPlugin balancer, OrderEntry entry)
         {
+            foreach (var mode in entry.TerminalModes)
+            {
+                balancer.SetMode(mode.Key, mode.Value);
+            }
             var order = new KitchenOrder
             {
                 Number = entry.Number,
@@ -91,6 +118,7 @@ namespace ExampleHost
         public bool Paid { get; set; }
         public List<ItemEntry> Items { get; set; } = new List<ItemEntry>();
         public List<string> Terminals { get; set; } = new List<string>();
+        public Dictionary<string, string> TerminalModes { get; set; } = new Dictionary<string, string>();
     }
 
     public class ItemEntry

@@ -77,10 +77,10 @@ namespace Lightning.Tests
             public void Dispose() => client.Stop();
         }
 
-        private static string KitchenScreenSettings()
+        private static string KitchenScreenSettings(string terminal = "KVS111")
         {
             var settings = new FrontLightnSettings();
-            settings.ChangeDirectoryForSettings("KVS111");
+            settings.ChangeDirectoryForSettings(terminal);
             return settings.GetJsonStringSettings();
         }
 
@@ -165,6 +165,21 @@ namespace Lightning.Tests
             System.Threading.Thread.Sleep(1500);
             board.Send($"KMBump {order.Id}");
             board.Next(m => m.StartsWith("KitchenOrderChanged") && OnBoard(m) == null);
+        }
+
+        [Fact]
+        public void ADriveThruTerminalThatGoesInactiveIsToldToSwitchToItsRunnerTerminal()
+        {
+            Program.Feed(plugin.Host, plugin.Balancer, new OrderEntry
+            {
+                Number = 705, Paid = true, Items = { new ItemEntry { Name = "Бургер" } }, Terminals = { "KVS121" },
+                TerminalModes = { ["KVS121"] = "DTEXPO", ["KVS122"] = "DTRUNNER" }
+            });
+            using var screen = new Terminal("KVS121", KitchenScreenSettings("KVS121"));
+            screen.Next(m => m.StartsWith("KitchenOrderChanged") && m.Contains("\"OrderNumber\":\"705\""));
+
+            Program.TurnLine(plugin.Host, "KVS121", false);
+            Assert.Equal("ChangeKvsTerminal KVS122", screen.Next(m => m.StartsWith("ChangeKvsTerminal")));
         }
     }
 }
