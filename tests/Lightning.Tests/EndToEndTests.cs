@@ -6,6 +6,7 @@ using Brarovo.Front.Api.Data.Kitchen;
 using Brarovo.Front.Api.Hosting;
 using Brarovo.Front.Api.Lightning.Domain;
 using Brarovo.Front.Api.Lightning.Domain.Constants;
+using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.KVS.Domain.Entities;
 using Brarovo.Front.Api.Lightning.MiniOrb.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.LightningKVS;
@@ -180,6 +181,21 @@ namespace Lightning.Tests
 
             Program.TurnLine(plugin.Host, "KVS121", false);
             Assert.Equal("ChangeKvsTerminal KVS122", screen.Next(m => m.StartsWith("ChangeKvsTerminal")));
+        }
+
+        [Fact]
+        public void ChangeZoomAnswersOkAndTheNextDataCarriesTheNextLayout()
+        {
+            using var screen = new Terminal("KVS114", KitchenScreenSettings());
+            static (int Columns, int Rows)? Zoom(string message) => SerializeHelper.Deserialize<KvsDataDto>(message.Substring("KitchenOrderChanged ".Length))
+                .Zoom is { } zoom ? (zoom.Columns, zoom.Rows) : null;
+            var before = Zoom(screen.Next(m => m.StartsWith("KitchenOrderChanged") && Zoom(m) != null));
+
+            screen.Send("ChangeZoom");
+            // The plug-in sends the new layout first, then the answer.
+            var after = Zoom(screen.Next(m => m.StartsWith("KitchenOrderChanged") && Zoom(m) != null));
+            Assert.Equal("ChangeZoom OK", screen.Next(m => m.StartsWith("ChangeZoom")));
+            Assert.NotEqual(before, after);
         }
     }
 }
