@@ -80,7 +80,7 @@ namespace ExampleHost
         }
 
         /// <summary>
-        /// Turns a terminal's line on or off at the balancer, as the balancer's own terminal list does.
+        /// Turns a terminal's line on or off at the balancer, from outside that terminal's screen.
         /// </summary>
         public static void TurnLine(InMemoryHost host, string terminalCode, bool active) =>
             host.CallExternalOperation<string, string>(0, BalancerPlugin.ServiceName, "ChangeTerminalStatus",
