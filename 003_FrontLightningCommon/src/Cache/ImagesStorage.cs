@@ -26,10 +26,15 @@ namespace FrontLightning.Common.Cache
             if (!String.IsNullOrEmpty(name))
             {
                 string nameValue = name ?? "";
-                // The read outside the lock only skips locking for entries already cached.
-                if (_images.ContainsKey(nameValue))
+                // The lookup of entries already cached is done under the lock as well.
+                Bitmap? cached;
+                lock (_locker)
                 {
-                    bitmap = _images[nameValue];
+                    _images.TryGetValue(nameValue, out cached);
+                }
+                if (cached != null)
+                {
+                    bitmap = cached;
                 }
                 else
                 {
