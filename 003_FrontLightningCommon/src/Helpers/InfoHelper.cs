@@ -417,7 +417,7 @@ namespace FrontLightning.Common.Helpers
                         Amount = modifier.Amount,
                         IsMainModificator = false,
                         ModifierType = modifier.TypeModifier.ToString(),
-                        IsVisibleRightRow = modifier.IsRight
+                        IsVisibleRightRow = false
                     };
 
                     // A modifier shows its right-side marker when its parent item has an arrow, or
@@ -465,9 +465,9 @@ namespace FrontLightning.Common.Helpers
                 return;
             }
 
-            // Only the time of day is compared, so items printed after the arrow time on any date
-            // count as later. Down items get a down arrow, others an up arrow.
-            if (order.ArrowTime.Value.TimeOfDay.TotalSeconds >= mod.PrintTime.TimeOfDay.TotalSeconds)
+            // Items printed after the arrow time count as later. Down items get a down arrow,
+            // others an up arrow.
+            if (order.ArrowTime.Value >= mod.PrintTime)
             {
                 return;
             }
@@ -501,7 +501,7 @@ namespace FrontLightning.Common.Helpers
             var showRightRow = addRightRow
                                || (order.ArrowTime != null
                                    && order.ArrowTime != DateTime.MinValue
-                                   && order.ArrowTime.Value.TimeOfDay.TotalSeconds < printTime.TimeOfDay.TotalSeconds);
+                                   && order.ArrowTime.Value < printTime);
 
             if (showRightRow)
             {
