@@ -213,8 +213,8 @@ namespace FrontMiniOrb.ViewModels.MiniORB
                 return 0;
             }
 
-            // Seconds elapsed, from time of day only: shown at 10:00:00 and now 10:00:45 gives 45.
-            return DateTime.Now.TimeOfDay.TotalSeconds - ShowTime.Value.TimeOfDay.TotalSeconds;
+            // Seconds elapsed since the show time: shown at 10:00:00 and now 10:00:45 gives 45.
+            return (DateTime.Now - ShowTime.Value).TotalSeconds;
         }
     }
 }
