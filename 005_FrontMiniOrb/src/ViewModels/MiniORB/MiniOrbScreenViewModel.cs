@@ -185,10 +185,9 @@ namespace FrontMiniOrb.ViewModels.MiniORB
                 if (pos.BumpTime is { } bumpTime)
                 {
                     var dateTimeCheckingCondition = DateTime.Now;
-                    // Compares only the time of day, so a bump just before midnight gives a
-                    // negative difference after midnight; for example a bump at 23:59:50 checked
-                    // at 00:00:05 gives about -86385 seconds and never times out.
-                    var timeSinceBump = (dateTimeCheckingCondition.TimeOfDay.TotalSeconds - bumpTime.TimeOfDay.TotalSeconds);
+                    // Compares full date and time, so a bump just before midnight checked after
+                    // midnight gives the real elapsed seconds.
+                    var timeSinceBump = (dateTimeCheckingCondition - bumpTime).TotalSeconds;
                     double? orderDisplayDurationAfterResetInSeconds = settings.OrderDisplayDurationAfterResetInSeconds;
                     // With no duration configured, auto-confirmation is off; each order is
                     // confirmed at most once until the next update clears the record.
