@@ -182,12 +182,14 @@ namespace FrontMiniOrb.ViewModels.MiniORB
         {
             if (window != null)
             {
-                // При изменении числа заказов снова включается предзагрузка. oldOrdersCount нигде
-                // не меняется, поэтому сравнение идёт с нулём.
-                if (!IsPreLoading && oldOrdersCount != window.MiniOrbPosControlInfos.Count())
+                // При изменении числа заказов снова включается предзагрузка. oldOrdersCount хранит
+                // число заказов из предыдущего обновления.
+                int ordersCount = window.MiniOrbPosControlInfos.Count();
+                if (!IsPreLoading && oldOrdersCount != ordersCount)
                 {
                     IsPreLoading = true;
                 }
+                oldOrdersCount = ordersCount;
                 MiniOrbStyleViewModel.ManualUpdate(window);
                 MiniOrb.ManualUpdate(window);
 
