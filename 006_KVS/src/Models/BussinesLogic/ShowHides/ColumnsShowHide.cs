@@ -47,7 +47,7 @@ namespace KVS.Models.BussinesLogic.ShowHides
             currentShowStepOrder = 0;
             currentVisibleColumnCount = defaultVisibleColumnCount;
             // Hiding starts at step 4 and invokes hideSteps[3], which clears ExtraStatus; the
-            // counter is never changed afterwards, so each call repeats that same step.
+            // counter then moves down by one on each call.
             currentHideStepOrder = 4;
 
             ExtraOrderNumber = false;
@@ -81,6 +81,7 @@ namespace KVS.Models.BussinesLogic.ShowHides
                 return false;
 
             hideSteps[currentHideStepOrder - 1].step.Invoke();
+            currentHideStepOrder--;
 
             UpdateExtraColumn();
             return true;
@@ -96,9 +97,10 @@ namespace KVS.Models.BussinesLogic.ShowHides
             if (defaultVisibleColumnCount + ExtraColumn >= MaxColumns || currentShowStepOrder >= showSteps.Count())
                 return false;
 
-            // currentShowStepOrder is never advanced here, so repeated calls invoke the same step
-            // until the dining tables setting resets it to 0.
+            // currentShowStepOrder advances by one on each call until the dining tables setting
+            // resets it to 0.
             showSteps[currentShowStepOrder].step.Invoke();
+            currentShowStepOrder++;
 
             UpdateExtraColumn();
             return true;
@@ -111,7 +113,7 @@ namespace KVS.Models.BussinesLogic.ShowHides
         private void UpdateExtraColumn()
         {
             ExtraColumn = 0;
-            if (ExtraOrderNumber)
+            if (ExtraOrderNumber || ExtraSource || ExtraExpectedTime)
                 ExtraColumn = 1;
             if (ExtraOrderNumber && ExtraSource
                 || ExtraOrderNumber && ExtraExpectedTime
