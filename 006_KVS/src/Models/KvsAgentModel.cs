@@ -221,12 +221,13 @@ namespace KVS.Models
                     order.IsFirstBlockInOrder = true;
                     order.IsLastBlockInOrder = true;
                     order.IsCenterBlockInOrder = true;
-                    continue;
+                    if (!order.MultiOrderToRight)
+                        continue;
                 }
 
                 // All blocks with one Id are handled together the first time the Id is met; later
                 // blocks of the same order are skipped.
-                if (!alreadyChangedParts.Contains(order.Id))
+                if (order.NumberOfParts != 1 && !alreadyChangedParts.Contains(order.Id))
                 {
                     var parts = ordersInfo.Where(o => o.Id == order.Id);
                     var first = parts.First();
