@@ -243,13 +243,15 @@ namespace KVS.ViewModels.Kvs
                 }
                 else
                 {
-                    // && binds tighter than ||, so a change in rows alone sets preloading
-                    // regardless of IsPreLoading. oldColumns and oldRows are compared but never
-                    // assigned here.
-                    if (IsPreLoading == false && oldColumns != window.Zoom.Columns || oldRows != window.Zoom.Rows)
+                    // A change in columns or rows starts preloading again when it is not already
+                    // set; the sizes are stored for the next comparison.
+                    if (IsPreLoading == false && (oldColumns != window.Zoom.Columns || oldRows != window.Zoom.Rows))
                     {
                         IsPreLoading = true;
                     }
+
+                    oldColumns = window.Zoom.Columns;
+                    oldRows = window.Zoom.Rows;
 
                     KvsStyleViewModel.ManualUpdate(window);
                     ZoneOrders.ManualUpdate(window);
