@@ -412,12 +412,25 @@ namespace KVS.ViewModels.Kvs.Simple.Order
             this.timerService = timerService;
             // Every tile subscribes to the same timer service, so all timers advance on the same
             // tick.
-            this.timerService.TickHandler += TimerServiceOnTickHandler;
+            this.timerService.TickHandler += CreateWeakTickHandler(this.timerService, new WeakReference<OrderViewModel>(this));
+        }
+
+        private static EventHandler CreateWeakTickHandler(ITimerService service, WeakReference<OrderViewModel> target)
+        {
+            EventHandler handler = null;
+            handler = (sender, e) =>
+            {
+                if (target.TryGetTarget(out var vm))
+                    vm.TimerServiceOnTickHandler(sender, e);
+                else
+                    service.TickHandler -= handler;
+            };
+            return handler;
         }
 
          /// <summary>
-         /// The handler is detached only from the finalizer. While timerService keeps this handler
-         /// subscribed, the view model stays reachable.
+         /// The tick handler holds this view model only weakly and detaches itself once the view
+         /// model has been collected.
          /// </summary>
          ~OrderViewModel()
         {
