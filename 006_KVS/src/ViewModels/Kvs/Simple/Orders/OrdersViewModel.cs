@@ -93,8 +93,8 @@ public class OrdersViewModel : ReactiveObject, IOrdersViewModel, Interfaces.KvsL
             // show a parked or finished order.
             UpdateParked(w);
 
-            // index counts only w.Orders entries given to ordinary cells; it does not advance when
-            // a cell is skipped or cleared, so the next cell receives the same order.
+            // index counts w.Orders entries given to or skipped for ordinary cells; it does not
+            // advance when a pinned cell is kept, so the next cell receives the same order.
             var index = 0;
             foreach (var order in Orders)
             {
@@ -103,26 +103,24 @@ public class OrdersViewModel : ReactiveObject, IOrdersViewModel, Interfaces.KvsL
                      order.ParkingTime.HasValue) ||
                      order.IsDone))
                 {
-                    // A visible pinned cell keeps its content while the incoming order at this
-                    // index is itself parked or done.
+                    // A visible pinned cell keeps its content while the incoming orders include
+                    // a parked or done order.
                     if (order.IsVisible &&
                         w.Orders != null &&
-                        w.Orders.Length > index &&
-                        (w.Orders[index].IsParkingOrder ||
-                        w.Orders[index].IsDone))
+                        w.Orders.Any(o => o.IsParkingOrder ||
+                        o.IsDone))
                     {
                         continue;
                     }
                 }
 
-                // Parked and done orders never go into ordinary cells; the cell is cleared and the
-                // order is left to the pinned cells.
-                if (w.Orders != null &&
+                // Parked and done orders never go into ordinary cells; they are skipped here and
+                // left to the pinned cells.
+                while (w.Orders != null &&
                     w.Orders.Length > index &&
                     (w.Orders[index].IsParkingOrder || w.Orders[index].IsDone))
                 {
-                    order?.ManualUpdate(w, null);
-                    continue;
+                    index++;
                 }
                 order?.ManualUpdate(w, index < w.Orders?.Length ? w.Orders?[index] : null);
                 index++;
@@ -173,7 +171,7 @@ public class OrdersViewModel : ReactiveObject, IOrdersViewModel, Interfaces.KvsL
                 var rowId = Columns * Rows - 1;
                 for (var indexParked = 0; indexParked < parkings.Count; indexParked++)
                 {
-                    if (rowId >= Orders.Length)
+                    if (rowId < 0)
                     {
                         break;
                     }
