@@ -286,6 +286,11 @@ namespace KVS.ViewModels.Kvs.Zones
         private readonly IAgentModel currentAgent;
 
         /// <summary>
+        /// Подписчик на тик таймера, не удерживающий модель
+        /// </summary>
+        private readonly WeakTickForwarder tickForwarder;
+
+        /// <summary>
         /// Конструктор
         /// </summary>
         /// <param name="agent">агент</param>
@@ -295,6 +300,7 @@ namespace KVS.ViewModels.Kvs.Zones
             // TimerService is assigned before StartTimers runs, because StartTimers reads it and
             // would skip the subscription if it were still null.
             TimerService = timerService;
+            tickForwarder = new WeakTickForwarder(this, timerService);
             StartTimers();
             currentAgent = agent;
 
@@ -325,9 +331,9 @@ namespace KVS.ViewModels.Kvs.Zones
                 return;
             }
 
-            // Unsubscribing here matters because the service's event holds a reference to this
-            // instance through the handler.
-            TimerService.TickHandler -= TickHandler;
+            // Unsubscribing here matters because the service's event holds the forwarder, which
+            // would otherwise stay subscribed.
+            TimerService.TickHandler -= tickForwarder.OnTick;
         }
 
         /// <summary>
@@ -367,7 +373,7 @@ namespace KVS.ViewModels.Kvs.Zones
                 return;
             }
 
-            TimerService.TickHandler += TickHandler;
+            TimerService.TickHandler += tickForwarder.OnTick;
         }
 
         /// <inheritdoc/>
@@ -531,6 +537,35 @@ namespace KVS.ViewModels.Kvs.Zones
             model.Type = FrontLightning.Common.Enums.InputType.Zone;
             model.Status = status;
             currentAgent.SendAction(model);
+        }
+
+        /// <summary>
+        /// Передаёт тик модели через слабую ссылку
+        /// </summary>
+        private sealed class WeakTickForwarder
+        {
+            private readonly WeakReference<ZoneCViewModel> owner;
+            private readonly ITimerService service;
+
+            public WeakTickForwarder(ZoneCViewModel owner, ITimerService service)
+            {
+                this.owner = new WeakReference<ZoneCViewModel>(owner);
+                this.service = service;
+            }
+
+            public void OnTick(object sender, EventArgs e)
+            {
+                if (owner.TryGetTarget(out ZoneCViewModel target))
+                {
+                    target.TickHandler(sender, e);
+                    return;
+                }
+
+                if (service != null)
+                {
+                    service.TickHandler -= OnTick;
+                }
+            }
         }
     }
 }
