@@ -353,11 +353,13 @@ public class KvsLegoViewModel: ReactiveObject, IKvsLegoViewModel
 			}
 			else
 			{
-				if (!IsPreLoading && this.oldColumns != window.Zoom.Columns ||
-				    this.oldRows != window.Zoom.Rows)
+				if (!IsPreLoading && (this.oldColumns != window.Zoom.Columns ||
+				    this.oldRows != window.Zoom.Rows))
 				{
 					IsPreLoading = true;
 				}
+				this.oldColumns = window.Zoom.Columns;
+				this.oldRows = window.Zoom.Rows;
 	            this.KvsLegoStyleViewModel.ManualUpdate(window);
 
 	            this.ZoneOrders.ManualUpdate(window);
