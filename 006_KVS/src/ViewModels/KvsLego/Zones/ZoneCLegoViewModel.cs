@@ -194,6 +194,7 @@ namespace KVS.ViewModels.KvsLego.Zones
         private bool? comStatus;
         private bool comError;
         private readonly IAgentModel currentAgent;
+        private EventHandler weakTickHandler;
 
         #endregion
 
@@ -220,8 +221,8 @@ namespace KVS.ViewModels.KvsLego.Zones
         #region destructor
         ~ZoneCLegoViewModel()
         {
-            if (TimerService == null) return;
-            TimerService.TickHandler -= TickHandler;
+            if (TimerService == null || weakTickHandler == null) return;
+            TimerService.TickHandler -= weakTickHandler;
         }
 
         #endregion
@@ -251,7 +252,18 @@ namespace KVS.ViewModels.KvsLego.Zones
         private void StartTimers()
         {
             if (TimerService == null) return;
-            TimerService.TickHandler += TickHandler;
+            var weakSelf = new WeakReference<ZoneCLegoViewModel>(this);
+            var timerService = TimerService;
+            EventHandler handler = null;
+            handler = (sender, e) =>
+            {
+                if (weakSelf.TryGetTarget(out var self))
+                    self.TickHandler(sender, e);
+                else
+                    timerService.TickHandler -= handler;
+            };
+            weakTickHandler = handler;
+            TimerService.TickHandler += handler;
         }
 
         #endregion
