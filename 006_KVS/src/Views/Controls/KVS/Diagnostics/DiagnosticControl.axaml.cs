@@ -87,10 +87,16 @@ namespace KVS.Views.Controls.KVS.Diagnostics
            {
                return;
            }
+           orders2X2Control = null;
+           orders3X2Control = null;
+           orders4X2Control = null;
+           orders2X2List.Clear();
+           orders3X2List.Clear();
+           orders4X2List.Clear();
            foreach (var child in pnlOrders.GetLogicalChildren())
            {
                // A layout control is stored only while its static field is still null, so the
-               // first instance found wins across all loads and all instances of this control.
+               // first instance found in this load wins.
                if (child is Orders2x2Control orders2X2 && orders2X2Control == null)
                {
                    orders2X2Control = orders2X2;
@@ -239,15 +245,15 @@ namespace KVS.Views.Controls.KVS.Diagnostics
                     var modelOrderAutoTests = OrderViewModelAutoTests.Clone(mOrder);
                     
                     OrderControl? findControl = null;
-                    if (orders2X2Control.IsVisible)
+                    if (orders2X2Control?.IsVisible == true)
                     {
                         findControl = orders2X2List.FirstOrDefault(item => item.DataContext.Equals(value));
                     }
-                    else if (orders3X2Control.IsVisible)
+                    else if (orders3X2Control?.IsVisible == true)
                     {
                         findControl = orders3X2List.FirstOrDefault(item => item.DataContext.Equals(value));
                     }
-                    else if (orders4X2Control.IsVisible)
+                    else if (orders4X2Control?.IsVisible == true)
                     {
                         findControl = orders4X2List.FirstOrDefault(item => item.DataContext.Equals(value));
                     }
@@ -272,21 +278,21 @@ namespace KVS.Views.Controls.KVS.Diagnostics
                     int ordersCount = 0;
                     // Here IsVisible on each item is the view model's own flag, not the tile
                     // control's visibility.
-                    if (orders2X2Control.IsVisible)
+                    if (orders2X2Control?.IsVisible == true)
                     {
                         ordersCount = orders2X2List
                             .Select(item => item.DataContext as IOrderViewModel)
                             .Where(item => item != null && item.IsVisible)
                             .Select(item => item.Id).Distinct().Count();
                     }
-                    else if (orders3X2Control.IsVisible)
+                    else if (orders3X2Control?.IsVisible == true)
                     {
                         ordersCount = orders3X2List
                             .Select(item => item.DataContext as IOrderViewModel)
                             .Where(item => item != null && item.IsVisible)
                             .Select(item => item.Id).Distinct().Count();
                     }
-                    else if (orders4X2Control.IsVisible)
+                    else if (orders4X2Control?.IsVisible == true)
                     {
                         ordersCount = orders4X2List
                             .Select(item =>  item.DataContext as IOrderViewModel)
@@ -368,11 +374,11 @@ namespace KVS.Views.Controls.KVS.Diagnostics
                         // row 2, col 3 and calcRow 3, so the position is 6.
                         if (row == 2)
                         {
-                            if (orders3X2Control.IsVisible)
+                            if (orders3X2Control?.IsVisible == true)
                             {
                                 calcRow++;
                             }
-                            else if (orders4X2Control.IsVisible)
+                            else if (orders4X2Control?.IsVisible == true)
                             {
                                 calcRow = calcRow+2;
                             }
