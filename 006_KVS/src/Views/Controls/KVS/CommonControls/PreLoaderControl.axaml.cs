@@ -3,6 +3,7 @@
  * with whether the viewbox has the "Loader" style class, then queues adding or removing that class
  * on the UI thread, which starts or stops the endless two-second rotation.
  */
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -45,5 +46,14 @@ namespace KVS.Views.Controls.KVS.CommonControls
             }
         }
 
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+        {
+            base.OnPropertyChanged(change);
+            // Render is not called while the control is hidden, so hiding removes the class here.
+            if (change.Property == IsVisibleProperty && !IsVisible)
+            {
+                vbLoader?.Classes.Remove(loaderName);
+            }
+        }
     }
 }

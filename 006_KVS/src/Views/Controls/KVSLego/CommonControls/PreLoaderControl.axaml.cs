@@ -39,4 +39,13 @@ public partial class PreLoaderControl : UserControl
 			});
 		}
 	}
+
+	protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+	{
+		base.OnPropertyChanged(change);
+		if (change.Property == IsVisibleProperty && !base.IsVisible)
+		{
+			vbLoader?.Classes.Remove("Loader");
+		}
+	}
 }
