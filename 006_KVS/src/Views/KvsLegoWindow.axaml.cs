@@ -303,26 +303,40 @@ namespace KVS.Views
         private async Task CreatePluginStatusDialogAsync(
             IKvsLegoPluginStatusViewModel viewModel)
         {
-            pluginStatusDialog = new LoadingSatusWindow
+            LoadingSatusWindow? dialog = null;
+            try
             {
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                SystemDecorations = SystemDecorations.None,
-                Width = Width / 1.5,
-                Height = Height / 1.5,
-                FontSize = 17,
-                Topmost = Topmost,
-                DataContext = DataContext
-            };
+                pluginStatusDialog = new LoadingSatusWindow
+                {
+                    WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                    SystemDecorations = SystemDecorations.None,
+                    Width = Width / 1.5,
+                    Height = Height / 1.5,
+                    FontSize = 17,
+                    Topmost = Topmost,
+                    DataContext = DataContext
+                };
 
-            var dialog = (LoadingSatusWindow)pluginStatusDialog;
-            dialog.ErrorWindowHeight= Height / 1.5;
-            dialog.ErrorWindowWidth = Width / 1.5;
-            dialog.ErrorWindowFontSize = 17;
-            dialog.ItemsSource = viewModel.ComponentStatuses;
-            
-            pluginStatusDialog.Opened += OnOpenedStatusWindow;
+                dialog = (LoadingSatusWindow)pluginStatusDialog;
+                dialog.ErrorWindowHeight= Height / 1.5;
+                dialog.ErrorWindowWidth = Width / 1.5;
+                dialog.ErrorWindowFontSize = 17;
+                dialog.ItemsSource = viewModel.ComponentStatuses;
+                
+                pluginStatusDialog.Opened += OnOpenedStatusWindow;
 
-            await pluginStatusDialog.ShowDialog(this);
+                await pluginStatusDialog.ShowDialog(this);
+            }
+            catch (Exception ex)
+            {
+                Logger?.Info($"Plugin status dialog: {ex}");
+            }
+
+            if (dialog != null && pluginStatusDialog == dialog)
+            {
+                dialog.Opened -= OnOpenedStatusWindow;
+                pluginStatusDialog = null;
+            }
         }
 
         private void OnOpenedStatusWindow(object? sender, EventArgs e)
