@@ -267,7 +267,10 @@ namespace KVS.Views
             // The view model starts only after the window is shown, using the screen from the
             // settings field.
             base.OnOpened(e);
-            (DataContext as IInitAgentViewModel)?.LetsGo(this.frontLightnSettings.Screen);
+            if (FrontLightnSettings != null)
+            {
+                (DataContext as IInitAgentViewModel)?.LetsGo(FrontLightnSettings.Screen);
+            }
         }
 
         private void CustomPropertyChanged(AvaloniaPropertyChangedEventArgs e)
@@ -318,7 +321,7 @@ namespace KVS.Views
         }
 
         // Показ Error диалога плагинов
-        private void DoShowPluginStatusDialog(AvaloniaPropertyChangedEventArgs e)
+        private async void DoShowPluginStatusDialog(AvaloniaPropertyChangedEventArgs e)
         {
             // Any change of PluginStatus.Updated lands here. When IsShow is false, an open dialog
             // is closed.
@@ -329,7 +332,14 @@ namespace KVS.Views
                 {
                     // The first show builds the dialog. Later updates only swap its item list, so
                     // the open window is not recreated.
-                    CreatePluginStatusDialogAsync(pluginStatusViewModel);
+                    try
+                    {
+                        await CreatePluginStatusDialogAsync(pluginStatusViewModel);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger?.Info($"Plugin status dialog: {ex}");
+                    }
                 }
                 else
                 {
@@ -367,7 +377,19 @@ namespace KVS.Views
             // opens.
             pluginStatusDialog.Opened += OnOpenedStatusWindow;
             // Shown modally with this window as owner, which CenterOwner needs.
-            await pluginStatusDialog.ShowDialog(this);
+            var dialog = pluginStatusDialog;
+            try
+            {
+                await dialog.ShowDialog(this);
+            }
+            finally
+            {
+                if (pluginStatusDialog == dialog)
+                {
+                    dialog.Opened -= OnOpenedStatusWindow;
+                    pluginStatusDialog = null;
+                }
+            }
         }
 
         private void OnOpenedStatusWindow(object sender, EventArgs e)
