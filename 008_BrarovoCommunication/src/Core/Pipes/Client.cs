@@ -67,15 +67,15 @@ namespace Brarovo.Communication.Core.Pipes
             try
             {
                 var result = pipeClient?.SendMessage(message);
-                // When the result carries an exception, only its inner exception is passed on,
-                // which may be null.
+                // When the result carries an exception, its inner exception is passed on,
+                // or the exception itself when there is no inner one.
                 if(result.Exception != null)
                 {
-                    SendMessageErrorHandler?.Invoke(this, result.Exception.InnerException);
+                    SendMessageErrorHandler?.Invoke(this, result.Exception.InnerException ?? result.Exception);
+                    return;
                 }
 
-                // This check runs even after an exception was reported, so one failed send can
-                // raise the error event twice.
+                // This check runs only when no exception was reported above.
                 if (!result.Result.IsSuccess)
                 {
                     SendMessageErrorHandler?.Invoke(this, new Exception(result.Result.ErrorMessage));
