@@ -37,8 +37,7 @@ namespace Brarovo.Communication.Core.Pipes
         private readonly int timeout = 300;
 
         /// <summary>
-        /// A null pipeServer throws here; the logger may be null, though the event handlers use it
-        /// without a check.
+        /// A null pipeServer throws here; the logger may be null.
         /// </summary>
         public Server(IPipeServer pipeServer, ILogger logger)
         {
@@ -63,12 +62,13 @@ namespace Brarovo.Communication.Core.Pipes
                 var result = pipeServer.SendMessage(clientId, content);
                 if(result.Exception != null)
                 {
-                    // The inner exception of the result is forwarded, and it may be null.
-                    SendMessageErrorHandler?.Invoke(this, clientId, result.Exception.InnerException);
+                    // The inner exception of the result is forwarded, or the exception itself when
+                    // there is no inner one.
+                    SendMessageErrorHandler?.Invoke(this, clientId, result.Exception.InnerException ?? result.Exception);
                 }
 
-                // Runs regardless of the check above, so a single failure may be reported twice.
-                if (!result.Result.IsSuccess)
+                // Runs only when the result carries no exception, so a failure is reported once.
+                else if (!result.Result.IsSuccess)
                 {
                     SendMessageErrorHandler?.Invoke(this, clientId, new Exception(result.Result.ErrorMessage));
                 }
@@ -109,19 +109,19 @@ namespace Brarovo.Communication.Core.Pipes
         private void PipeServer_MessageReceivedEvent(object sender, ClientMessageReceivedEventArgs e)
         {
             // Both the client id and the full message text are written to the log.
-            logger.Info("PipeServer_MessageReceivedEvent \"" + e.ClientId + "\" \"" + e.Message + "\"");
+            logger?.Info("PipeServer_MessageReceivedEvent \"" + e.ClientId + "\" \"" + e.Message + "\"");
             MessageHandler?.Invoke(e.ClientId, e.Message);
         }
 
         private void PipeServer_ClientDisconnectedEvent(object sender, ClientDisconnectedEventArgs e)
         {
-            logger.Info("PipeServer_ClientDisconnectedEvent \"" + e.ClientId + "\"");
+            logger?.Info("PipeServer_ClientDisconnectedEvent \"" + e.ClientId + "\"");
             DisconnectedHandler?.Invoke(this, e.ClientId);
         }
 
         private void PipeServer_ClientConnectedEvent(object sender, ClientConnectedEventArgs e)
         {
-            logger.Info("PipeServer_ClientConnectedEvent \"" + e.ClientId + "\"");
+            logger?.Info("PipeServer_ClientConnectedEvent \"" + e.ClientId + "\"");
             ConnectedHandler?.Invoke(this, e.ClientId);
         }
 
