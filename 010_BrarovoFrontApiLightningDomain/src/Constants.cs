@@ -324,10 +324,9 @@ namespace Brarovo.Front.Api.Lightning.Domain.Constants
         public static class Regexes
         {
             /// <summary>
-            /// Character class matching runs of Latin X/x and Cyrillic Х/х and Ч/ч; the commas and
-            /// spaces inside the brackets are also matched as literal characters.
+            /// Character class matching runs of Latin X/x and Cyrillic Х/х and Ч/ч.
             /// </summary>
-            public const string ReplaceFromMask = @"[X-x, Х-х, Ч-ч]+";
+            public const string ReplaceFromMask = @"[XxХхЧч]+";
         }
 
         public static class OriginNames
