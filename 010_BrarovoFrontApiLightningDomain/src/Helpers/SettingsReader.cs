@@ -115,8 +115,8 @@ namespace Brarovo.Front.Api.Lightning.Domain.Helpers
 					break;
 				case "Decimal":
 					decimal valueDecimal;
-					// Decimal alone uses the invariant culture, so "1.5" parses the same on every
-					// machine; Double uses the current culture and may read "1.5" differently.
+					// Decimal and Double use the invariant culture, so "1.5" parses the same on
+					// every machine.
 					if (decimal.TryParse(attributeValue.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture,
 						out valueDecimal))
 					{
@@ -126,7 +126,8 @@ namespace Brarovo.Front.Api.Lightning.Domain.Helpers
 					break;
 				case "Double":
 					double valueDouble;
-					if (double.TryParse(attributeValue.ToString(), out valueDouble))
+					if (double.TryParse(attributeValue.ToString(), NumberStyles.Float | NumberStyles.AllowThousands,
+						CultureInfo.InvariantCulture, out valueDouble))
 					{
 						parameterValue = valueDouble;
 					}
@@ -214,10 +215,8 @@ namespace Brarovo.Front.Api.Lightning.Domain.Helpers
 						var type2 = property2.PropertyType;
 						if (type2.Name == typeof(List<>).Name)
 						{
-							// The item is added to a list on the parent config, not on
-							// childConfig, so the list property must exist on the parent under the
-							// same name.
-							DeserializeListObjects(property2, nodeAttributes, config);
+							// The item is added to the list property on childConfig.
+							DeserializeListObjects(property2, nodeAttributes, childConfig);
 							continue;
 						}
 
