@@ -76,8 +76,7 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Average.Models
 
         /// <summary>
         /// Returns true only when both dictionaries hold the same keys and each pair of items
-        /// compares as 0. Two empty dictionaries pass the count checks but leave itemsEqual false,
-        /// so an order with no items never compares equal to another order, not even to itself.
+        /// compares as 0. Two empty dictionaries pass the count checks and compare as equal.
         /// </summary>
         public bool CompareItems(Dictionary<Guid, ShortItemBumpInfo> other) {
             //если в сравниваемом заказе нет значений, а в текущем есть -> не равны
@@ -90,7 +89,7 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Average.Models
             if(other.Count != Items.Count) {
                 return false;
             }
-            var itemsEqual = false;
+            var itemsEqual = true;
             foreach (var item in other)
             {
                 // Items are matched by dictionary key, not by ItemId, and the other side's item
