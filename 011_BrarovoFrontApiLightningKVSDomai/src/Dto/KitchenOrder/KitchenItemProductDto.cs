@@ -139,16 +139,16 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder
                 }
 
                 var result = false;
+                var remainingModifiers = new List<ModifierDto>(itemModifiers);
 
-                // Each modifier is looked up by Product.Number, and the first match wins. With
-                // duplicate numbers, two different lists can still compare equal, for example [A1,
-                // A1] against [A1, A2] when both have the same number.
+                // Each modifier is looked up by Product.Number among the not yet matched ones and
+                // must compare equal; a matched counterpart is not used again.
                 foreach (var modifier in Modifiers)
                 {
                     // Equals on the two strings treats two null numbers as a match, so modifiers
                     // without a product pair up with each other.
-                    var secondModifier = itemModifiers.FirstOrDefault(m => Equals(m.Product?.Number, modifier.Product?.Number));
-                    result = secondModifier != null && modifier.CompareTo(secondModifier) == 0;
+                    var secondModifier = remainingModifiers.FirstOrDefault(m => Equals(m.Product?.Number, modifier.Product?.Number) && modifier.CompareTo(m) == 0);
+                    result = secondModifier != null && remainingModifiers.Remove(secondModifier);
 
                     if (!result)
                     {
@@ -196,13 +196,8 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder
                 {
                     var itemModifier = itemModifiers.FirstOrDefault(m => Equals(m.Product?.Number, modifier.Product?.Number));
 
-                    // When no match is found, result keeps the previous modifier's value. A
-                    // missing match therefore fails only if it is the first one or the previous
-                    // check failed.
-                    if (itemModifier != null)
-                    {
-                        result = modifier.IsEqualsModifierWithoutDeleteAndArrowCheck(itemModifier);
-                    }
+                    // When no match is found, the lists differ.
+                    result = itemModifier != null && modifier.IsEqualsModifierWithoutDeleteAndArrowCheck(itemModifier);
 
                     if (!result)
                     {
