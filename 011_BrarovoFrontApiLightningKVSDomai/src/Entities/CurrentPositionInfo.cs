@@ -123,7 +123,7 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Entities
                 ModifierInfo modifierInfo = GetModifierInfo(mod, ModifierInfos);
                 if (modifierInfo == null)
                 {
-                    areEquals = false;
+                    return false;
                 }
                 else
                 {
