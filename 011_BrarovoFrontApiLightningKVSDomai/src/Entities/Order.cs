@@ -218,6 +218,8 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Entities
                 FromBackgroundColor = this.FromBackgroundColor,
                 ShowOnlyPictureFrom = this.ShowOnlyPictureFrom,
                 OrderTypeColor = this.OrderTypeColor,
+                OrderTypeBackgroundColor = this.OrderTypeBackgroundColor,
+                IsEmpty = this.IsEmpty,
                 CreateDate = this.CreateDate,
                 OrderBackgroundColor = this.OrderBackgroundColor,
                 ParkingTime = this.ParkingTime,
