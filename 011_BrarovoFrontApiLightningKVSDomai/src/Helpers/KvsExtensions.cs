@@ -227,12 +227,12 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Helpers
                     if (!r)
                         return false;
 
-                    // When both dates are set, they decide r. The r from an earlier date
-                    // comparison is overwritten by the next one and never returned on its own, so
-                    // only the last value reaches the result.
+                    // When both dates are set, they decide r, and a mismatch ends the comparison.
                     if (terminal.OutOfTurnIsTrueFirstChanged.HasValue && item.OutOfTurnIsTrueFirstChanged.HasValue)
                     {
                         r = terminal.OutOfTurnIsTrueFirstChanged.Value == item.OutOfTurnIsTrueFirstChanged.Value;
+                        if (!r)
+                            return false;
                     }
                     else
                     {
@@ -250,12 +250,13 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Helpers
                         }
                     }
 
-                    // Only this comparison survives into r for the entry. Together with the
-                    // IsOutOfTurn check it decides the entry, while a mismatch in the first date
-                    // is lost.
+                    // Together with the IsOutOfTurn check and the first date, this comparison
+                    // decides the entry.
                     if (terminal.OutOfTurnIsFalseFirstChanged.HasValue && item.OutOfTurnIsFalseFirstChanged.HasValue)
                     {
                         r = terminal.OutOfTurnIsFalseFirstChanged.Value == item.OutOfTurnIsFalseFirstChanged.Value;
+                        if (!r)
+                            return false;
                     }
                     else
                     {
