@@ -56,12 +56,12 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
 
                 if (productFromDeletedInfo.Product?.Number != kitchenItem.Product?.Number)
                 {
-                    return;
+                    continue;
                 }
 
                 if (productFromDeletedInfo.Size?.MenuIndex != kitchenItem.Size?.MenuIndex)
                 {
-                    return;
+                    continue;
                 }
 
                 if (removedTimeMax < deletedInfo.RemoveTime)
@@ -111,7 +111,7 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
                 }
             }
 
-            var removedRecent = deletedItemInfos?.FirstOrDefault(item => item.Id == kitchenItem.Id);
+            var removedRecent = deletedItemInfos?.FirstOrDefault(item => item.Id == productRecentParsedByDeleted.Id);
             if (removedRecent != null && removedRecent.RemoveTime > kitchenItem.PrintTime &&
                 kitchenItem.IsModifiersEquals(productRecentParsedByDeleted.Modifiers))
             {
