@@ -77,6 +77,8 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
             }
             else
             {
+                if (!string.IsNullOrEmpty(o.OrderBackgroundColor))
+                    orderChanged = true;
                 o.OrderBackgroundColor = string.Empty;
                 storageService?.UpdateOrderInfo(o, null, true);
             }
