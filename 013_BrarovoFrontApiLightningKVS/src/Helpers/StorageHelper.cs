@@ -574,6 +574,9 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
                         }
                         else
                         {
+                            itemState.productQty = state.productQty;
+                            itemState.name = state.name;
+                            itemState.productId = state.productId;
                             AddItemStatesToInfo(itemState.states, state.states);    
                         }
                     }
