@@ -124,9 +124,11 @@ namespace Brarovo.Front.Api.LightningKVS
         
         private void FindAndKillExistingProcessByName(string processName)
         {
+            Process[] allProcesses = new Process[0];
             try
             {
-                List<Process> processes = Process.GetProcesses().Where(p => p.ProcessName.Contains(processName)).ToList();
+                allProcesses = Process.GetProcesses();
+                List<Process> processes = allProcesses.Where(p => p.ProcessName.Contains(processName)).ToList();
                 if (processes is null || !processes.Any())
                 {
                     return;
@@ -134,14 +136,28 @@ namespace Brarovo.Front.Api.LightningKVS
 
                 foreach (Process process in processes)
                 {
-                    process.Kill();
-                    bool exited = process.WaitForExit(10000);
-                    PluginContext.Log.Info($"result kill process {exited}");
+                    try
+                    {
+                        process.Kill();
+                        bool exited = process.WaitForExit(10000);
+                        PluginContext.Log.Info($"result kill process {exited}");
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error($"LightningEProdPlugin:{nameof(FindAndKillExistingProcessByName)}. Failed to kill process {processName}.", ex);
+                    }
                 }
             }
             catch (Exception ex)
             {
                 PluginContext.Log.Error($"LightningEProdPlugin:{nameof(FindAndKillExistingProcessByName)}. Failed to kill process {processName}.", ex);
+            }
+            finally
+            {
+                foreach (Process p in allProcesses)
+                {
+                    p.Dispose();
+                }
             }
         }
     }
