@@ -66,7 +66,7 @@ namespace Brarovo.Front.Api.LightningKVS {
                             bool isExceptionRetry = false;
                             int currentRetryTime = 0;
                             try {
-                                int? maxRetry = settingsFrontKvs != null ? settingsFrontKvs.ExceptionSettings?.MaxRetryGetDataFromBraratro : 0;
+                                int? maxRetry = settingsFrontKvs != null ? settingsFrontKvs.ExceptionSettings?.MaxRetryGetDataFromBraratro ?? 0 : 0;
                                 int? timeSleepWithException = settingsFrontKvs?.ExceptionSettings?.TimeSleepWithException ?? 10;
                                 if (timeSleepWithException < 1000) {
                                     timeSleepWithException *= 1000;
@@ -183,6 +183,10 @@ namespace Brarovo.Front.Api.LightningKVS {
                                             case IdOperations.ChangeTerminalStatus: {
                                                 if (bool.TryParse(cmdParams[1], out var status)) {
                                                     var statusResult = this.routePluginService.GetTerminalStatus(this.KvsName);
+                                                    if (statusResult == null) {
+                                                        throw new Exception("StatusTerminalNotFound");
+                                                    }
+
                                                     if (statusResult != null && statusResult.error) {
                                                         throw new Exception(statusResult.message ?? "");
                                                     }
@@ -371,7 +375,7 @@ namespace Brarovo.Front.Api.LightningKVS {
                             double currentTimeOut = timeOut ?? 15;
                             foreach (var orderId in this.sendedToBumpOrders?.Keys) {
                                 if (sendedToBumpOrders.ContainsKey(orderId)) {
-                                    if (Math.Abs(sendedToBumpOrders[orderId].TimeOfDay.TotalSeconds - DateTime.Now.TimeOfDay.TotalSeconds) > currentTimeOut) {
+                                    if (Math.Abs((sendedToBumpOrders[orderId] - DateTime.Now).TotalSeconds) > currentTimeOut) {
                                         var removeValue = DateTime.MinValue;
                                         sendedToBumpOrders.TryRemove(orderId, out removeValue);
                                         logger.Info($"For order {orderId} delete cash data, too old value = {removeValue:O}.");
@@ -636,7 +640,8 @@ namespace Brarovo.Front.Api.LightningKVS {
                     }
 
                     CreateRemoteControllerClient(terminalInfo);
-                    if (!terminalInfo.isActive
+                    if (terminalInfo != null
+                        && !terminalInfo.isActive
                         && terminalInfo.IsDtMode
                         && this.terminalInfoForChange != null
                         && this.terminalInfoForChange.isActive) {
@@ -837,7 +842,7 @@ namespace Brarovo.Front.Api.LightningKVS {
 
             if (sendedToBumpOrders.ContainsKey(orderId)) {
                 var sendedToBumpOrder = sendedToBumpOrders[orderId];
-                var timeToCompare = Math.Abs(sendedToBumpOrder.TimeOfDay.TotalSeconds - currentDate.TimeOfDay.TotalSeconds);
+                var timeToCompare = Math.Abs((sendedToBumpOrder - currentDate).TotalSeconds);
                 logger.Info($"BUMPED ORDER ID = {orderId} IS FOUND timeToCompare = {timeToCompare} ManualResetTimeoutInSeconds = {this.settingsFrontKvs.FrontSettings?.ManualResetTimeoutInSeconds}");
 
                 if (timeToCompare <= this.settingsFrontKvs.FrontSettings?.ManualResetTimeoutInSeconds) {
@@ -915,7 +920,7 @@ namespace Brarovo.Front.Api.LightningKVS {
                     this.logger.Trace($"[{nameof(Serve)}] Start sendedToBumpOrders.AddOrUpdate for orderId {orderId}");
                     sendedToBumpOrders.AddOrUpdate(orderId, currentDate, (Guid guid, DateTime time) =>
                     {
-                        if (currentDate.TimeOfDay.TotalSeconds > time.TimeOfDay.TotalSeconds) {
+                        if (currentDate > time) {
                             return currentDate;
                         } else {
                             return time;
