@@ -195,10 +195,9 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
                 }
 
                 var checkDate = DateTime.Now;
-                // Only the time of day is compared, so the date of the bump is ignored. For
-                // example, a bump at 23:59:50 checked at 00:00:10 gives 10 - 86390 = -86380
-                // seconds, which stays below the limit, and the order is not removed on that pass.
-                var totalSeconds = checkDate.TimeOfDay.TotalSeconds - bumpTime.Value.TimeOfDay.TotalSeconds;
+                // The full date and time are compared. For example, a bump at 23:59:50 checked
+                // at 00:00:10 the next day gives 20 seconds.
+                var totalSeconds = (checkDate - bumpTime.Value).TotalSeconds;
 
                 // The difference is rounded to whole seconds before the comparison, so 29.5
                 // seconds already counts as 30 against a 30 second setting.
@@ -241,7 +240,7 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
                 }
 
                 var checkDate = DateTime.Now;
-                var totalSeconds = checkDate.TimeOfDay.TotalSeconds - bumpTime.Value.TimeOfDay.TotalSeconds;
+                var totalSeconds = (checkDate - bumpTime.Value).TotalSeconds;
                 var totalSecondsRounded = (int)Math.Round(totalSeconds);
                 logger.Info($"[ExternalDataHelper.NeedDeleteOrderByIKitchenOrder] for order {order.Id} current date: {checkDate} show time in seconds after bump {totalSeconds}");
 
