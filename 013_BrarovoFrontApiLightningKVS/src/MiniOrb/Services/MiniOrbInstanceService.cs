@@ -362,8 +362,8 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
             kvsData.OrderDtos = new ConcurrentDictionary<Guid, MiniOrbOrderDto>();
             recentData = null;
             isActivated = false;
-            // Clearing this flag makes UpdateOrderCollection ignore updates. StartOrderWorker will
-            // start a new task on the next activation; this method never cancels the old one.
+            // Clearing this flag makes UpdateOrderCollection ignore updates. The worker task keeps
+            // running and StartOrderWorker reuses it on the next activation.
             isOrderUpdaterWorkerStarted = false;
         }
 
@@ -506,7 +506,10 @@ namespace Brarovo.Front.Api.LightningKVS.MiniOrb.Services
             }
 
             isOrderUpdaterWorkerStarted = true;
-            orderWorker = Task.Factory.StartNew(OrdersWorker, cancellationToken);
+            if (orderWorker == null || orderWorker.IsCompleted)
+            {
+                orderWorker = Task.Factory.StartNew(OrdersWorker, cancellationToken);
+            }
         }
 
         private void OrdersWorker()
