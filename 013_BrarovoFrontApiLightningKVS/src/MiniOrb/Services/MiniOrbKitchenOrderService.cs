@@ -88,7 +88,7 @@ public class MiniOrbKitchenOrderService : IMiniOrbKitchenOrderService, IDisposab
 
     public void Update(object o, EntityChangedEventArgs<IKitchenOrder> e)
     {
-        logger.Trace($"[KitchenOrderService.Update] Get KitchenOrderChanged from balancer for order id = \"{e.Entity.Id}\", number = \"{e.Entity.Number}\"");
+        logger.Trace($"[KitchenOrderService.Update] Get KitchenOrderChanged from balancer for order id = \"{e?.Entity?.Id}\", number = \"{e?.Entity?.Number}\"");
 
         Update(e);
     }
@@ -298,9 +298,8 @@ public class MiniOrbKitchenOrderService : IMiniOrbKitchenOrderService, IDisposab
             ownerInstance.UpdateOrderCollection(orderForUpdate);
             sw?.Stop();
             logger.Trace($"ownerInstance.UpdateOrder execution for order {order.Id} took {sw?.Elapsed.TotalMilliseconds}");
-            // TryAdd leaves an existing cache entry unchanged, so the first cached object for an
-            // id stays in the cache.
-            ordersDtoDictionary.TryAdd(order.Id, orderForUpdate);
+            // The cache entry for an id is replaced, so the cache holds the latest mapped object.
+            ordersDtoDictionary[order.Id] = orderForUpdate;
         }
         catch (Exception e)
         {
