@@ -31,7 +31,7 @@ public class MiniOrbSortService : IMiniOrbSortService
     public void GetSortedOrders(MiniOrbDataDto data, MiniOrbDataDto kvsData, int page)
     {
         ResetAndFilterOrders(data, kvsData, page);
-        logger.Info($"[MiniOrbSortHelper.{nameof(this.GetSortedOrders)}] Get only normal orders count = {data.OrderDtos.Count}");
+        logger.Info($"[MiniOrbSortHelper.{nameof(this.GetSortedOrders)}] Get only normal orders count = {data.OrderList.Count}");
     }
 
     private List<MiniOrbOrderDto> GetOrdersByPage(MiniOrbDataDto kvsData, int page)
