@@ -158,6 +158,10 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                     }
                     finally
                     {
+                        foreach (var item in levels)
+                        {
+                            item.OrderUpdatedEventHandler -= Level_OrderUpdatedEventHandler;
+                        }
                         this.processingAutoResetEvent?.Dispose();
                         this.cancellationSource?.Dispose();
                         foreach (var item in levels)
@@ -172,7 +176,14 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
 
         private void Transporting()
         {
-            transporter.Transporting(levels);
+            try
+            {
+                transporter.Transporting(levels);
+            }
+            catch (Exception e)
+            {
+                logger?.Error(e.Message + " " + e.StackTrace);
+            }
         }
 
         private void Routing()
@@ -187,7 +198,7 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
             }
             catch (Exception e)
             {
-                throw e;
+                logger?.Error(e.Message + " " + e.StackTrace);
             }
         }
 
