@@ -166,7 +166,10 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
         public void Add(KvsOrderDto message)
         {
             // Помещаем сообщение в очередь
-            queue.Enqueue(message);
+            lock (locker)
+            {
+                queue.Enqueue(message);
+            }
 
             // Сигнализируем о том, что данные были обновлены, нужно проверить очередь а возможно и обработать добавленную запись
             processingAutoResetEvent.Set();
@@ -468,6 +471,7 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                                     if (removedOrdersCount.Contains(message))
                                     {
                                         removedOrdersCount.Remove(message);
+                                        continue;
                                     }
                                     else
                                     {
@@ -485,8 +489,8 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                                     }
                                 }
 
-                                // Every dequeued non-null message reaches UpdateOrder, with the
-                                // lock held.
+                                // Every dequeued non-null message not already applied reaches
+                                // UpdateOrder, with the lock held.
                                 UpdateOrder(message);
                             }
 
@@ -503,7 +507,14 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                     // inside UpdateOrder cleared it; the count is then not sent separately.
                     lock (locker)
                     {
-                        SendCount();
+                        try
+                        {
+                            SendCount();
+                        }
+                        catch (Exception e)
+                        {
+                            logger?.Error($"{e.Message} {e.StackTrace}");
+                        }
                     }
                 }
             }
