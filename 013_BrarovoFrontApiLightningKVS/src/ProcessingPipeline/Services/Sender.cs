@@ -359,11 +359,11 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline.Services
                 HistoryDtos = new System.Collections.Concurrent.ConcurrentDictionary<int, KvsOrderDto>()
             };
 
-            // The fallback reads settingsFrontKvs.Zoom without a null check, unlike ChangeZoom.
+            // The fallback uses the same 4 by 2 defaults as ChangeZoom when no zoom setting exists.
             data.Zoom = kvsData.Zoom ?? new Zoom
             {
-                Columns =  settingsFrontKvs.Zoom.Columns,
-                Rows = settingsFrontKvs.Zoom.Rows
+                Columns =  settingsFrontKvs?.Zoom?.Columns ?? 4,
+                Rows = settingsFrontKvs?.Zoom?.Rows ?? 2
             };
 
             if (kvsData.TerminalSettings == null)
