@@ -177,9 +177,8 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline.Services
 					order = routerOrder;
 				}
 
-				// RoutingData is dereferenced without a null check here, so a null RoutingData
-				// throws NullReferenceException, which the catch below does not handle.
-				if (order.RoutingData.deleted == true && terminalSettings.ShowCancelledOrders == false)
+				// A null RoutingData is treated as not deleted here.
+				if (order.RoutingData?.deleted == true && terminalSettings.ShowCancelledOrders == false)
 				{
 					logger.Info(string.Format("Order {0} is deleted and not shown for {1}",
 						order.Id, terminalSettings.Code));
