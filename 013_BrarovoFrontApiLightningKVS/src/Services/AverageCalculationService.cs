@@ -61,6 +61,10 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 
         private Task averageWorkerTask;
 
+        private readonly object averageResultLock = new object();
+
+        private readonly ManualResetEventSlim terminalSettingsReady = new ManualResetEventSlim(false);
+
         public AverageCalculationService(
             ILog logger, IExternalDataHelper externalDataHelper, IKitchenMapper kitchenMapper,
             IStorageService storageService,
@@ -90,14 +94,16 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 excludeCalculationAverageList = new List<ExcludeCalculationAverage>();
             }
 
-            excludeCalculationAverageList.Clear();
+            var updatedExcludeList = new List<ExcludeCalculationAverage>();
             //проверяем new list на null или пустой список
             if (newExcludeCalculationAverageList == null || !newExcludeCalculationAverageList.Any())
             {
+                excludeCalculationAverageList = updatedExcludeList;
                 return;
             }
 
-            excludeCalculationAverageList.AddRange(newExcludeCalculationAverageList);
+            updatedExcludeList.AddRange(newExcludeCalculationAverageList);
+            excludeCalculationAverageList = updatedExcludeList;
         }
 
         public void FiscalStateUpdated(FiscalState state, bool needSaveState = false)
@@ -137,19 +143,25 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 
         private void ClearCurrentAverageResultByHour()
         {
-            currentAverageResult.OrdersCount = 0;
-            currentAverageResult.CurrentPeriodTime = DateTime.Now;
-            currentAverageResult.ResultAverageByHour = 0;
-            currentAverageResult.TimeSum = 0;
-            currentAverageResult.TotalItems = 0;
+            lock (averageResultLock)
+            {
+                currentAverageResult.OrdersCount = 0;
+                currentAverageResult.CurrentPeriodTime = DateTime.Now;
+                currentAverageResult.ResultAverageByHour = 0;
+                currentAverageResult.TimeSum = 0;
+                currentAverageResult.TotalItems = 0;
+            }
         }
 
         private void ClearCurrentAverageResultByBusinessDay()
         {
-            currentAverageResult.TotalItemsByBusinessDay = 0;
-            currentAverageResult.TimeSumByBusinessDay = 0;
-            currentAverageResult.OrdersCountByBusinessDay = 0;
-            currentAverageResult.ResultAverageByBusinessDay = 0;
+            lock (averageResultLock)
+            {
+                currentAverageResult.TotalItemsByBusinessDay = 0;
+                currentAverageResult.TimeSumByBusinessDay = 0;
+                currentAverageResult.OrdersCountByBusinessDay = 0;
+                currentAverageResult.ResultAverageByBusinessDay = 0;
+            }
         }
 
         public void UpdateData(IKitchenOrder order)
@@ -178,6 +190,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             {
                 currentAverageResult.Terminal = terminalSettings.Code;
             }
+
+            terminalSettingsReady.Set();
         }
 
         public void RecentExistingData()
@@ -272,6 +286,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             try
             {
                 //при запуске усредняем информацию с прошлой работы KVS по среднему времяни
+                terminalSettingsReady.Wait(cancellationToken);
                 AverageOldBumpInfo();
             }
             catch (Exception e)
@@ -376,7 +391,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             foreach (var keyValuePair in lastAveragedOrders)
             {
                 var orderShortInfo = keyValuePair.Value;
-                if (currentTime.TimeOfDay.TotalMinutes - orderShortInfo.CreateTime.TimeOfDay.TotalMinutes >
+                if ((currentTime - orderShortInfo.CreateTime).TotalMinutes >
                     ClearTimeout)
                 {
                     removeIds.Add(keyValuePair.Key);
@@ -693,6 +708,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 
             double totalSeconds = 0;
             double totalSecondsByBusinessDate = 0;
+            var hourItemBumpInfos = new List<ShortItemBumpInfo>();
             //Распределяем в соответствующие категории (за текущий час и за фскальный день)
             foreach (var itemBumpInfo in resultItemBumpInfos.Values.ToList())
             {
@@ -708,6 +724,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 {
                     //фискальный день закрыт
                     logger.Info($"[AverageCalculationService.CalculateByPositions] fiscal state is close");
+                    resultItemBumpInfos.Remove(itemBumpInfo.ItemId);
                     continue;
                 }
 
@@ -715,6 +732,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 {
                     //нет информации о последнем дне
                     logger.Info($"[AverageCalculationService.CalculateByPositions] fiscal state date is empty");
+                    resultItemBumpInfos.Remove(itemBumpInfo.ItemId);
                     continue;
                 }
 
@@ -722,6 +740,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 {
                     //информация для другой фискальной даты
                     logger.Info($"[AverageCalculationService.CalculateByPositions] order for another fiscal date");
+                    resultItemBumpInfos.Remove(itemBumpInfo.ItemId);
                     continue;
                 }
 
@@ -730,6 +749,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 {
                     //если время совпадает с текущим то можно
                     totalSeconds += itemBumpInfo.TotalSecondsCurrentItem;
+                    hourItemBumpInfos.Add(itemBumpInfo);
                 }
 
                 totalSecondsByBusinessDate += itemBumpInfo.TotalSecondsCurrentItem;
@@ -746,8 +766,12 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             }
 
             //соберем весь результат в один result
-            CalculateAverageByItems(totalSeconds, totalSecondsByBusinessDate, resultItemBumpInfos.Values.ToList(),
-                currentAverageResult);
+            lock (averageResultLock)
+            {
+                CalculateAverageByItems(totalSeconds, 0, hourItemBumpInfos, currentAverageResult);
+                CalculateAverageByItems(0, totalSecondsByBusinessDate, resultItemBumpInfos.Values.ToList(),
+                    currentAverageResult);
+            }
             if (lastAveragedOrders.ContainsKey(data.Id))
             {
                 foreach (var itemBump in itemBumpInfos)
@@ -1019,7 +1043,10 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             }
 
             //соберем весь результат в один result
-            CalculateAverageByOrder(resultHourAverage, resultBusinessDayAverage, currentAverageResult);
+            lock (averageResultLock)
+            {
+                CalculateAverageByOrder(resultHourAverage, resultBusinessDayAverage, currentAverageResult);
+            }
             //добавляем заказ в коллекцию обработанных
             lastAveragedOrders.TryAdd(bumpInfo.Id,
                 new OrderShortInfo { OrderId = bumpInfo.Id, CreateTime = DateTime.Now });
@@ -1100,8 +1127,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 itemResult.TotalItems += (int)Math.Round(amount, MidpointRounding.ToEven);
                 itemResult.TimeSum += totalSeconds;
                 //вычисляем средний за час по тактику среднего времени
-                var resultForHour = itemResult.TimeSum / itemResult.TotalItems;
-                itemResult.ResultAverageByHour = (int)Math.Round(resultForHour, MidpointRounding.AwayFromZero);
+                if (itemResult.TotalItems > 0)
+                {
+                    var resultForHour = itemResult.TimeSum / itemResult.TotalItems;
+                    itemResult.ResultAverageByHour = (int)Math.Round(resultForHour, MidpointRounding.AwayFromZero);
+                }
             }
 
             if (totalSecondsByBusinessDay == 0)
@@ -1113,10 +1143,13 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             itemResult.TimeSumByBusinessDay += totalSecondsByBusinessDay;
 
             //вычисляем средний за фискальный день по тактику среднего времени
-            var resultForBusinessDay = itemResult.TimeSumByBusinessDay /
-                                       itemResult.TotalItemsByBusinessDay;
-            itemResult.ResultAverageByBusinessDay =
-                (int)Math.Round(resultForBusinessDay, MidpointRounding.AwayFromZero);
+            if (itemResult.TotalItemsByBusinessDay > 0)
+            {
+                var resultForBusinessDay = itemResult.TimeSumByBusinessDay /
+                                           itemResult.TotalItemsByBusinessDay;
+                itemResult.ResultAverageByBusinessDay =
+                    (int)Math.Round(resultForBusinessDay, MidpointRounding.AwayFromZero);
+            }
             if (debugEnabled)
             {
                 //выводим информацию после 
