@@ -33,9 +33,16 @@ public class DBOperationsQueue : IDisposable
     {
         try
         {
-            foreach (var task in taskQueue.GetConsumingEnumerable(cts.Token))
+            foreach (var task in taskQueue.GetConsumingEnumerable())
             {
-                task();
+                try
+                {
+                    task();
+                }
+                catch (Exception ex)
+                {
+                    logger.Error($"[{nameof(ProcessQueue)}] Error in {nameof(ProcessQueue)}: {ex.Message}");
+                }
             }
         }
         catch (OperationCanceledException)
