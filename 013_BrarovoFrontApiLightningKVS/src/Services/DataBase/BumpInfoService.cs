@@ -240,9 +240,13 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase
                 switch (valueToUpdate)
                 {
                     case KitchenOrderDataDto kitchenOrderData:
-                        // Get returns null for an unknown order, and that null is passed on to the
-                        // helper and to UpdateInfo unchecked.
+                        // Get returns null for an unknown order; there is nothing stored to update then.
                         var bumpInfoData = Get(order.Id);
+                        if (bumpInfoData == null)
+                        {
+                            logger.Warn($"[BumpInfoService.Update] no bump info for order {order.Id}");
+                            break;
+                        }
                         BumpInfoDataHelper.UpdateBumpInfo(order, bumpInfoData, kitchenOrderData);
                         UpdateInfo(bumpInfoData);
                         break;
