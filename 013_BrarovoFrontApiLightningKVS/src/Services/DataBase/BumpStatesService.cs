@@ -68,13 +68,20 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase
                     var curDate = DateTime.Now;
 
                     //оставляем в памяти все нужные стейты
-                    var filteredInfos = allInfos.Where(q =>
+                    Func<BumpStates, bool> isActual = q =>
                         (curDate - q.TimeCreated).TotalHours < (curDate - FiscalStateDate.Value).TotalHours ||
-                        (curDate - q.TimeModified).TotalHours < (curDate - FiscalStateDate.Value).TotalHours
-                    ).ToList();
+                        (curDate - q.TimeModified).TotalHours < (curDate - FiscalStateDate.Value).TotalHours;
+                    var filteredInfos = allInfos.Where(isActual).ToList();
 
-                    States = new ConcurrentDictionary<Guid, BumpStates>(
-                        filteredInfos.ToDictionary(orderInfoCashed => orderInfoCashed.Id));
+                    foreach (var orderInfoCashed in filteredInfos)
+                    {
+                        States.TryAdd(orderInfoCashed.Id, orderInfoCashed);
+                    }
+
+                    foreach (var pair in States.Where(p => !isActual(p.Value)).ToList())
+                    {
+                        ((ICollection<KeyValuePair<Guid, BumpStates>>)States).Remove(pair);
+                    }
                 }
             }
             catch (Exception e)
