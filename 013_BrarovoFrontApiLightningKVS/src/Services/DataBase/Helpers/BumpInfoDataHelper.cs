@@ -22,7 +22,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase.Helpers
             var bumpInfo = new BumpInfoData
             {
                 Id = order.Id,
-                TimeCreated = timeCreated
+                TimeCreated = timeCreated,
+                Clear = orderData.clear
             };
 
             AddActionAndItemsToBumpInfo(bumpInfo, orderData);
