@@ -170,16 +170,15 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase.Helpers
                     
                     if (item.states == null)
                         item.states = new List<KitchenOrderItemState>();
-                    // Quantity, name and product id are refreshed only when the per-terminal
-                    // states differ; if those states are equal, changed product details are not
-                    // copied even though CompareTo reported a difference.
-                    if (item.states.IsEquals(state.states) == false)
+                    // Quantity, name and product id are refreshed whenever CompareTo reports a
+                    // difference.
+                    item.productQty = state.productQty;
+                    item.name = state.name;
+                    item.productId = state.productId;
+                    if (state.states != null && item.states.IsEquals(state.states) == false)
                     {
-                        item.productQty = state.productQty;
-                        item.name = state.name;
-                        item.productId = state.productId;
-                        // This merge dereferences state.states, so an incoming item whose states
-                        // list is null would throw here.
+                        // An incoming item without a states list leaves the stored states
+                        // untouched.
                         AddItemStatesToInfo(item.states, state.states);
                         continue;
                     }
