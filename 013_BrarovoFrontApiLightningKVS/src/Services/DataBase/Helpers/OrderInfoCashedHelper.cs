@@ -152,14 +152,14 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase.Helpers
           // Cyrillic Х/х and Ч/ч letters (commas and spaces included) is replaced by this cached
           // position's number, and the result must appear inside the incoming item's number.
           if (existPositionInfo == null) 
-            existPositionInfo = info.CurrentPositions?.FirstOrDefault(positionInfo => item.Product?.Number?.Contains(Regex.Replace(sauceMask, "[X-x, Х-х, Ч-ч]+", positionInfo?.Number)) == true && 
+            existPositionInfo = info.CurrentPositions?.FirstOrDefault(positionInfo => item.Product?.Number?.Contains(Regex.Replace(sauceMask, "[XxХхЧч]+", positionInfo?.Number)) == true && 
                                                                                          item.Id != positionInfo.Id && 
                                                                                          string.Equals(item.ComboTag, positionInfo.ComboTag, StringComparison.CurrentCultureIgnoreCase));
           
           // Same sauce match the other way round: the incoming item's number fills the mask and
           // must appear inside the cached position's number.
           if (existPositionInfo == null) 
-            existPositionInfo = info.CurrentPositions?.FirstOrDefault(positionInfo => positionInfo?.Number?.Contains(Regex.Replace(sauceMask, "[X-x, Х-х, Ч-ч]+", item?.Product.Number)) == true && 
+            existPositionInfo = info.CurrentPositions?.FirstOrDefault(positionInfo => item.Product?.Number != null && positionInfo?.Number?.Contains(Regex.Replace(sauceMask, "[XxХхЧч]+", item.Product.Number)) == true && 
                                                                                    item.Id != positionInfo.Id && 
                                                                                    string.Equals(item.ComboTag, positionInfo.ComboTag, StringComparison.CurrentCultureIgnoreCase));
           
