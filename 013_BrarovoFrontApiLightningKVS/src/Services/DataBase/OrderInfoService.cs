@@ -305,9 +305,9 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase
 
 		private void UpdateInfo(OrderInfoCashed info)
 		{
-			// Insert or Update is picked from cache membership before the cache is written.
-			// Swapping the order would always queue an Update.
-			if (!Orders.ContainsKey(info.Id))
+			// Insert or Update is picked from cache membership and the database before the cache
+			// is written. Swapping the order would always queue an Update.
+			if (!Orders.ContainsKey(info.Id) && GetFromDataBase(info.Id) == null)
 			{
 				dbOperationsQueue.EnqueueOperationTask(() => orderInfoCashedRepository.Insert(info));
 			}
