@@ -242,15 +242,15 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase.Sqlite
             {
                 string jsonData = SerializeEntity(entity);
                 
-                // TimeCreated is overwritten from the entity too, so an entity with a default time
-                // moves that row to the start of time order.
-                string sql = $"UPDATE [{TableName}] SET [Data] = @Data, [TimeCreated] = @TimeCreated WHERE [Id] = @Id";
+                // TimeCreated is overwritten from the entity too, unless the entity has a default
+                // time, in which case the stored value is kept.
+                string sql = $"UPDATE [{TableName}] SET [Data] = @Data, [TimeCreated] = COALESCE(@TimeCreated, [TimeCreated]) WHERE [Id] = @Id";
                 
                 int rowsAffected = connection.Execute(sql, new 
                 { 
                     Id = entity.Id.ToString(), 
                     Data = jsonData,
-                    TimeCreated = entity.TimeCreated.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
+                    TimeCreated = entity.TimeCreated == default(DateTime) ? null : entity.TimeCreated.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")
                 });
                 
                 // False means no row has that Id; Update never inserts.
