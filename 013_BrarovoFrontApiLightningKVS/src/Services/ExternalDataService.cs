@@ -450,7 +450,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 
                     // Writes the value back into the cached dictionary so that later reads in the
                     // same pass find it without another call.
-                    orderDto.AllExternalData.Add("PresenterDateShown", orderDto.PresenterDateShown.Value.ToString("O"));
+                    orderDto.AllExternalData["PresenterDateShown"] = orderDto.PresenterDateShown.Value.ToString("O");
                 }
                 else
                 {
