@@ -50,15 +50,17 @@ namespace Brarovo.Front.Api.LightningKVS.Services {
         private void FiscalState(string state) {
             this.logger.Info($"[FiscalStateService.FiscalState] Get FiscalState update " + state);
 
+            FiscalState received;
             lock (locker) {
                 // The lock guards only the cache write; listeners below run outside it, so a slow
                 // handler cannot block GetFiscalState.
-                this.currentFiscalState = SerializeHelper.Deserialize<FiscalState>(state);
+                received = SerializeHelper.Deserialize<FiscalState>(state);
+                this.currentFiscalState = received;
             }
 
-            // The field is read again after the lock, so a concurrent update may already have
-            // replaced the value handed to listeners.
-            FiscalStateUpdated?.Invoke(this.currentFiscalState);
+            // Listeners get the value parsed from this notification, even if a concurrent update
+            // has already replaced the cached field.
+            FiscalStateUpdated?.Invoke(received);
         }
 
         /// <summary>
