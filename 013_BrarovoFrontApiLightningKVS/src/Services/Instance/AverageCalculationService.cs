@@ -85,6 +85,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         /// </summary>
         private readonly AverageItemsResult currentAverageResult;
 
+        private readonly object averageLock = new object();
+
         private Timer averageCalculationTimer;
 
         private TerminalSettings terminalSettings;
@@ -150,7 +152,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         private List<ExcludeCalculationAverage> excludeCalculationAverageList = new List<ExcludeCalculationAverage>();
 
         /// <summary>
-        /// Replaces the contents of the exclusion list in place. A null or empty argument leaves
+        /// Replaces the exclusion list with a new list. A null or empty argument leaves
         /// the list empty, so no write-off type is excluded. CalculateAverage matches the entries
         /// against BumpInfoData.WriteOffData, ignoring case.
         /// </summary>
@@ -161,13 +163,13 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                 this.excludeCalculationAverageList = new List<ExcludeCalculationAverage>();
             }
 
-            this.excludeCalculationAverageList.Clear();
+            this.excludeCalculationAverageList = new List<ExcludeCalculationAverage>();
             if (!(newExcludeCalculationAverageList?.Any() ?? false))
             {
                 return;
             }
 
-            this.excludeCalculationAverageList.AddRange(newExcludeCalculationAverageList);
+            this.excludeCalculationAverageList = new List<ExcludeCalculationAverage>(newExcludeCalculationAverageList);
         }
 
         /// <summary>
@@ -223,11 +225,14 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         /// </summary>
         private void ClearCurrentAverageResultByHour()
         {
-            this.currentAverageResult.OrdersCount = 0;
-            this.currentAverageResult.CurrentPeriodTime = DateTime.Now;
-            this.currentAverageResult.ResultAverageByHour = 0;
-            this.currentAverageResult.TimeSum = 0;
-            this.currentAverageResult.TotalItems = 0;
+            lock (this.averageLock)
+            {
+                this.currentAverageResult.OrdersCount = 0;
+                this.currentAverageResult.CurrentPeriodTime = DateTime.Now;
+                this.currentAverageResult.ResultAverageByHour = 0;
+                this.currentAverageResult.TimeSum = 0;
+                this.currentAverageResult.TotalItems = 0;
+            }
         }
 
         /// <summary>
@@ -235,10 +240,13 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         /// </summary>
         private void ClearCurrentAverageResultByBusinessDay()
         {
-            this.currentAverageResult.TotalItemsByBusinessDay = 0;
-            this.currentAverageResult.TimeSumByBusinessDay = 0;
-            this.currentAverageResult.OrdersCountByBusinessDay = 0;
-            this.currentAverageResult.ResultAverageByBusinessDay = 0;
+            lock (this.averageLock)
+            {
+                this.currentAverageResult.TotalItemsByBusinessDay = 0;
+                this.currentAverageResult.TimeSumByBusinessDay = 0;
+                this.currentAverageResult.OrdersCountByBusinessDay = 0;
+                this.currentAverageResult.ResultAverageByBusinessDay = 0;
+            }
         }
 
         /// <summary>
@@ -515,14 +523,14 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
         }
 
         /// <summary>
-        /// Compares minutes of the day. An entry created at 10:00 (minute 600) is removed at 11:01
-        /// (661 - 600 = 61 &gt; 60) but stays at 11:00 (exactly 60).
+        /// Compares minutes elapsed since CreateTime. An entry created at 10:00 is removed at 11:01
+        /// (61 minutes &gt; 60) but stays at 11:00 (exactly 60).
         /// </summary>
         private void ClearOldLastUpdated()
         {
             var time = DateTime.Now;
             var idsToClear = new HashSet<Guid>(this.lastAveragedOrders
-                .Where(value => time.TimeOfDay.TotalMinutes - value.Value.CreateTime.TimeOfDay.TotalMinutes > ClearTimeout).Select(value => value.Key));
+                .Where(value => (time - value.Value.CreateTime).TotalMinutes > ClearTimeout).Select(value => value.Key));
             foreach (var orderId in idsToClear)
             {
                 this.lastAveragedOrders.TryRemove(orderId, out _);
@@ -829,6 +837,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 
             double totalTime = 0;
             double totalTimeByBusinessDay = 0;
+            var hourItemInfos = new List<ShortItemBumpInfo>();
+            var dayItemInfos = new List<ShortItemBumpInfo>();
             // Loops over a copy made by ToList, because entries are removed from the dictionary
             // inside the loop.
             foreach (var itemInfo in itemInfosGroupedByBumpTime.Values.ToList())
@@ -868,9 +878,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                 if (itemInfo.StatusChangedTime.TimeOfDay.Hours - this.currentAverageResult.CurrentPeriodTime.TimeOfDay.Hours == 0)
                 {
                     totalTime += itemInfo.TotalSecondsCurrentItem;
+                    hourItemInfos.Add(itemInfo);
                 }
 
                 totalTimeByBusinessDay += itemInfo.TotalSecondsCurrentItem;
+                dayItemInfos.Add(itemInfo);
             }
 
             // When nothing was counted, neither the averages nor the dedup record change.
@@ -884,7 +896,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                 this.logger.Info($"[AverageCalculationService.CalculateByPositions] for order {data.Id} {data.OrderNumber} get totalSeconds = {totalTime} totalSecondsByBusinessDay = {totalTimeByBusinessDay} for terminal {this.terminalSettings.Code}");
             }
 
-            this.CalculateAverageByItems(totalTime, totalTimeByBusinessDay, itemInfosGroupedByBumpTime.Values.ToList(), this.currentAverageResult);
+            lock (this.averageLock)
+            {
+                this.CalculateAverageByItems(totalTime, 0, hourItemInfos, this.currentAverageResult);
+                this.CalculateAverageByItems(0, totalTimeByBusinessDay, dayItemInfos, this.currentAverageResult);
+            }
             // Records the averaged item ids. For an existing entry they are merged in, so its
             // CreateTime keeps the first averaging time and the entry ages out from then.
             if (this.lastAveragedOrders.ContainsKey(data.Id))
@@ -1168,7 +1184,10 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                 this.logger.Info($"[AverageCalculationService.CalculateByOrder] for order {bumpInfo.Id} {bumpInfo.OrderNumber} get totalSeconds = {totalSeconds} totalSecondsByBusinessDay = {totalSecondsByBusinessDay} for terminal {this.terminalSettings.Code}");
             }
 
-            this.CalculateAverageByOrder(totalSeconds, totalSecondsByBusinessDay, this.currentAverageResult);
+            lock (this.averageLock)
+            {
+                this.CalculateAverageByOrder(totalSeconds, totalSecondsByBusinessDay, this.currentAverageResult);
+            }
             // Marks the order as counted; CreateTime starts its ClearTimeout window.
             this.lastAveragedOrders.TryAdd(bumpInfo.Id, new OrderShortInfo
             {
@@ -1254,8 +1273,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
             {
                 currentAverage.TotalItems += (int) Math.Round(countOfItems, MidpointRounding.ToEven);
                 currentAverage.TimeSum += totalSeconds;
-                var roundedAverage = currentAverage.TimeSum / currentAverage.TotalItems;
-                currentAverage.ResultAverageByHour = (int) Math.Round(roundedAverage, MidpointRounding.AwayFromZero);
+                if (currentAverage.TotalItems > 0)
+                {
+                    var roundedAverage = currentAverage.TimeSum / currentAverage.TotalItems;
+                    currentAverage.ResultAverageByHour = (int) Math.Round(roundedAverage, MidpointRounding.AwayFromZero);
+                }
             }
 
             if (totalSecondsByBusinessDay == 0)
@@ -1265,8 +1287,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 
             currentAverage.TotalItemsByBusinessDay += (int) Math.Round(countOfItems, MidpointRounding.ToEven);
             currentAverage.TimeSumByBusinessDay += totalSecondsByBusinessDay;
-            var roundedAverageByBusinessDay = currentAverage.TimeSumByBusinessDay / currentAverage.TotalItemsByBusinessDay;
-            currentAverage.ResultAverageByBusinessDay = (int) Math.Round(roundedAverageByBusinessDay, MidpointRounding.AwayFromZero);
+            if (currentAverage.TotalItemsByBusinessDay > 0)
+            {
+                var roundedAverageByBusinessDay = currentAverage.TimeSumByBusinessDay / currentAverage.TotalItemsByBusinessDay;
+                currentAverage.ResultAverageByBusinessDay = (int) Math.Round(roundedAverageByBusinessDay, MidpointRounding.AwayFromZero);
+            }
             if (this.debugEnabled)
             {
                 var currentAverageSerialize = SerializeHelper.Serialize(currentAverage);
