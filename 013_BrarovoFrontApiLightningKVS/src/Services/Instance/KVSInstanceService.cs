@@ -262,7 +262,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 					// The debug switch fails exactly one order, the one whose index equals the
 					// configured number. The index is advanced before throwing, so the next order
 					// does not hit the same check.
-					if (settingsFrontKvs.FrontSettings.DebugOldOrdersError && index == settingsFrontKvs.FrontSettings.DebugOldOrdersErrorNumber)
+					if (settingsFrontKvs.FrontSettings?.DebugOldOrdersError == true && index == settingsFrontKvs.FrontSettings.DebugOldOrdersErrorNumber)
 					{
 						index++;
 						throw new Exception($"Can't update old order {order.Id}");
@@ -381,7 +381,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 			// The warning is raised only when the state is still Ok, so an earlier Error or
 			// Warning is not downgraded.
 			if (kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting)
-					.State?.Status == Status.Ok)
+					?.State?.Status == Status.Ok)
 				kvsChecker?.GetComponentDefinitionById(ComponentDefinitionStateId.Connecting)
 					?.Warning(parsedText);
 		}
