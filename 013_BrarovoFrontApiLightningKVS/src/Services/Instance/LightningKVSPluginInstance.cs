@@ -471,7 +471,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                                             // The order id is the second space-separated token; if
                                             // it does not parse as a Guid, nothing is served but
                                             // the command is still acknowledged.
-                                            if (Guid.TryParse(commandArray[1], out var orderId))
+                                            if (commandArray.Length > 1 && Guid.TryParse(commandArray[1], out var orderId))
                                             {
                                                 logger.Info($"ServeHeld||ServeCurrent: kitchen order id = {orderId}");
                                                 try
@@ -495,7 +495,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                                             // The second token is the requested active flag; if it
                                             // is not a boolean, nothing is sent and the loop ends
                                             // because isShowError is still false.
-                                            if (bool.TryParse(commandArray[1], out var isActive))
+                                            if (commandArray.Length > 1 && bool.TryParse(commandArray[1], out var isActive))
                                             {
                                                 var cTerminalInfo = routePluginService.GetTerminalStatus(KvsName);
                                                 // A balancer error response is turned into an
@@ -815,7 +815,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                         {
                             if (sendedToBumpOrders.ContainsKey(key))
                             {
-                                if (Math.Abs(sendedToBumpOrders[key].TimeOfDay.TotalSeconds - DateTime.Now.TimeOfDay.TotalSeconds) > maxTimeSeconds)
+                                if (Math.Abs((DateTime.Now - sendedToBumpOrders[key]).TotalSeconds) > maxTimeSeconds)
                                 {
                                     sendedToBumpOrders.TryRemove(key, out var time);
                                     logger.Info($"For order {key} delete cash data, too old value = {time:O}.");
@@ -1306,7 +1306,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                 SendChangeKvsTerminal();
             }
 
-            if (terminalStatus.isActive != terminalStatusChanged)
+            if (terminalStatus != null && terminalStatus.isActive != terminalStatusChanged)
             {
                 terminalStatus.isActive = terminalStatusChanged;
 
@@ -1480,7 +1480,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
             if (sendedToBumpOrders.ContainsKey(orderId))
             {
                 var dateSend = sendedToBumpOrders[orderId];
-                double timeToCompare = Math.Abs(dateSend.TimeOfDay.TotalSeconds - currentDate.TimeOfDay.TotalSeconds);
+                double timeToCompare = Math.Abs((currentDate - dateSend).TotalSeconds);
                 logger.Info($"BUMPED ORDER ID = {orderId} IS FOUND timeToCompare = {timeToCompare} " +
                     $"ManualResetTimeoutInSeconds = {settingsFrontKvs.FrontSettings?.ManualResetTimeoutInSeconds}");
                 if (timeToCompare <= settingsFrontKvs.FrontSettings?.ManualResetTimeoutInSeconds)
@@ -1572,14 +1572,14 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
             if (response != null)
             {
                 // The bump time is recorded unless the response flags a screen-side error. On
-                // conflict the later time of day is kept, so the timeout window runs from the most
-                // recent bump.
+                // conflict the later time is kept, so the timeout window runs from the most recent
+                // bump.
                 if (!response.IsKvsError)
                 {
                     logger.Trace($"[{nameof(Serve)}] Start {nameof(sendedToBumpOrders)}.AddOrUpdate for orderId {orderId}");
                     sendedToBumpOrders.AddOrUpdate(orderId, currentDate,
                         (guid, time) =>
-                            (currentDate.TimeOfDay.TotalSeconds > time.TimeOfDay.TotalSeconds) ? currentDate : time);
+                            (currentDate > time) ? currentDate : time);
                     logger.Trace($"[{nameof(Serve)}] End {nameof(sendedToBumpOrders)}.AddOrUpdate for orderId {orderId}");
                 }
 
@@ -1778,6 +1778,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
             var sumTimeouts = 0;
             var eventWasWritten = false;
             var knownErrorWasWritten = false;
+            var routingToken = cancellationToken;
 
             try
             {
@@ -1785,7 +1786,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                    {
                        while (true)
                        {
-                           if (cancellationToken.IsCancellationRequested)
+                           if (routingToken.IsCancellationRequested)
                            {
                                return;
                            }
@@ -1882,7 +1883,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                                ComponentDefinitionHelper.Waiting(cd);
                            }
 
-                           if (cancellationToken.IsCancellationRequested)
+                           if (routingToken.IsCancellationRequested)
                            {
                                return;
                            }
@@ -1907,7 +1908,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                                    timeout = checkTimeMilliseconds;
                            }
                        }
-                   }, cancellationToken);
+                   }, routingToken);
                 }
                 catch (OperationCanceledException)
                 {
