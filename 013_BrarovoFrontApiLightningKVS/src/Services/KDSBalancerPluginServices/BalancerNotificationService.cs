@@ -122,11 +122,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services.KDSBalancerPluginServices
         /// </summary>
         public KitchenOrderData GetKithenOrderData(Guid orderId)
         {
-            if (!kitchenOrderData.ContainsKey(orderId))
+            if (!kitchenOrderData.TryGetValue(orderId, out var data))
             {
                 return null;
             }
-            return kitchenOrderData[orderId];
+            return data;
         }
 
         public void RemoveKitchenOrderData(Guid orderId)
