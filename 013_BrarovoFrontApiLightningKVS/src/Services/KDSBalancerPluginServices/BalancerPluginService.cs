@@ -346,8 +346,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services.KDSBalancerPluginServices
             if (role == "DRKDES" || role == "MFY")
             {
                 // The inner ToDictionary throws on an item that has two actions with the same
-                // terminal code. The outer filter ignores case, but the later lookups by key match
-                // case exactly.
+                // terminal code. The outer filter ignores case, and so does the later lookup of this
+                // terminal's key.
                 Dictionary<Guid, Dictionary<string, int?>> terminalItemActions = orderData.items?.Where(item =>
                         item.actions.Any(itemActions => string.Equals(itemActions.terminalCode, terminalCode, StringComparison.CurrentCultureIgnoreCase)))
                     .ToDictionary(item => item.id, item => item.actions.ToDictionary(itemAction => itemAction.terminalCode, itemAction => itemAction.bumpToStatusCode));
@@ -363,7 +363,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services.KDSBalancerPluginServices
                 {
                     // Items listed for this terminal without a bump code are skipped, yet still
                     // count toward terminalItemActions.Count in the final comparison.
-                    if (!item.Value.ContainsKey(terminalCode) || !item.Value[terminalCode].HasValue)
+                    string ownKey = item.Value.Keys.FirstOrDefault(key => string.Equals(key, terminalCode, StringComparison.CurrentCultureIgnoreCase));
+                    if (ownKey == null || !item.Value[ownKey].HasValue)
                     {
 						//у позиции из списка нужного терминала не указан код bump
                         continue;
@@ -372,7 +373,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.KDSBalancerPluginServices
                     // Another terminal matches when its bump code equals this terminal's code for
                     // the same item.
                     List<KeyValuePair<string, int?>> otherTerminalsWithBumpCode = item.Value.Where(itemInfo =>
-                        !string.Equals(itemInfo.Key, terminalCode, StringComparison.CurrentCultureIgnoreCase) && itemInfo.Value.HasValue && itemInfo.Value == item.Value[terminalCode])
+                        !string.Equals(itemInfo.Key, terminalCode, StringComparison.CurrentCultureIgnoreCase) && itemInfo.Value.HasValue && itemInfo.Value == item.Value[ownKey])
                         .ToList();
 
                     // A single item with no matching terminal ends the whole calculation with an
