@@ -149,7 +149,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
         {
             var originName = GetOriginName(order, orderDto);
 
-            if (string.IsNullOrWhiteSpace(order.OriginName))
+            if (string.IsNullOrWhiteSpace(originName))
             {
                 logger.Info("[KitchenMapper.SetOriginName] OriginName is empty");
                 SetOriginReady(orderDto, terminalSettings, settingsFrontKvs);
