@@ -85,11 +85,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 				
 			}
 
-			// Compares only the time of day, so a print time and a removal time from different
-			// dates are ordered by clock time alone. The print time moves forward only when a
+			// Compares the full date and time, so removals after midnight are ordered correctly.
+			// The print time moves forward only when a
 			// matching removal happened later and the last matched removal had equal modifiers.
 			if ((deletedTime != DateTime.MinValue &&
-				kitchenItem.PrintTime.TimeOfDay.TotalSeconds < deletedTime.TimeOfDay.TotalSeconds)
+				kitchenItem.PrintTime < deletedTime)
 				&& isModifiersEquals)
 			{
 				kitchenItem.PrintTime = deletedTime;
@@ -228,9 +228,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 					}
 
 					// A modifier missing from the remembered state gets an arrow only if the item
-					// was printed after the bill time of day, meaning it was added after the bill.
-					if (billDate.Value.TimeOfDay.TotalSeconds >=
-						kitchenItem.PrintTime.TimeOfDay.TotalSeconds)
+					// was printed after the bill time, meaning it was added after the bill.
+					if (billDate.Value >= kitchenItem.PrintTime)
 					{
 						continue;
 					}
@@ -250,13 +249,12 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 			DateTime dtNow)
 		{
 			// When positions are already remembered but this item has none, an item printed after
-			// the bill time of day counts as new and takes the current time.
+			// the bill time counts as new and takes the current time.
 			if (currentPositionsCount > 0)
 			{
 				if (billDate.HasValue)
 				{
-					if (billDate.Value.TimeOfDay.TotalSeconds <
-						kitchenItem.PrintTime.TimeOfDay.TotalSeconds)
+					if (billDate.Value < kitchenItem.PrintTime)
 					{
 						kitchenItem.PrintTime = dtNow;
 					}
@@ -273,12 +271,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 		private void UpdatePrintTimeByRecent(KitchenItemDto kitchenItem, CurrentPositionInfo recent,
 			bool isEquals, DateTime? billDate, DateTime dtNow)
 		{
-			// For a changed item whose print time is not after the bill time of day, the print
-			// time is reset to now.
+			// For a changed item whose print time is not after the bill time, the print time is
+			// reset to now.
 			if ((!isEquals) && (billDate.HasValue))
 			{
-				if (billDate.Value.TimeOfDay.TotalSeconds >=
-					kitchenItem.PrintTime.TimeOfDay.TotalSeconds)
+				if (billDate.Value >= kitchenItem.PrintTime)
 				{
 					kitchenItem.PrintTime = dtNow;
 				}
@@ -545,12 +542,11 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 		private bool CompareWithRecentParsedSeparated(List<KitchenItemProductDto> kitchenItems,
 			IKitchenOrderModifierItem modifier, IKitchenOrderProductItem product)
 		{
-			// Matches on the kitchen and the parent product number of a modifier with the same
+			// Matches on the deleted state, the kitchen and the parent product number of a modifier with the same
 			// number. product.Product must not be null.
-			var recentParsedSeparated = kitchenItems.FirstOrDefault(kitchenItem => ((kitchenItem.CookingPlace == modifier.Kitchen?.Name)) && kitchenItem.Modifiers.FirstOrDefault(item => item.Number == modifier.Number)?.ParentModifierNumber == product.Product.Number);
+			var recentParsedSeparated = kitchenItems.FirstOrDefault(kitchenItem => kitchenItem.Deleted == product.Deleted && ((kitchenItem.CookingPlace == modifier.Kitchen?.Name)) && kitchenItem.Modifiers.FirstOrDefault(item => item.Number == modifier.Number)?.ParentModifierNumber == product.Product.Number);
 
-			// Returns false when nothing matches, or when an active entry exists but this product
-			// is deleted. In both cases the caller maps the modifier again.
+			// Returns false when nothing matches. Then the caller maps the modifier again.
 			if (recentParsedSeparated == null || !recentParsedSeparated.Deleted && product.Deleted)
 			{
 				return false;
