@@ -314,7 +314,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 
             // The comment is read as ';'-separated key=value parts. For example, with a WayToGet
             // setting of "way", the comment "a=1;way=Takeaway" yields "Takeaway".
-            var wayToGet = product.Comment?.Comment.Split(';')?.FirstOrDefault(comment => comment.Contains(settingsPlugin.PackageTraySettings.WayToGet))?.Split('=')?[1];
+            var wayToGet = product.Comment?.Comment.Split(';')?.FirstOrDefault(comment => comment.Contains(settingsPlugin.PackageTraySettings.WayToGet))?.Split('=')?.ElementAtOrDefault(1);
 
             if (string.IsNullOrWhiteSpace(wayToGet)) 
                 return null;
