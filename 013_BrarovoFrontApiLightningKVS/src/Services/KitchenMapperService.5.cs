@@ -265,10 +265,12 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             // before the deleted-skip-car check below, so a saved skipped car never gets the
             // SkipCar status.
             if (orderForTerminal.SaveTime != null
-                && !string.Equals(orderForTerminal.OrderStatus, "Сохранен", StringComparison.CurrentCultureIgnoreCase) 
                 && orderForTerminal.IsSkipCar) // если заказ сохранен 
             {
-                orderForTerminal.OrderStatus = "Сохранен";
+                if (!string.Equals(orderForTerminal.OrderStatus, "Сохранен", StringComparison.CurrentCultureIgnoreCase))
+                {
+                    orderForTerminal.OrderStatus = "Сохранен";
+                }
                 return;
             }
 
