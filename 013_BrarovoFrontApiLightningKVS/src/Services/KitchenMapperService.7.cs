@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             /// </summary>
             internal bool IsItemSauceOfRecent(CurrentPositionInfo itemRecent)
             {
-                return (item.Product?.Number?.Contains(Regex.Replace(mapperService.sauceMask, "[X-x, Х-х, Ч-ч]+", itemRecent?.Number)) ?? false)
+                return (item.Product?.Number?.Contains(Regex.Replace(mapperService.sauceMask, "[XxХхЧч]+", itemRecent?.Number)) ?? false)
                        && item.Id != itemRecent.Id
                        && string.Equals(itemRecent.ComboTag, item.ComboTag, StringComparison.CurrentCultureIgnoreCase);
             }
@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             /// </summary>
             internal bool IsRecentSauceOfItem(CurrentPositionInfo itemRecent)
             {
-                return (itemRecent?.Number?.Contains(Regex.Replace(mapperService.sauceMask, "[X-x, Х-х, Ч-ч]+", item?.Product.Number)) ?? false)
+                return (itemRecent?.Number?.Contains(Regex.Replace(mapperService.sauceMask, "[XxХхЧч]+", item?.Product.Number)) ?? false)
                        && item.Id != itemRecent.Id
                        && string.Equals(itemRecent.ComboTag, item.ComboTag, StringComparison.CurrentCultureIgnoreCase);
             }
