@@ -432,7 +432,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 var lastItem = orderDto.RoutingData.items.FirstOrDefault(
                     itemRoutingData => itemRoutingData.id == item.Id);
 
-                if (lastItem?.actions.FirstOrDefault(itemAction =>
+                if (lastItem?.actions?.FirstOrDefault(itemAction =>
                     string.Equals(itemAction.terminalCode, terminalSettings.Code,
                         StringComparison.CurrentCultureIgnoreCase)) == null)
                 {
@@ -473,7 +473,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                     var datItemFromList = orderDto.RoutingData.items.FirstOrDefault(
                         itemRoutingData => itemRoutingData.id == productRecentParsedByDeleted.Id);
 
-                    if (datItemFromList?.actions.FirstOrDefault(
+                    if (datItemFromList?.actions?.FirstOrDefault(
                             itemAction => string.Equals(itemAction.terminalCode, terminalSettings.Code,
                                 StringComparison.CurrentCultureIgnoreCase)) == null)
                     {
