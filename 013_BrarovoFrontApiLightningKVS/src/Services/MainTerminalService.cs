@@ -90,6 +90,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 SendMainTerminal();
                 return true;
             }
+            terminal = null;
             SendMainTerminal();
             logger.Error("BRARATRO terminal not found!");
             return false;
@@ -105,7 +106,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             if (isMainTerminal)
             {
                 SetTerminal();
-                logger.Info($"Connected main terminal {terminal.Name}");
+                logger.Info($"Connected main terminal {terminal?.Name}");
                 return;
             }
             
