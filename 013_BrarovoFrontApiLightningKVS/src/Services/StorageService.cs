@@ -369,6 +369,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
             catch (Exception ex)
             {
                 logger.Error($"StorageService:Connect {ex}");
+                IsInited = false;
             }
         }
 
