@@ -56,12 +56,13 @@ namespace Brarovo.MessageChannel.Server.Server {
                 logger?.Trace("SendMessage: id is null or empty");
                 throw new ArgumentException("id is not set.");
             }
-            if (!servers.ContainsKey(id)) {
+            InternalPipeServer server;
+            if (!servers.TryGetValue(id, out server)) {
                 logger?.Trace($"SendMessage: server with id={id} not found");
                 throw new ArgumentException("Server '" + id + "' not found.");
             }
 
-            var result = servers[id].SendMessage(id, message);
+            var result = server.SendMessage(id, message);
 
             logger?.Trace("Exiting SendMessage");
             return result;
@@ -89,6 +90,9 @@ namespace Brarovo.MessageChannel.Server.Server {
             // Events are detached first so stopping an instance does not call back into this class
             // while it is being cleared.
             foreach (var server in servers.Values) {
+                if (!servers.Remove(server.Id)) {
+                    continue;
+                }
                 try {
                     UnregisterFromServerEvents(server);
                     server.Stop();
@@ -115,11 +119,12 @@ namespace Brarovo.MessageChannel.Server.Server {
             if (string.IsNullOrEmpty(id)) {
                 throw new ArgumentException("id is not set.");
             }
-            if (!servers.ContainsKey(id)) {
+            InternalPipeServer server;
+            if (!servers.TryGetValue(id, out server)) {
                 throw new ArgumentException("Server '" + id + "' not found.");
             }
 
-            var result = await servers[id].SendMessageAsync(message, ct).ConfigureAwait(false);
+            var result = await server.SendMessageAsync(message, ct).ConfigureAwait(false);
 
             logger?.Trace("Exiting SendMessageAsync");
 
@@ -158,10 +163,14 @@ namespace Brarovo.MessageChannel.Server.Server {
         private void StopNamedPipeServer(string id) {
             logger?.Trace("Entering StopNamedPipeServer with id=" + id);
 
-            // Throws KeyNotFoundException if the id was already removed.
-            UnregisterFromServerEvents(servers[id]);
-            servers[id].Stop();
-            servers.Remove(id);
+            // Does nothing if the id was already removed.
+            InternalPipeServer server;
+            if (!servers.TryGetValue(id, out server) || !servers.Remove(id)) {
+                logger?.Trace("Exiting StopNamedPipeServer, id not found: " + id);
+                return;
+            }
+            UnregisterFromServerEvents(server);
+            server.Stop();
 
             logger?.Info($"Server '{id}' stopped.");
 
