@@ -453,7 +453,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
                 {
                     if (bumpedOrders != null && bumpedOrders.ContainsKey(key))
                     {
-                        if (Math.Abs(bumpedOrders[key].TimeOfDay.TotalSeconds - DateTime.Now.TimeOfDay.TotalSeconds) > automaticResetSeconds)
+                        if (Math.Abs((DateTime.Now - bumpedOrders[key]).TotalSeconds) > automaticResetSeconds)
                         {
                             var time = new DateTime();
                             bumpedOrders.TryRemove(key, out time);
@@ -779,7 +779,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
         {
             // Debounce for double presses: with a 15 second window, a bump at 10:00:00 followed by
             // one at 10:00:10 gives 10 ≤ 15, so the second is logged and ignored.
-            if (Math.Abs(bumpedOrders[kitchenOrderId].TimeOfDay.TotalSeconds - currentDate.TimeOfDay.TotalSeconds) <= settingsMiniOrb.FrontOrbSettings.ManualResetTimeoutInSeconds)
+            if (Math.Abs((currentDate - bumpedOrders[kitchenOrderId]).TotalSeconds) <= settingsMiniOrb.FrontOrbSettings.ManualResetTimeoutInSeconds)
             {
                 logger.Info($"[KvsMiniOrbUserAction] Order ID {kitchenOrderId} was recently bumped at {bumpedOrders[kitchenOrderId]}. Current time: {currentDate}.");
                 logger.StructureLoggingInfo(
