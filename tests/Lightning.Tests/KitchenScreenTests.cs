@@ -47,33 +47,38 @@ namespace Lightning.Tests
                 ComponentStatuses = new[] { new ComponentStatusDto { Id = ComponentDefinitionStateId.Settings, Status = Status.Success } }
             };
             plugin.Send("PluginStatus " + SerializeHelper.Serialize(pluginStatus));
+            SendOrders(plugin, Order(OrderId, "1234"));
+            PluginPipe.WaitFor(() => viewModel.ZoneOrders.Orders?.Any(o => o.Id == OrderId) == true);
+            return viewModel;
+        }
+
+        private static KvsOrderDto Order(Guid id, string number, bool done = false) => new KvsOrderDto
+        {
+            Id = id,
+            OrderNumber = number,
+            IsDone = done,
+            CreateDate = DateTime.Now,
+            DateShown = DateTime.Now,
+            RoutingData = new KitchenOrderDataDto { paid = true },
+            Items = new List<KitchenItemProductDto>
+            {
+                new KitchenItemProductDto { Id = Guid.NewGuid(), Amount = 1, Product = new ProductDto { Name = "Бургер" } }
+            }
+        };
+
+        private static void SendOrders(PluginPipe plugin, params KvsOrderDto[] orders)
+        {
             var data = new KvsDataDto
             {
                 Id = "KVS111",
                 Name = "KVS111",
                 IsActive = true,
-                OrdersCount = 1,
+                OrdersCount = orders.Length,
                 Zoom = new Zoom(),
                 TerminalSettings = new TerminalSettings { Code = "KVS111" },
-                OrderList = new List<KvsOrderDto>
-                {
-                    new KvsOrderDto
-                    {
-                        Id = OrderId,
-                        OrderNumber = "1234",
-                        CreateDate = DateTime.Now,
-                        DateShown = DateTime.Now,
-                        RoutingData = new KitchenOrderDataDto { paid = true },
-                        Items = new List<KitchenItemProductDto>
-                        {
-                            new KitchenItemProductDto { Id = Guid.NewGuid(), Amount = 1, Product = new ProductDto { Name = "Бургер" } }
-                        }
-                    }
-                }
+                OrderList = orders.ToList()
             };
             plugin.Send("KitchenOrderChanged " + SerializeHelper.Serialize(data));
-            PluginPipe.WaitFor(() => viewModel.ZoneOrders.Orders?.Any(o => o.Id == OrderId) == true);
-            return viewModel;
         }
 
         [AvaloniaFact]
@@ -113,6 +118,18 @@ namespace Lightning.Tests
 
             viewModel.SendKeyAction(new KeyEventArgs { Key = Key.F11 });
             Assert.Contains(OrderId.ToString(), plugin.Next(m => m.StartsWith("ParkOrder ")));
+            viewModel.OnClosed();
+        }
+
+        [AvaloniaFact]
+        public void TheOrdersAfterADoneOrderStillGetTheirCells()
+        {
+            using var plugin = new PluginPipe();
+            var viewModel = StartWithOneOrder(plugin);
+
+            var next = Guid.NewGuid();
+            SendOrders(plugin, Order(Guid.NewGuid(), "1", done: true), Order(OrderId, "1234"), Order(next, "5678"));
+            PluginPipe.WaitFor(() => viewModel.ZoneOrders.Orders.Any(o => o.Id == next));
             viewModel.OnClosed();
         }
     }
