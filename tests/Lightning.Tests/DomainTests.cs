@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Brarovo.Front.Api.Lightning.Domain.Config.SettingTypes;
 using Brarovo.Front.Api.Lightning.Domain.Helpers;
+using Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder;
 using Brarovo.Front.Api.Lightning.MiniOrb.Domain.Config;
 using Xunit;
 
@@ -98,6 +100,20 @@ namespace Lightning.Tests
             Assert.Equal("internal one", parser.GetInternalErrorText("i1"));
             Assert.Equal("unknown", parser.GetExternalErrorText("unknown"));
             Assert.Equal(string.Empty, new ErrorParser(new ExceptionSettings { RetryText = null }).GetRetryText(1, 1));
+        }
+
+        private static ModifierDto Modifier(string number, int amount = 1) =>
+            new ModifierDto { Amount = amount, Product = new ProductDto { Number = number } };
+
+        [Fact]
+        public void ModifierListsThatDifferInOneModifierAreNotEqual()
+        {
+            var twice = new KitchenItemProductDto { Modifiers = new List<ModifierDto> { Modifier("1"), Modifier("1") } };
+            Assert.False(twice.IsModifiersEquals(new List<ModifierDto> { Modifier("1"), Modifier("1", 2) }));
+            Assert.True(twice.IsModifiersEquals(new List<ModifierDto> { Modifier("1"), Modifier("1") }));
+
+            var item = new KitchenItemProductDto { Modifiers = new List<ModifierDto> { Modifier("1"), Modifier("2") } };
+            Assert.False(item.IsEqualsModifiersWithoutDeleteAndArrowCheck(new List<ModifierDto> { Modifier("1"), Modifier("3") }));
         }
     }
 }
