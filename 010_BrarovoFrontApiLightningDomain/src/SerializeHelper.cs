@@ -24,8 +24,7 @@ namespace Brarovo.Front.Api.Lightning.Domain
                 DefaultValueHandling = DefaultValueHandling.Ignore,
                 NullValueHandling = NullValueHandling.Ignore
             };
-            var json = JsonConvert.SerializeObject(toJsonConvert, settings);
-            return json;
+            return JsonConvert.SerializeObject(toJsonConvert, settings);
         }
     }
 }

@@ -345,10 +345,9 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 
             // This picks orders marked paid by status that have no drive-thru payment time. The
             // status text comparison uses the current culture and ignores case.
-            var temp = orders.Where(order =>
+            return orders.Where(order =>
                 order.PaymentTime == null &&
                 string.Equals(order.OrderStatus, "Оплачен", StringComparison.CurrentCultureIgnoreCase)).ToList();
-            return temp;
         }
 
         /// <summary>
