@@ -325,8 +325,8 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
                     if (externalData.ContainsKey("ComboTag"))
                     {
                         var comboTag = externalData["ComboTag"];
-                        result.ComboTag = comboTag.Length > 3
-                            ? string.Join("", comboTag.Take(3))
+                        result.ComboTag = comboTag.Length > Lightning.Domain.Constants.ComboTextLength.MaxComboTagLength
+                            ? string.Join("", comboTag.Take(Lightning.Domain.Constants.ComboTextLength.MaxComboTagLength))
                             : comboTag;
                     }
                 }

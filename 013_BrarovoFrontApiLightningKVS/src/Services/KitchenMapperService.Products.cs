@@ -316,7 +316,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
 						var comboTagString = comboDictionary["ComboTag"];
 						// Tags longer than three characters are cut to the first three, e.g.
 						// "ABCDE" becomes "ABC". Items are compared by this cut tag.
-						productList.ComboTag = comboTagString.Length > 3 ? (string.Join("", comboTagString.Take(3))) : comboTagString;
+						productList.ComboTag = comboTagString.Length > Lightning.Domain.Constants.ComboTextLength.MaxComboTagLength ? (string.Join("", comboTagString.Take(Lightning.Domain.Constants.ComboTextLength.MaxComboTagLength))) : comboTagString;
 					}
 				}
 			}
