@@ -209,7 +209,7 @@ namespace KVS.Models
             }
 
             var alreadyChangedParts = new List<Guid>();
-            var alreadyChangedParkedParts = new List<Guid>();
+            var alreadyAlignedMultiOrders = new List<Guid>();
             // Parked and done blocks are indexed separately, because their row positions are
             // counted within that group, not within the whole list.
             var parkingOrders = ordersInfo.Where(o => o.ParkingTime.HasValue || o.IsDone).ToList();
@@ -284,11 +284,11 @@ namespace KVS.Models
 
                 // Multi-orders are aligned once per group, started from a block that continues to
                 // the right.
-                if (order.MultiOrderToRight && !alreadyChangedParkedParts.Contains(order.Id))
+                if (order.MultiOrderToRight && !alreadyAlignedMultiOrders.Contains(order.Id))
                 {
                     var multiOrder = ordersInfo.Where(o => o.Id == order.Id || o.IsMulti(order));
                     UpdatePositionsForMultiOrder(multiOrder.ToList());
-                    alreadyChangedParkedParts.AddRange(multiOrder.Select(e => e.Id));
+                    alreadyAlignedMultiOrders.AddRange(multiOrder.Select(e => e.Id));
                 }
             }
 

@@ -439,7 +439,7 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                 // Holds later queued messages that were already applied in place of an earlier
                 // message with the same Id. When one of them is dequeued, it is matched by Equals
                 // and taken off this list instead of starting a new lookahead.
-                var removedOrdersCount = new List<KvsOrderDto>();
+                var alreadyAppliedMessages = new List<KvsOrderDto>();
 
                 while (!cancellationToken.IsCancellationRequested)
                 {
@@ -468,9 +468,9 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                             {
                                 if (sender != null)
                                 {
-                                    if (removedOrdersCount.Contains(message))
+                                    if (alreadyAppliedMessages.Contains(message))
                                     {
-                                        removedOrdersCount.Remove(message);
+                                        alreadyAppliedMessages.Remove(message);
                                         continue;
                                     }
                                     else
@@ -484,7 +484,7 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                                             // the most recently queued message for this Id; it is
                                             // applied instead of the dequeued one.
                                             message = removedOrders.Last();
-                                            removedOrdersCount.AddRange(removedOrders);
+                                            alreadyAppliedMessages.AddRange(removedOrders);
                                         }
                                     }
                                 }
@@ -498,8 +498,8 @@ namespace Brarovo.Front.Api.LightningKVS.ProcessingPipeline
                     }
 
                     // Cleared after the drain, so no entries carry over into the next wake.
-                    if (removedOrdersCount.Any())
-                        removedOrdersCount.Clear();
+                    if (alreadyAppliedMessages.Any())
+                        alreadyAppliedMessages.Clear();
 
                     // Отправляем количество заказов, если оно изменилось
                     if (sender == null || !needToSendCount) continue;

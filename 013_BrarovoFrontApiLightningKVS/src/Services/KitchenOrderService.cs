@@ -241,13 +241,13 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 logger.Trace($"storageService.GetOrder execution for order {order.Id} took {sw?.Elapsed.TotalMilliseconds}");
 
                 // Falls back to local time when the order has no CreateTime in its external data.
-                DateTime createDateTimeUtc = externalDataHelper.GetKitchenOrderDateTimeValue(order.Id, externalData, "CreateTime") ?? DateTime.Now;
+                DateTime createDateTime = externalDataHelper.GetKitchenOrderDateTimeValue(order.Id, externalData, "CreateTime") ?? DateTime.Now;
 
                 //если заказа не существует в БД, то добавляем (независимо от наличия позиций для KDS)
                 if (orderCashed == null)
                 {
                     sw?.Restart();
-                    storageService.InsertOrderInfo(order, createDateTimeUtc);
+                    storageService.InsertOrderInfo(order, createDateTime);
                     sw?.Stop();
                     logger.Trace($"storageService.Insert execution for order {order.Id} took {sw?.Elapsed.TotalMilliseconds}");
                 }
@@ -270,7 +270,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services
                 sw?.Restart();
                 if (existedBump == null)
                 {
-                    storageService.InsertBumpInfo(order, dto, createDateTimeUtc);
+                    storageService.InsertBumpInfo(order, dto, createDateTime);
                 }
                 else
                 {
