@@ -192,7 +192,7 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
                 }
                 else if (billDate.HasValue)
                 {
-                    if (billDate.Value.TimeOfDay.TotalSeconds < kitchenItem.PrintTime.TimeOfDay.TotalSeconds &&
+                    if (billDate.Value < kitchenItem.PrintTime &&
                         !modifier.IsRight)
                     {
                         modifier.IsRight = true;
@@ -206,7 +206,7 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
         {
             if (currentPositionsCount > 0 &&
                 billDate != null &&
-                billDate.Value.TimeOfDay.TotalSeconds < kitchenItem.PrintTime.TimeOfDay.TotalSeconds)
+                billDate.Value < kitchenItem.PrintTime)
             {
                 kitchenItem.PrintTime = dtNow;
             }
@@ -223,7 +223,7 @@ namespace Brarovo.Front.Api.LightningKVS.Helpers
         {
             if (!isEquals &&
                 billDate != null &&
-                billDate.Value.TimeOfDay.TotalSeconds >= kitchenItem.PrintTime.TimeOfDay.TotalSeconds)
+                billDate.Value >= kitchenItem.PrintTime)
             {
                 kitchenItem.PrintTime = dtNow;
             }
