@@ -189,13 +189,20 @@ namespace Lightning.Tests
             using var screen = new Terminal("KVS114", KitchenScreenSettings());
             static (int Columns, int Rows)? Zoom(string message) => SerializeHelper.Deserialize<KvsDataDto>(message.Substring("KitchenOrderChanged ".Length))
                 .Zoom is { } zoom ? (zoom.Columns, zoom.Rows) : null;
-            var before = Zoom(screen.Next(m => m.StartsWith("KitchenOrderChanged") && Zoom(m) != null));
-
             screen.Send("ChangeZoom");
-            // The plug-in sends the new layout first, then the answer.
-            var after = Zoom(screen.Next(m => m.StartsWith("KitchenOrderChanged") && Zoom(m) != null));
-            Assert.Equal("ChangeZoom OK", screen.Next(m => m.StartsWith("ChangeZoom")));
-            Assert.NotEqual(before, after);
+            // The plug-in sends the new layout first, then the answer; the settings' 4 by 2 is
+            // followed by 2 by 2. Data sent at Init may come before or after "Init OK".
+            (int Columns, int Rows)? after = null;
+            Assert.Equal("ChangeZoom OK", screen.Next(m =>
+            {
+                if (m.StartsWith("KitchenOrderChanged") && Zoom(m) is { } zoom)
+                {
+                    after = zoom;
+                }
+
+                return m.StartsWith("ChangeZoom");
+            }));
+            Assert.Equal((2, 2), after);
         }
     }
 }
