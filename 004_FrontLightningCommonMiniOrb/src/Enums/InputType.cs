@@ -1,8 +1,7 @@
 namespace FrontLightning.CommonMiniOrb.Enums
 {
     /// <summary>
-    /// Empty and MiniOrbInput share the value 22, so they compare equal and parse or print as one
-    /// another.
+    /// Each member has its own value, except the names below that stand for another member.
     /// </summary>
     public enum InputType
     {
@@ -10,12 +9,12 @@ namespace FrontLightning.CommonMiniOrb.Enums
         ApplicationClosed = 19,
         MiniOrbBump = 21,
         Empty = 22,
-        MiniOrbInput = 22,
+        MiniOrbInput = 23,
 
         // The names the view models send and the agent model maps: each name is the value the
         // agent model handles.
-        None = 23,
-        Button = 24,
+        None = 24,
+        Button = 25,
         Bump = MiniOrbBump,
         Close = ApplicationClosed,
         ClickPosition = MiniOrbInput,
