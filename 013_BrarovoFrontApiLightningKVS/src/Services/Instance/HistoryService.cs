@@ -135,17 +135,17 @@ public class HistoryService : IHistoryService
                 var orderCashed = storageService.GetOrderInfo(kitchenOrder.Id);
                 var kvsOrder    = kitchenMapper.KitchenOrderMapToDto(kitchenOrder, orderCashed, null, kvsData.TerminalSettings);
 
+                if (kvsOrder == null)
+                {
+                    continue;
+                }
+
                 kvsOrder.AllExternalData = allExternalData;
                 kvsOrder.IsDone     = true;
 
                 if (createDate != null)
                 {
                     kvsOrder.CreateDate = createDate.Value;
-                }
-
-                if (kvsOrder == null)
-                {
-                    continue;
                 }
 
                 kitchenMapper.UpdateOrderDtoForKvsInstance(kitchenOrder, kvsOrder, kvsData.TerminalSettings, orderCashed, settingsKvs);
