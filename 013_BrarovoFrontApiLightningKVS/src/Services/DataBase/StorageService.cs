@@ -348,6 +348,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.DataBase
 			}
 			catch(Exception exc) {
 				logger.Error($"StorageService:Connect {exc}");
+				IsInited = false;
 			}
 		}
 
