@@ -115,5 +115,12 @@ namespace Lightning.Tests
             var item = new KitchenItemProductDto { Modifiers = new List<ModifierDto> { Modifier("1"), Modifier("2") } };
             Assert.False(item.IsEqualsModifiersWithoutDeleteAndArrowCheck(new List<ModifierDto> { Modifier("1"), Modifier("3") }));
         }
+
+        [Fact]
+        public void AClonedItemKeepsItsCookingPlace()
+        {
+            var item = new KitchenItemProductDto { CookingPlace = "Гриль", Modifiers = new List<ModifierDto>() };
+            Assert.Equal("Гриль", ((KitchenItemProductDto)item.Clone()).CookingPlace);
+        }
     }
 }

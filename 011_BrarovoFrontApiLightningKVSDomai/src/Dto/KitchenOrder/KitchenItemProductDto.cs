@@ -222,6 +222,7 @@ namespace Brarovo.Front.Api.Lightning.KVS.Domain.Dto.KitchenOrder
                 Amount = Amount ,
                 BackgroundColor = BackgroundColor ,
                 ComboTag = ComboTag ,
+                CookingPlace = CookingPlace ,
                 Deleted = Deleted ,
                 FastCode = FastCode ,
                 Id = Id ,
