@@ -48,6 +48,20 @@ namespace Lightning.Tests
             Assert.Equal("Init OK", reply);
             Assert.True(atClient.TryTake(out var longReply, TimeSpan.FromSeconds(10)));
             Assert.Equal(longText, longReply);
+
+            // When the server goes away the connector no longer reports a connection.
+            var disconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            connector.ServerDisconnectedEvent += (s, e) => disconnected.TrySetResult();
+            communicator.Dispose();
+            await disconnected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.False(connector.IsConnected);
+        }
+
+        [Fact]
+        public async Task ASendBeforeTheConnectorHasAClientFailsAsNotConnected()
+        {
+            var connector = new PipeClientConnector(new[] { new ServerInfo(".", 0) }, "LightningTest" + Guid.NewGuid().ToString("N"), 1, Logger);
+            Assert.False((await connector.SendMessage("Init")).IsSuccess);
         }
     }
 }

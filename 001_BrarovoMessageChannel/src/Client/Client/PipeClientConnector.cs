@@ -168,7 +168,7 @@ namespace Brarovo.MessageChannel.Client.Client
         /// <returns>True - message is sent.</returns>
         public Task<TaskResult> SendMessage(string message)
         {
-            return pipeClient.SendMessage(message);
+            return pipeClient?.SendMessage(message) ?? Task.FromResult(NotConnectedResult());
         }
 
         /// <summary>
@@ -199,8 +199,14 @@ namespace Brarovo.MessageChannel.Client.Client
         /// <returns>True - message is sent.</returns>
         public async Task<TaskResult> SendMessageAsync(string message, CancellationToken ct = default)
         {
-            return await pipeClient.SendMessageAsync(message, ct).ConfigureAwait(false);
+            return pipeClient == null ? NotConnectedResult() : await pipeClient.SendMessageAsync(message, ct).ConfigureAwait(false);
         }
+
+        /// <summary>
+        /// Until the background start has created the pipe client there is no connection to send on.
+        /// </summary>
+        private TaskResult NotConnectedResult() =>
+            new TaskResult { IsSuccess = false, ErrorMessage = "PipeClient is not connected to server " + pipeName + "." };
 
         #region Events and Events dispatchers
 
@@ -317,6 +323,7 @@ namespace Brarovo.MessageChannel.Client.Client
 
         private void OnServerDisconnected(ServerDisconnectedEventArgs eventArgs)
         {
+            isConnected = false;
             Task.Run(() => ServerDisconnectedEvent.SafeInvoke(this, eventArgs));
 
             if (IsStarted)
