@@ -29,7 +29,7 @@ namespace Lightning.Tests
         /// <summary>
         /// Starts KVS111 as App does, against the test's end of the pipe, and gives it one order.
         /// </summary>
-        private static IKvsViewModel StartWithOneOrder(PluginPipe plugin)
+        private static IKvsViewModel StartWithOneOrder(PluginPipe plugin, bool askStatusFirst = false)
         {
             Bootstrapper.Register(Locator.CurrentMutable, Locator.Current);
             BootstrapperKVS.Register(Locator.CurrentMutable, Locator.Current);
@@ -42,9 +42,16 @@ namespace Lightning.Tests
             viewModel.LetsGo("KVS111");
 
             Assert.StartsWith("KVS111 {", plugin.Next(m => true));
+            if (askStatusFirst)
+            {
+                // The plug-in may ask for the loading status before it has sent its own.
+                plugin.Send("RemoteOperation LoadingStatus");
+                Assert.Contains("\"ComponentStatuses\"", plugin.Next(m => m.StartsWith("LoadingStatus ")));
+            }
+
             var pluginStatus = new PluginStatusDto
             {
-                ComponentStatuses = new[] { new ComponentStatusDto { Id = ComponentDefinitionStateId.Settings, Status = Status.Success } }
+                ComponentStatuses = new[] { new ComponentStatusDto { Id = ComponentDefinitionStateId.Settings, Status = Status.Success, Messages = Array.Empty<string>() } }
             };
             plugin.Send("PluginStatus " + SerializeHelper.Serialize(pluginStatus));
             SendOrders(plugin, Order(OrderId, "1234"));
@@ -90,6 +97,17 @@ namespace Lightning.Tests
             var order = viewModel.ZoneOrders.Orders.First(o => o.Id == OrderId);
             Assert.Equal("1234", order.Number);
             Assert.Contains(order.Modifiers, m => m.Title == "Бургер");
+            viewModel.OnClosed();
+        }
+
+        [AvaloniaFact]
+        public void TheLoadingStatusIsAnsweredBeforeAndAfterThePluginStatus()
+        {
+            using var plugin = new PluginPipe();
+            var viewModel = StartWithOneOrder(plugin, askStatusFirst: true);
+
+            plugin.Send("RemoteOperation LoadingStatus");
+            Assert.Contains("\"ComponentStatuses\"", plugin.Next(m => m.StartsWith("LoadingStatus ")));
             viewModel.OnClosed();
         }
 

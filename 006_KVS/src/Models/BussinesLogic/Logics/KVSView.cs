@@ -1989,16 +1989,22 @@ namespace KVS.Models.BussinesLogic.Logics
                 return;
             }
 
-            touchScreenRemoteChangedValue = isActive;
-            InternalViewUpdate();
+            lock (lockOrders)
+            {
+                touchScreenRemoteChangedValue = isActive;
+                InternalViewUpdate();
+            }
         }
 
         public void ReturnFirstCell()
         {
-            IsHeldScroll = false;
-            changeActiveOrder = 0;
-            selectedKvsId = new List<Guid>();
-            InternalViewUpdate();
+            lock (lockOrders)
+            {
+                IsHeldScroll = false;
+                changeActiveOrder = 0;
+                selectedKvsId = new List<Guid>();
+                InternalViewUpdate();
+            }
         }
         /// <summary>
         /// When an order of exactly two parts would start in the last cell of the first row and
@@ -2091,7 +2097,8 @@ namespace KVS.Models.BussinesLogic.Logics
                 componentStatusDtos.Add(cst);
             }
 
-            foreach (var cs in pluginStatusDto.ComponentStatuses)
+            // The plug-in's status may not have come yet.
+            foreach (var cs in pluginStatusDto?.ComponentStatuses ?? Array.Empty<ComponentStatusDto>())
             {
                 var cst = new ComponentStatusDto
                 {
