@@ -140,12 +140,40 @@ namespace Lightning.Tests
             board.Next(m => m.StartsWith("KitchenOrderChanged") && m.Contains("702"));
 
             board.Send($"KMBump {order.Id}");
+            WaitUntilBumpedFrom(order, "ORB1");
+        }
+
+        private void WaitUntilBumpedFrom(KitchenOrder order, string terminal)
+        {
             var until = DateTime.Now.AddSeconds(20);
-            while (RoutingOf(order).Contains("\"ORB1\""))
+            while (RoutingOf(order).Contains($"\"{terminal}\""))
             {
-                Assert.True(DateTime.Now < until, "the board's bump did not reach the balancer");
+                Assert.True(DateTime.Now < until, "the bump did not reach the balancer");
                 System.Threading.Thread.Sleep(100);
             }
+        }
+
+        [Fact]
+        public void CommandsRunWhenTheSettingsHaveNoExceptionSection()
+        {
+            static string WithoutExceptionSettings(string json)
+            {
+                var settings = Newtonsoft.Json.Linq.JObject.Parse(json);
+                Assert.True(settings.Remove("ExceptionSettings"));
+                return settings.ToString(Newtonsoft.Json.Formatting.None);
+            }
+
+            var boardSettings = new MiniOrbFrontLightnSettings();
+            boardSettings.ChangeDirectoryForSettings("ORB1");
+            using var board = new Terminal("ORB3", WithoutExceptionSettings(boardSettings.GetJsonStringSettings()));
+            var order = Feed(706, "ORB3");
+            board.Next(m => m.StartsWith("KitchenOrderChanged") && m.Contains("706"));
+            board.Send($"KMBump {order.Id}");
+            WaitUntilBumpedFrom(order, "ORB3");
+
+            using var screen = new Terminal("KVS115", WithoutExceptionSettings(KitchenScreenSettings()));
+            screen.Send("ChangeStatus False");
+            Assert.Equal("ChangeTerminalStatus False OK", screen.Next(m => m.StartsWith("ChangeTerminalStatus")));
         }
 
         [Fact]

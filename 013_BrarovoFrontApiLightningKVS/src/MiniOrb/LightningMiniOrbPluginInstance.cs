@@ -324,8 +324,8 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
                     }
 
                     // With a positive attempts value the loop runs at most that many times; with
-                    // zero or a negative value only a successful pass ends it.
-                    while (attempts <= 0 || attempt < attempts)
+                    // zero, a negative value or none only a successful pass ends it.
+                    while ((attempts ?? 0) <= 0 || attempt < attempts)
                     {
                         var eventWasWritten = false;
                         try
@@ -352,15 +352,18 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
                                         }
                                     }
 
+                                    error = false;
                                     break;
 
                                 case IdOperations.KMShift_Up:
                                     // Page up moves one page back, page down one page forward.
                                     miniOrbInstanceService.ChangePage(-1);
+                                    error = false;
                                     break;
 
                                 case IdOperations.KMShift_Down:
                                     miniOrbInstanceService.ChangePage(1);
+                                    error = false;
                                     break;
 
                                 default:
@@ -713,7 +716,9 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
         }
         catch (Exception e)
         {
+            // LoadingSatusUpdated catches it, reopens the gate and retries on the next change.
             logger.Error(e.ToString());
+            throw;
         }
 
         // Closes the gate in LoadingSatusUpdated; later checker changes only clear the
@@ -867,6 +872,8 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
 
         var timeWaiting = 1000;
         var totalWaited = 0;
+        // UpdateInfo swaps the token field after cancelling it, so the wait keeps its own.
+        var waitToken = cancellationToken;
 
         while (totalWaited <= timeout)
         {
@@ -880,7 +887,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
 
             // A cancelled token from UpdateInfo or Dispose ends the wait early with the error
             // status.
-            if (cancellationToken.IsCancellationRequested)
+            if (waitToken.IsCancellationRequested)
             {
                 break;
             }
@@ -982,6 +989,9 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
         var sumTimeouts = 0;
         var eventWasWritten = false;
         var knownErrorWasWritten = false;
+        // UpdateInfo replaces the token field after cancelling, so the loop keeps the one it was
+        // started with.
+        var routingToken = cancellationToken;
 
         try
         {
@@ -992,7 +1002,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
             {
                 do
                 {
-                    if (cancellationToken.IsCancellationRequested)
+                    if (routingToken.IsCancellationRequested)
                     {
                         return;
                     }
@@ -1068,7 +1078,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
                         cd.Waiting();
                     }
 
-                    if (cancellationToken.IsCancellationRequested)
+                    if (routingToken.IsCancellationRequested)
                     {
                         return;
                     }
@@ -1096,7 +1106,7 @@ public class LightningMiniOrbPluginInstance : IMiniOrbPluginInstance
                     timeout = checkTimeMilliseconds;
                 }
                 while (true);
-            }, cancellationToken);
+            }, routingToken);
         }
         catch (OperationCanceledException)
         {

@@ -288,9 +288,9 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 
                         try
                         {
-                            // A configured maximum of zero or less makes the retry loop below run
-                            // without limit; a positive value stops it after that many failed
-                            // attempts.
+                            // A configured maximum of zero or less, or none, makes the retry loop
+                            // below run without limit; a positive value stops it after that many
+                            // failed attempts.
                             var serveMaxCount = settingsFrontKvs != null
                                 ? settingsFrontKvs.ExceptionSettings?.MaxRetryGetDataFromBraratro
                                 : 0;
@@ -319,7 +319,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                             // Each pass runs the command once. A pass that leaves isShowError
                             // false exits through the break after the switch, while an exception
                             // sets it true, reports the error, sleeps and tries again.
-                            while (serveMaxCount <= 0 || tryCount < serveMaxCount)
+                            while ((serveMaxCount ?? 0) <= 0 || tryCount < serveMaxCount)
                             {
                                 try
                                 {
@@ -1661,6 +1661,8 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
 
             var timeWaiting = 1000;
             var totalWaited = 0;
+            // UpdateInfo swaps the token field after cancelling it, so the wait keeps its own.
+            var waitToken = cancellationToken;
             while (totalWaited <= timeout)
             {
                 await Task.Delay(timeWaiting);
@@ -1671,7 +1673,7 @@ namespace Brarovo.Front.Api.LightningKVS.Services.Instance
                     return SerializeHelper.Serialize(terminalLoadingStatuses);
                 }
 
-                if (cancellationToken.IsCancellationRequested)
+                if (waitToken.IsCancellationRequested)
                 {
                     break;
                 }
